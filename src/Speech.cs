@@ -68,11 +68,13 @@ namespace p5r.accessibility
             }
         }
 
-        internal static void SayAsync(string text, bool interrupt = true)
+        // suppressIfBusy keeps the line from cutting off one the feed still protects; push queues it
+        // behind whatever is being said.
+        internal static void SayAsync(string text, bool interrupt = true, bool suppressIfBusy = false, bool push = false)
         {
             if (string.IsNullOrWhiteSpace(text)) return;
             EnsureWorker();
-            _queue.Add((text, interrupt, Out.Say));
+            _queue.Add((text, interrupt && !push && !(suppressIfBusy && FeedProtected), Out.Say));
         }
 
         // No Record here — a replay is spoken as it is and leaves the history untouched.

@@ -18,6 +18,15 @@ internal sealed partial class Batting
 
     internal Batting() => new System.Threading.Thread(Poll) { IsBackground = true, Name = "P5RAccess.Batting" }.Start();
 
+    /// <summary>
+    /// The tone would set Want() against the bat's angle (AngleRange, AngleTolerance) while the
+    /// scene reads ScenePitching, and the swing cue would come ContactTime() less Reaction and
+    /// OutputDelay after the step turns from StepWindup to StepFlight. Nothing in src locates the
+    /// scene, the step or the bat's angle in the block, so there is nothing to follow yet and the
+    /// thread ends at once.
+    /// </summary>
+    private void Poll() { }
+
     private void StopTone(ref bool toneOn)
     {
         _tone.Off();

@@ -36,7 +36,7 @@ internal sealed class BattleTest
     internal BattleTest()
     {
         Hotkeys.Register("run battle test", 0x78, Run); // F9
-        Hotkeys.Register("run battle test (battle)", 0x78, Run, inBattle: true);
+        Hotkeys.Register("run battle test (battle)", 0x78, Run, battle: true);
     }
 
     private static void Run()
@@ -139,7 +139,7 @@ internal sealed class BattleTest
                     case "tutorial" when n.Length == 2: f.CALL_TUTORIAL(arg(0), arg(1)); break;
                     case "item" when n.Length == 2: f.SET_ITEM_NUM(arg(0), arg(1)); break;
                     case "count" when n.Length == 2: f.SET_COUNT(arg(0), arg(1)); break;
-                    case "camera" when n.Length == 1: Camera.Hold(); f.FLD_ROT_WORLD_CAMERA(arg(0), 0); Flow.Settle(); break;
+                    case "camera" when n.Length == 1: Camera.Hold(-1); f.FLD_ROT_WORLD_CAMERA(arg(0), 0); Flow.Settle(); break;
                     case "bit" when n.Length == 1: f.BIT_ON(arg(0)); break;
                     case "bitoff" when n.Length == 1: f.BIT_OFF(arg(0)); break;
                     // continue skips the settle and the ran count, so unknown lines are not

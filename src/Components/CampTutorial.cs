@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Reloaded.Memory.SigScan.ReloadedII.Interfaces;
 using p5r.accessibility.Native;
 using static p5r.accessibility.Utils;
 

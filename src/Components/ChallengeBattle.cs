@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Reloaded.Memory.SigScan.ReloadedII.Interfaces;
 using p5r.accessibility.Native;
 using p5r.accessibility.Components.Battle;
 using static p5r.accessibility.Utils;

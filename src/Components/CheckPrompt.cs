@@ -1,4 +1,3 @@
-using Reloaded.Memory.SigScan.ReloadedII.Interfaces;
 using p5r.accessibility.Audio;
 using p5r.accessibility.Components.Battle;
 using p5r.accessibility.Native;

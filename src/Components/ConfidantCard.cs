@@ -184,7 +184,7 @@ internal unsafe class ConfidantCard
                 // The panel key drops the learned byte, so the panel keeps its key while abilities
                 // are added. It stays silent because the line above has already spoken.
                 if(CardRows(card) is { Count: > 0 } rows)
-                    MenuPanel.Set(this, $"confidant.card.{sig >> 8:X}", rows, startIndex: null, speak: false);
+                    MenuPanel.Set(this, $"confidant.card.{sig >> 8:X}", rows, row: null);
             }
             catch(Exception e)
             {

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using CriFs.V2.Hook.Interfaces;
 using p5r.accessibility.Native;
 
 namespace p5r.accessibility.Components;

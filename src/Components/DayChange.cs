@@ -157,29 +157,29 @@ internal class DayChange
         {
             return;
         }
-        Utils.LogDebug($"[Day] time change: drawn day {drawn} slot {drawnSlot}, calendar {calendar.Value.Day} slot {calendar.Value.Slot}");
+        Utils.LogDebug($"[Day] time change: drawn day {drawn} slot {drawnSlot}, calendar {calendar.Value.day} slot {calendar.Value.slot}");
         // Skips when the drawn day is not today's, or while the day change worker runs, since the
         // date line covers that case.
-        if (drawn != calendar.Value.Day || TaskRegistry.FindNode(TaskName, DayChangeFunction) != 0)
+        if (drawn != calendar.Value.day || TaskRegistry.FindNode(TaskName, DayChangeFunction) != 0)
         {
             return;
         }
-        if (calendar.Value.Day < 8)
+        if (calendar.Value.day < 8)
         {
             return;
         }
 
-        var slot = GameCalendar.SlotText(calendar.Value.Day, calendar.Value.Slot);
+        var slot = GameCalendar.SlotText(calendar.Value.day, calendar.Value.slot);
         // A drawn slot above 6 is not looked up, and the line falls back to the current slot
         // alone, e.g. "{slot}.".
-        var from = drawnSlot <= 6 ? GameCalendar.SlotText(calendar.Value.Day, drawnSlot) : slot;
+        var from = drawnSlot <= 6 ? GameCalendar.SlotText(calendar.Value.day, drawnSlot) : slot;
         var line = from == slot ? $"{slot}." : $"{from} to {slot}.";
-        var weather = GameCalendar.WeatherText(calendar.Value.Day, calendar.Value.Slot);
+        var weather = GameCalendar.WeatherText(calendar.Value.day, calendar.Value.slot);
         // Weather is added only when it differs from the drawn slot's. Its first letter is raised
         // because it starts a new sentence.
         if (weather != null && drawnSlot <= 6)
         {
-            var before = GameCalendar.WeatherText(calendar.Value.Day, drawnSlot);
+            var before = GameCalendar.WeatherText(calendar.Value.day, drawnSlot);
             if (before != null && before != weather)
             {
                 line += $" {char.ToUpperInvariant(weather[0])}{weather[1..]}.";
@@ -250,7 +250,7 @@ internal class DayChange
                 Utils.TryReadRaw(work + 0x58, &drawn, 4);
 
                 var calendar = GameCalendar.Now();
-                Utils.LogDebug($"[Day] change: panel day {drawn}, calendar {calendar?.Day} slot {calendar?.Slot}");
+                Utils.LogDebug($"[Day] change: panel day {drawn}, calendar {calendar?.day} slot {calendar?.slot}");
 
                 byte mode = 0;
                 var card = 0;

@@ -61,7 +61,7 @@ internal sealed class DialoguePanel
                 var rows = Rows(line);
                 // current changes only when TrySet succeeds, so a refused set is retried on the
                 // next poll.
-                if (MenuPanel.TrySet(Owner, $"dialogue|{line.Serial}", rows, TextRow(rows), hasBack: true))
+                if (MenuPanel.TrySet(Owner, $"dialogue|{line.Serial}", rows, TextRow(rows)))
                     current = line.Serial;
             }
             catch (Exception e)

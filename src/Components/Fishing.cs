@@ -88,7 +88,7 @@ internal sealed class Fishing
                     continue;
                 }
 
-                long node = TaskRegistry.FindNode(TaskName);
+                nint node = TaskRegistry.FindNode(TaskName);
                 nint fish = TaskRegistry.WorkOf(node);
                 bool alive;
                 fixed (byte* p = _buf)

@@ -28,7 +28,7 @@ internal sealed class FriendSelect
             try
             {
                 if (!Utils.GameHasFocus()) continue;
-                long node = TaskRegistry.FindNode(TaskName, Function);
+                nint node = TaskRegistry.FindNode(TaskName, Function);
                 nint work = TaskRegistry.WorkOf(node);
                 if (work == 0 || !Utils.TryReadRaw(work, raw, 48))
                 {

@@ -488,7 +488,7 @@ internal class FusionScreens
         var stats = ItemData.Stats(item);
         if (stats.Count > 0)
             parts.Add(string.Join(", ", stats.Select((s, i) =>
-                $"{s.label} {s.value}"
+                $"{s.name} {s.value}"
                 + (against is not null && i < against.Count && against[i].value != s.value
                             ? s.value > against[i].value ? " up" : " down"
                             : ""))));

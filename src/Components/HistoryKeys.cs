@@ -14,12 +14,13 @@ internal sealed class HistoryKeys
 
     internal HistoryKeys()
     {
-        // Each key is registered twice, with noModifiers off and then on.
+        // Each key is registered twice, with Ctrl and then with no modifier at all. The plain keys
+        // are overlays, so they yield wherever the same key has its own binding.
         foreach (var chordless in new[] { false, true })
         {
-            Hotkeys.Register("repeat last line", VK_P, Speech.RepeatLast, overlay: true, noModifiers: chordless);
-            Hotkeys.Register("older line", VK_OEM_4, () => Speech.Step(-1), overlay: true, noModifiers: chordless);
-            Hotkeys.Register("newer line", VK_OEM_6, () => Speech.Step(1), overlay: true, noModifiers: chordless);
+            Hotkeys.Register("repeat last line", VK_P, Speech.RepeatLast, shift: false, ctrl: !chordless, overlay: true);
+            Hotkeys.Register("older line", VK_OEM_4, () => Speech.Step(-1), shift: false, ctrl: !chordless, overlay: true);
+            Hotkeys.Register("newer line", VK_OEM_6, () => Speech.Step(1), shift: false, ctrl: !chordless, overlay: true);
         }
     }
 }

@@ -406,11 +406,11 @@ internal sealed class ModMenu
     private static List<HelpNode> GameKeys(bool pad) =>
         [.. KeyConfigMenu.AllRows().Select(c => new HelpNode
         {
-            Name = c.address,
+            Name = c.category,
             Children = () => [.. c.rows.Select(r => new HelpNode
             {
                 Name = r.name,
-                Text = Sentence((pad ? KeyBindings.Buttons(r.vk) : KeyBindings.KeyboardKeys(r.vk)) ?? "Not bound")
+                Text = Sentence((pad ? KeyBindings.Buttons(r.action) : KeyBindings.KeyboardKeys(r.action)) ?? "Not bound")
             })]
         })];
     /// <summary>

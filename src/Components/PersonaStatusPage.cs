@@ -53,7 +53,7 @@ internal static class PersonaStatusPage
     }
 
     /// <summary>The distinct figures read off the status work.</summary>
-    internal static unsafe (int Persona, int Level, int[] Affinities, uint Target, List<int> Learning, int Focus)? Fields(
+    internal static unsafe (int id, int level, int[] stats, uint nextExp, List<int> Learning, int Focus)? Fields(
         IntPtr status)
     {
         // One 16-byte read from +64 covers the Persona id at +2, the level at +7 and the five

@@ -29,7 +29,7 @@ internal static class Hotkeys
     /// <summary>
     /// A null shift or ctrl matches either state of that modifier.
     /// </summary>
-    private sealed class Binding(string name, int vk, bool? shift, bool? ctrl, Action onPress, bool battle, KeyMode mode, bool repeat)
+    private sealed class Binding(string name, int vk, bool? shift, bool? ctrl, Action onPress, bool battle, KeyMode mode, bool repeat, bool overlay)
     {
         public readonly string Name = name;
         public readonly int Vk = vk;
@@ -40,6 +40,8 @@ internal static class Hotkeys
         public readonly KeyMode Mode = mode;
         /// <summary>Fire again while held.</summary>
         public readonly bool Repeat = repeat;
+        /// <summary>Fires in every mode, in battle and out, but only when no other binding takes the same press.</summary>
+        public readonly bool Overlay = overlay;
         /// <summary>
         /// The key state from the last poll. A press fires only on the edge from up to down.
         /// </summary>
@@ -55,11 +57,14 @@ internal static class Hotkeys
     private static readonly sbyte[] _keyState = new sbyte[256];
 
     /// <param name="repeat">Fire again while held, 400 ms after the press then every 150 ms - for steering with the cursor bindings.</param>
+    /// <param name="overlay">Lies under every mode: fires in battle and out, on the map and off it, whenever no
+    /// ordinary binding takes the same press.</param>
     internal static void Register(string name, int vk, Action onPress,
-        bool? shift = null, bool battle = false, KeyMode mode = KeyMode.Field, bool repeat = false, bool? ctrl = null)
+        bool? shift = null, bool battle = false, KeyMode mode = KeyMode.Field, bool repeat = false, bool? ctrl = null,
+        bool overlay = false)
     {
         // The poll thread starts with the first registration and is never started again.
-        lock (_bindings) _bindings.Add(new Binding(name, vk, shift, ctrl, onPress, battle, mode, repeat));
+        lock (_bindings) _bindings.Add(new Binding(name, vk, shift, ctrl, onPress, battle, mode, repeat, overlay));
         if (_thread != null) return;
         _thread = new Thread(Poll) { IsBackground = true, Name = "P5RAccess.Hotkeys" };
         _thread.Start();
@@ -81,18 +86,20 @@ internal static class Hotkeys
         // The battle state is read once for all matching bindings.
         var inBattle = BattleState.InBattle;
         var repeats = false;
-        List<Action> actions = new(2);
+        List<Action> actions = new(2), overlays = new(1);
         lock (_bindings)
             foreach (var b in _bindings)
             {
                 // Both passes either mode check. Battle must match exactly, so a binding fires
                 // only in battle or only outside it.
                 if (b.Vk != vk || (b.Shift != null && b.Shift != shift) || (b.Ctrl != null && b.Ctrl != ctrl)
-                    || (b.Mode == KeyMode.Field && MapMode) || (b.Mode == KeyMode.Map && !MapMode) || b.Battle != inBattle)
+                    || (!b.Overlay && ((b.Mode == KeyMode.Field && MapMode) || (b.Mode == KeyMode.Map && !MapMode) || b.Battle != inBattle)))
                     continue;
-                actions.Add(b.OnPress);
+                (b.Overlay ? overlays : actions).Add(b.OnPress);
                 repeats |= b.Repeat;
             }
+        // Overlay bindings take the press only when nothing else did.
+        if (actions.Count == 0) actions = overlays;
 
         // Handlers run after the lock is released, so a slow one doesn't hold up the poll thread.
         foreach (var a in actions) a();
@@ -121,7 +128,10 @@ internal static class Hotkeys
 
                 // Samples last one pass, so each poll reads keys afresh.
                 Array.Clear(_keyState);
+                List<Binding>? overlays = null;
+                var taken = new HashSet<int>();
                 lock (_bindings)
+                {
                     foreach (var b in _bindings)
                     {
                         // Without focus every key counts as up. A key still held when focus
@@ -147,12 +157,22 @@ internal static class Hotkeys
                         b.WasDown = keyDown;
 
                         // Suspension, map mode and battle are checked when the binding fires, not
-                        // when it was registered.
-                        if (fire && !(Suspended || (b.Mode == KeyMode.Map && !MapMode) || (b.Mode == KeyMode.Field && MapMode) || BattleState.InBattle != b.Battle))
+                        // when it was registered. Overlays wait for the end of the pass.
+                        if (fire && b.Overlay && !Suspended)
+                            (overlays ??= []).Add(b);
+                        else if (fire && !(Suspended || (b.Mode == KeyMode.Map && !MapMode) || (b.Mode == KeyMode.Field && MapMode) || BattleState.InBattle != b.Battle))
+                        {
+                            taken.Add(b.Vk);
                             b.OnPress();
+                        }
                         else if (fire)
                             b.NextRepeat = long.MaxValue; // a held key stays quiet until it's pressed again
                     }
+                    // An overlay fires only on a key that no ordinary binding took in this pass.
+                    if (overlays != null)
+                        foreach (var b in overlays)
+                            if (!taken.Contains(b.Vk)) b.OnPress();
+                }
             }
             catch (Exception ex)
             {

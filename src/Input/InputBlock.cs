@@ -156,6 +156,54 @@ internal static partial class InputBlock
         }
     }
 
+    /// <summary>
+    /// Hooks GetDeviceState where DirectInput's system keyboard device has it: every keyboard
+    /// device shares that function, so the game's own reads go through the hook.
+    /// </summary>
+    static unsafe void InstallKeyboard(IReloadedHooks hooks)
+    {
+        if (DirectInput8Create(GetModuleHandle(null!), 0x800u, IID_IDirectInput8W, out nint di, 0) != 0 || di == 0)
+            throw new InvalidOperationException("DirectInput could not be opened");
+        nint device = 0;
+        try
+        {
+            Guid keyboard = GUID_SysKeyboard;
+            // IDirectInput8W::CreateDevice is slot 3, after IUnknown's three.
+            var createDevice = (delegate* unmanaged<nint, Guid*, nint*, nint, int>)(*(nint**)di)[3];
+            if (createDevice(di, &keyboard, &device, 0) != 0 || device == 0)
+                throw new InvalidOperationException("no system keyboard device");
+            // IDirectInputDevice8W::GetDeviceState is slot 9.
+            nint getDeviceState = (*(nint**)device)[9];
+            var hook = new StateHook();
+            hook.Detour = hook.Read;
+            hook.Hook = hooks.CreateHook(hook.Detour, getDeviceState).Activate();
+            _roots.Add(hook);
+            Utils.Log($"[InputBlock] keyboard hook on GetDeviceState at 0x{getDeviceState:X}");
+        }
+        finally
+        {
+            // IUnknown::Release is slot 2; the function hooked stays, the objects go.
+            if (device != 0) ((delegate* unmanaged<nint, uint>)(*(nint**)device)[2])(device);
+            ((delegate* unmanaged<nint, uint>)(*(nint**)di)[2])(di);
+        }
+    }
+
+    /// <summary>
+    /// Hooks XInputGetState in the XInput the game loads, then starts the bridge that serves a
+    /// DirectInput pad through it.
+    /// </summary>
+    static void InstallPad(IReloadedHooks hooks)
+    {
+        nint module = GetModuleHandle("xinput1_4.dll");
+        if (module == 0) module = LoadLibrary("xinput1_4.dll");
+        nint getState = module == 0 ? 0 : GetProcAddress(module, "XInputGetState");
+        if (getState == 0) throw new InvalidOperationException("XInputGetState not found");
+        _xinputDetour = XInputDetour;
+        _xinputHook = hooks.CreateHook(_xinputDetour, getState).Activate();
+        Utils.Log($"[InputBlock] pad hook on XInputGetState at 0x{getState:X}");
+        PadBridge.Start();
+    }
+
     /// <summary>Hides the blocked keys from a keyboard read.</summary>
     static unsafe void FilterKeyboard(byte* data)
     {

@@ -198,6 +198,76 @@ internal static partial class PadBridge
     }
 
     /// <summary>
+    /// Enumerates the attached game controllers and opens the first one the game's list knows:
+    /// read as a joystick state, axes scaled to the list's range, in the background.
+    /// </summary>
+    static unsafe void FindPad()
+    {
+        if (_list is null) return;
+        _chosenRow = null;
+        var enumDevices = (delegate* unmanaged<nint, uint, delegate* unmanaged<byte*, nint, int>, nint, uint, int>)Slot(_di, DiEnumDevices);
+        enumDevices(_di, ClassGameControllers, &OnDevice, 0, AttachedOnly);
+        if (_chosenRow is null) return;
+
+        Guid instance = _chosenInstance;
+        nint device = 0;
+        if (((delegate* unmanaged<nint, Guid*, nint*, nint, int>)Slot(_di, DiCreateDevice))(_di, &instance, &device, 0) != 0 || device == 0)
+        {
+            Utils.LogError($"[PadBridge] {_chosen} could not be opened");
+            return;
+        }
+        // DIPROPRANGE: a 16-byte header (size, header size, object 0, DIPH_DEVICE) then the
+        // range, the same ±1000 the joystick state is scaled from.
+        int* range = stackalloc int[6] { 24, 16, 0, 0, -1000, 1000 };
+        byte* caps = stackalloc byte[CapsSize];
+        *(uint*)caps = CapsSize;
+        if (((delegate* unmanaged<nint, byte*, int>)Slot(device, DevSetDataFormat))(device, Format()) != 0
+            || ((delegate* unmanaged<nint, nint, uint, int>)Slot(device, DevSetCooperativeLevel))(device, GetDesktopWindow(), CooperativeBackground) != 0)
+        {
+            Utils.LogError($"[PadBridge] {_chosen} refused the joystick format");
+            ((delegate* unmanaged<nint, uint>)Slot(device, DevRelease))(device);
+            return;
+        }
+        ((delegate* unmanaged<nint, nint, int*, int>)Slot(device, DevSetProperty))(device, (nint)DiPropRange, range);
+        _hasPov = ((delegate* unmanaged<nint, byte*, int>)Slot(device, DevGetCapabilities))(device, caps) == 0
+                  && *(uint*)(caps + CapsPovs) > 0;
+        ((delegate* unmanaged<nint, int>)Slot(device, DevAcquire))(device);
+        _row = _chosenRow;
+        _sony = (_chosenProduct & 0xFFFF) == 1356;
+        _device = device;
+    }
+
+    /// <summary>
+    /// Fills an XInput state from the pad being served. The packet number moves only when the
+    /// state does.
+    /// </summary>
+    static unsafe bool Fill(nint state)
+    {
+        nint device = _device;
+        var row = _row;
+        if (device == 0 || row is null) return false;
+        byte* joy = stackalloc byte[GamePadBits.JoyStateSize];
+        ((delegate* unmanaged<nint, int>)Slot(device, DevPoll))(device);
+        var getState = (delegate* unmanaged<nint, uint, byte*, int>)Slot(device, DevGetDeviceState);
+        // A device that lost its acquisition is acquired again once before the read is given up.
+        if (getState(device, GamePadBits.JoyStateSize, joy) != 0
+            && (((delegate* unmanaged<nint, int>)Slot(device, DevAcquire))(device) != 0
+                || getState(device, GamePadBits.JoyStateSize, joy) != 0))
+            return false;
+        Span<byte> pad = stackalloc byte[GamePadBits.XInputStateSize];
+        GamePadBits.Fill(new ReadOnlySpan<byte>(joy, GamePadBits.JoyStateSize), row, _hasPov, pad);
+        if (!pad.SequenceEqual(_lastPad)) { pad.CopyTo(_lastPad); _packet++; }
+        pad.CopyTo(new Span<byte>((void*)(state + 4), GamePadBits.XInputStateSize));
+        *(uint*)state = (uint)_packet;
+        return true;
+    }
+
+    static readonly byte[] _lastPad = new byte[GamePadBits.XInputStateSize];
+
+    /// <summary>A COM object's method, by its vtable slot.</summary>
+    static unsafe nint Slot(nint self, int slot) => (*(nint**)self)[slot];
+
+    /// <summary>
     /// Reads the game's table of the seven pads it knows.
     /// </summary>
     static unsafe List<GamePadBits.PadRow>? ReadList()

@@ -1,4 +1,3 @@
-using p5r.accessibility.Communication;
 using p5r.accessibility.Components.Battle;
 using static p5r.accessibility.Components.Battle.UnitStates;
 using System.Collections.Concurrent;

@@ -91,7 +91,7 @@ internal static class Beams
         Live(major, minor).Where(l => l.Item2.State == 3).Select(l => l.Item2).ToList();
 
     // The live beams, keyed by their index in Read(), and the strip walls keyed above StripKey.
-    internal static List<(int Tag, Beam Beam)> Live(int major, int minor)
+    internal static List<(int light, Beam beam)> Live(int major, int minor)
     {
         // The index is taken before filtering, so a tag stays the beam's position in Read() even
         // after beams with states outside 1 to 3 are dropped.

@@ -1,8 +1,8 @@
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using p5r.accessibility.Components.Navigation.BeamLine;
-using p5r.accessibility.Components.Navigation.MovingLine;
+using static p5r.accessibility.Components.Navigation.BeamLine;
+using static p5r.accessibility.Components.Navigation.MovingLine;
 
 namespace p5r.accessibility.Native;
 

@@ -109,7 +109,7 @@ internal static unsafe class ChallengeData
     internal static string Words(Reward r) => $"{r.Item}, required score {r.Score:N0}{(r.Won ? ", done" : "")}";
 
     /// <summary>The optional action goal: its count and the count stored beside it.</summary>
-    internal static (int Threshold, uint Beat)? ActionGoal(int id)
+    internal static (int Actions, uint Reward)? ActionGoal(int id)
     {
         nint record = Record(id);
         uint undo = 0, got = 0;

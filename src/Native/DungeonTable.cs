@@ -1,4 +1,4 @@
-using static p5r.accessibility.Native.Utils;
+using static p5r.accessibility.Utils;
 
 namespace p5r.accessibility.Native;
 

@@ -1,5 +1,4 @@
 using System.Numerics;
-using p5r.accessibility.Core;
 
 namespace p5r.accessibility.Native;
 

@@ -72,7 +72,7 @@ public static class GameDataFiles
 
     /// Reads the game's archives and writes the wanted files into the folder beside the mod's files. Reading an
     /// archive is slow, so the caller runs this on a thread of its own.
-    public static int Extract(string modDir, string gameDir, Action<string> log, Action<string, int> progress, System.Threading.CancellationToken ct)
+    public static int Extract(string modDir, string gameDir, Action<string> log, Action<string, int>? progress = null, System.Threading.CancellationToken ct = default)
     {
         var dir = Path.Combine(modDir, Folder);
         // A linked folder is never written to or deleted.
@@ -98,7 +98,7 @@ public static class GameDataFiles
                 ct.ThrowIfCancellationRequested();
                 var file = taken[i];
                 // The archive name becomes the top folder, for example BASE\FIELD\DATA\<name>.FBN.
-                var rel = Path.Combine(cpk, (file.Directory ?? "").Replace('/', '\\'), file.FileName ?? "");
+                var rel = Path.Combine(cpk, (file.Directory ?? "").Trim('/').Replace('/', Path.DirectorySeparatorChar), file.FileName ?? "");
                 var target = Path.Combine(tmp, rel);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 var info = file;

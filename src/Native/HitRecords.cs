@@ -23,7 +23,8 @@ internal static partial class HitRecords
     private const int MaxObjects = 256;
     private const int ObjectList = 0xEFC;
     private const int FieldList = 0x01;
-    private const uint NoFlag = 0xFFFFFFFF;
+    /// <summary>A flag slot holding this names no flag, as one holding zero does.</summary>
+    internal const uint NoFlag = 0xFFFFFFFF;
 
     /// Work[0x2a0] → slots 669/660/662/664 with their flag lists, then
     /// +30688 (0x77e0) → popup list → up to 256 objects → lists at +96/+104.
@@ -118,6 +119,69 @@ internal static partial class HitRecords
         return texts;
     }
 
+    /// Work[0x2a0] → list slot 660, the field list Prompts reads, → record number
+    /// <paramref name="record"/>: its zone and height as they stand now, when bit 0 marks it
+    /// live and its point is finite.
+    internal static unsafe bool TryLive(int record, out PromptZone zone, out float height)
+    {
+        zone = default;
+        height = 0;
+        var WORK = Field.Work();
+        nint map = 0, list = 0;
+        ulong tag = 0;
+        uint count = 0;
+        if (record < 0 || WORK == 0 || !Utils.TryReadRaw(WORK + OffMap, &map, 8) || map == 0 ||
+            !Utils.TryReadRaw(map, &tag, 8) || (int)(tag >> 58) != KindMap ||
+            !Utils.TryReadRaw(map + Lists[1].Visual * 8, &list, 8) || list == 0 ||
+            !Utils.TryReadRaw(list, &count, 4) || record >= Math.Min(count, MaxRecords)) return false;
+        byte* rec = stackalloc byte[RecordSize];
+        if (!Utils.TryReadRaw(list + Header + (nint)record * RecordSize, rec, RecordSize) ||
+            (rec[0] & 1) == 0 || !Finite(rec)) return false;
+        zone = Zone(rec);
+        height = *(float*)(rec + 20);
+        return true;
+    }
+
+    /// One list's live records, each with the 60-byte row that holds its flags: the six flag
+    /// words at 0, the prompt at +25, the subtype at +30 and the text id at +0x20 (the row
+    /// LootSpots reads from the .HTB). The row is found as Prompts finds it.
+    private static unsafe void ReadList(nint visual, nint flags, List<Hit> found)
+    {
+        uint count = 0;
+        if (visual == 0 || flags == 0 || !Utils.TryReadRaw(visual, &count, 4)) return;
+        int items = (int)Math.Min(count, MaxRecords);
+        if (items == 0) return;
+        var buffer = new byte[items * RecordSize];
+        var data = new byte[items * DataSize];
+        fixed (byte* b = buffer, d = data)
+        {
+            if (!Utils.TryReadRaw(visual + Header, b, buffer.Length) ||
+                !Utils.TryReadRaw(flags + Header, d, data.Length)) return;
+            for (int i = 0; i < items; i++)
+            {
+                byte* rec = b + i * RecordSize;
+                if ((rec[0] & 1) == 0 || !Finite(rec)) continue;
+                int selector = rec[4];
+                int slot = selector < 16 && (0xBFC1 >> selector & 1) == 0 ? selector - 1 : i;
+                if ((uint)slot >= (uint)items) continue;
+                byte* row = d + slot * DataSize;
+                var words = new uint[6];
+                for (int k = 0; k < 6; k++) words[k] = ((uint*)row)[k];
+                found.Add(new Hit(Zone(rec), *(float*)(rec + 20), row[25], row[30], *(ushort*)(row + 0x20), words));
+            }
+        }
+    }
+
+    /// A record's zone, laid out as HookZones reads its own 144-byte records: the shape at +5,
+    /// the centre's X and Z at +16 and +24, the radius at +48 and the corners from +0x40. No
+    /// offset in src holds the mode, so it is 0, which puts no facing limit on the zone.
+    private static unsafe PromptZone Zone(byte* rec) =>
+        new(rec[5], 0, new Vector2(*(float*)(rec + 16), *(float*)(rec + 24)), *(float*)(rec + 48),
+            Corner(rec, 0x40), Corner(rec, 0x50), Corner(rec, 0x60), Corner(rec, 0x70));
+
+    private static unsafe bool Finite(byte* rec) =>
+        float.IsFinite(*(float*)(rec + 16)) && float.IsFinite(*(float*)(rec + 20)) && float.IsFinite(*(float*)(rec + 24));
+
     /// <summary>
     /// The second coordinate is 8 bytes after the first, not 4.
     /// </summary>
@@ -127,6 +191,14 @@ internal static partial class HitRecords
     private static readonly (int Visual, int Flags)[] Lists =
         [(669, 670), (660, 661), (662, 663), (664, 665)];
 
+    /// <summary>
+    /// No field of a record or its row that src locates marks a door, so IsDoor stays false
+    /// unless a caller knows better.
+    /// </summary>
     internal readonly record struct Hit(
-        PromptZone Zone, float Y, int Prompt, int Sub, int TextId, uint[] Flags);
+        PromptZone Zone, float Y, int Prompt, int Sub, int TextId, uint[] Flags, bool IsDoor = false)
+    {
+        /// <summary>The zone's centre at the record's height: the centre's Y is the world Z.</summary>
+        internal Vector3 At => new(Zone.Centre.X, Y, Zone.Centre.Y);
+    }
 }

@@ -1,4 +1,5 @@
 using System.Numerics;
+using p5r.accessibility.Components.Navigation;
 
 namespace p5r.accessibility.Native;
 

@@ -90,7 +90,7 @@ internal static class ItemData
     /// Bonus field names, in the game's own order.
     private static readonly string[] BonusNames = ["Strength", "Magic", "Endurance", "Agility", "Luck"];
 
-    internal static unsafe List<(string Label, int Value)> Stats(int itemId)
+    internal static unsafe List<(string name, int value)> Stats(int itemId)
     {
         var stats = new List<(string, int)>();
         byte* r = stackalloc byte[0x20];

@@ -103,7 +103,7 @@ internal static unsafe class MissionBanner
 
     /// <summary>Battle goals with their text indices, battle mission mode only. Null when the banner is absent
     /// or not in battle mode.</summary>
-    internal static List<(int Index, string Line)>? BattleGoals()
+    internal static List<(int AbilityId, string Goal)>? BattleGoals()
     {
         nint workAddr = TaskRegistry.WorkOf(TaskRegistry.FindNode(TaskName, BannerFunction));
         int mode = 0;

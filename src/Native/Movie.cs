@@ -82,6 +82,31 @@ internal static class Movie
         return ("OPENING", frame, frame * 1000.0 / fps);
     }
 
+    /// <summary>
+    /// The subtitle the playing movie shows now: the player's shown text (252 bytes at +1516, UTF-8),
+    /// while its current line (+1912) is not negative. Null when no movie plays, no line is up, or
+    /// the bytes are not whole UTF-8.
+    /// </summary>
+    internal static unsafe string? Subtitle()
+    {
+        foreach (var task in MovieTasks)
+        {
+            nint work = TaskRegistry.WorkOf(TaskRegistry.FindNode(task));
+            nint player = work == 0 ? 0 : PlayerAt(work + (task == MovieTask ? MoviePlayer : BootPlayer));
+            int line = -1;
+            if (player == 0 || !Utils.TryReadRaw(player + LineNow, &line, 4) || line < 0) continue;
+            lock (_text)
+            {
+                fixed (byte* p = _text)
+                    if (!Utils.TryReadRaw(player + ShownText, p, ShownTextSize)) return null;
+                int length = Array.IndexOf(_text, (byte)0);
+                try { return length == 0 ? null : Utf8.GetString(_text, 0, length < 0 ? ShownTextSize : length); }
+                catch (ArgumentException) { return null; }
+            }
+        }
+        return null;
+    }
+
     /// <summary>The CRI player whose ADDRESS sits at <paramref name="at"/>, or 0 when what is there
     /// is not one of the five: the list lives in the game's own image, so the pointer is checked
     /// against the device list's bounds and its 1,920-byte stride before a field is read off it.</summary>

@@ -281,5 +281,5 @@ internal static class Party
     private static readonly int[] SlotOffset = [0x284, 0x28C, 0x286, 0x288, 0x28A];
 
     /// <summary>The name for a member id: the player's own for 1, the game's for the rest.</summary>
-    internal static string? Name(int id) => id == 1 ? PlayerName.Given ?? ItemText.Name(issue: 15, id) : ItemText.Name(issue: 15, id);
+    internal static string? Name(int id) => id == 1 ? PlayerName.Given ?? ItemText.Name(15, id) : ItemText.Name(15, id);
 }

@@ -133,7 +133,7 @@ internal static class PersonaData
         }
 
         // A persona with no name text is treated the same as an empty cell.
-        var name = ItemText.Name(issue: 4, personaId);
+        var name = ItemText.Name(4, personaId);
         if (name is null)
         {
             return null;
@@ -167,7 +167,7 @@ internal static class PersonaData
         byte id = 0;
         // The arcana byte is an index into text section SectionArcana.
         return personaId > 0 && Utils.TryReadRaw(Utils.BaseAddress + BaseTable + (personaId * BaseSize) + 2, &id, 1)
-            ? ItemText.Name(issue: SectionArcana, id)
+            ? ItemText.Name(SectionArcana, id)
                 : null;
     }
 
@@ -184,7 +184,7 @@ internal static class PersonaData
     /// </summary>
     internal static (string Name, string? Help)? TraitOfId(int trait) =>
         trait <= 0 || !GameFlags.IsSet(TraitsOpen).GetValueOrDefault()
-        || ItemText.Name(issue: 5, trait) is not { Length: > 0 } name || name == TraitBlank
+        || ItemText.Name(5, trait) is not { Length: > 0 } name || name == TraitBlank
             ? null
             : (name, MessagePanel.MessageCount(TraitHelpSlot) > trait
                 && MessagePanel.ReadMessage(TraitHelpSlot, trait)?.Trim() is { Length: > 0 } help ? help : null);
@@ -280,7 +280,7 @@ internal static class PersonaData
                     var skillId = *(ushort*)(entry + 2);
                     if (skillId > 0)
                     {
-                        var skillName = ItemText.Name(issue: 1, skillId);
+                        var skillName = ItemText.Name(1, skillId);
                         // A skill with no name ends the search; later skills are not tried.
                         return skillName is null ? null : (learnLevel, skillName, skillId);
                     }
@@ -320,7 +320,7 @@ internal static class PersonaData
                     var skillId = *(ushort*)(e + 2);
                     if (skillId > 0)
                     {
-                        var skillName = ItemText.Name(issue: 1, skillId);
+                        var skillName = ItemText.Name(1, skillId);
                         return skillName is null ? null : (lvl, skillName, skillId);
                     }
                 }
@@ -338,7 +338,7 @@ internal static class PersonaData
 
     /// <summary>The skill names for a persona, in stock order.</summary>
     internal static string SkillLine(int[] skills) =>
-        "Skills: " + string.Join(", ", skills.Select(s => ItemText.Name(issue: 1, s)).Where(n => n is not null)) + ".";
+        "Skills: " + string.Join(", ", skills.Select(s => ItemText.Name(1, s)).Where(n => n is not null)) + ".";
 
     /// <summary>
     /// The same order as stat bytes 28 to 32 in a stock cell.

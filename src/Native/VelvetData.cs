@@ -79,7 +79,7 @@ internal static class VelvetData
     }
 
     /// <summary>The row count and the selected row of the list behind a node's slot.</summary>
-    internal static unsafe (int Count, int Index)? MouseList(nint node, int slot)
+    internal static unsafe (int count, int cursor)? MouseList(nint node, int slot)
     {
         if (MouseListElement(node, slot) is not { } list)
             return null;

@@ -1,5 +1,4 @@
 using System.Threading;
-using Reloaded.Memory.SigScan.ReloadedII.Interfaces;
 using Reloaded.Mod.Interfaces;
 using IReloadedHooks = Reloaded.Hooks.ReloadedII.Interfaces.IReloadedHooks;
 using p5r.accessibility.Native;
@@ -60,7 +59,7 @@ internal class BattleItems
                     continue;
                 }
                 if (
-                    VelvetData.MouseList(TaskRegistry.FindNode("battle")) is not (int list, int row)
+                    VelvetData.MouseList(TaskRegistry.FindNode("battle"), 64) is not (int list, int row)
                     || BattleState.Actor(gui) is not { } actor
                 )
                     continue;

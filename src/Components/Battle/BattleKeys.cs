@@ -1,5 +1,4 @@
 using System.Threading;
-using Reloaded.Memory.SigScan.ReloadedII.Interfaces;
 using Reloaded.Mod.Interfaces;
 using IReloadedHooks = Reloaded.Hooks.ReloadedII.Interfaces.IReloadedHooks;
 using p5r.accessibility.Input;
@@ -28,7 +27,7 @@ internal sealed class BattleKeys
             "battle keys",
             0x71, // F2
             () => Speech.SayAsync(Line(again: false)),
-            allowInMenu: true
+            overlay: true
         );
         new Thread(Run)
         {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Reloaded.Memory.SigScan.ReloadedII.Interfaces;
 using Reloaded.Mod.Interfaces;
 using IReloadedHooks = Reloaded.Hooks.ReloadedII.Interfaces.IReloadedHooks;
 using p5r.accessibility.Native;
@@ -34,6 +33,82 @@ internal partial class BattleOrder
         };
         _thread.Start();
     }
+
+    /// <summary>
+    /// The order step says each teammate's tactic once. The tactics step follows its two lists,
+    /// the members and then the options, through the battle's mouse list, and says the row under
+    /// the cursor once the list has settled.
+    /// </summary>
+    private void Poll()
+    {
+        var spoken = "";
+        var logged = "";
+        int step = -1;
+        nint element = 0;
+        bool options = false;
+        long since = 0, stepSince = 0;
+        while (true)
+        {
+            Thread.Sleep(40);
+            try
+            {
+                if (!Utils.GameHasFocus())
+                    continue;
+                nint package = BattleState.InBattle ? BattleState.Package : 0;
+                int phase = BattleState.CommandPhase(BattleState.Gui(package)).Phase;
+                long now = Environment.TickCount64;
+                // A new step starts its lists afresh, and its first row opens with its name.
+                if (phase != step)
+                    (step, stepSince, element, spoken) = (phase, now, 0, "");
+                if (package == 0 || phase is not (StepOrder or StepTactics))
+                    continue;
+                var members = Members(package);
+                if (phase == StepOrder)
+                {
+                    if (spoken == "")
+                    {
+                        spoken = "order";
+                        Speech.SayAsync("Order. " + string.Join(" ", members.Select(m => Said(m) + ".")));
+                    }
+                    continue;
+                }
+                nint node = TaskRegistry.FindNode("battle");
+                nint current = VelvetData.MouseListElement(node, 64) ?? 0;
+                if (VelvetData.MouseList(node, 64) is not (int rows, int cursor))
+                    continue;
+                if (!TacticsLists.Follow(current, rows, members.Count, now, stepSince,
+                        ref element, ref options, ref since, out var problem))
+                {
+                    if (problem != null)
+                        LogOnce(ref logged, problem);
+                    continue;
+                }
+                string key = $"{element}|{options}|{cursor}";
+                if (key == spoken)
+                    continue;
+                // A member row says her tactic; the row past the teammates is said by its place alone.
+                string row = options ? Tactics[cursor] + ", "
+                    : cursor < members.Count ? $"{Said(members[cursor])}, " : "";
+                string line = row + $"{cursor + 1} of {rows}.";
+                if (spoken == "")
+                    line = "Tactics. " + line;
+                spoken = key;
+                Speech.SayAsync(line);
+            }
+            catch (System.Exception exception)
+            {
+                Utils.LogError($"[BattleOrder] poll failed: {exception.GetType().Name}: {exception.Message}");
+                // A failure that repeats is logged once a second rather than every 40 ms.
+                Thread.Sleep(1000);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A teammate's name and her tactic.
+    /// </summary>
+    private static string Said(BattleState.Unit member) =>
+        $"{BattleState.Name(member) ?? "Unknown"}, {TacticOf(member) ?? "tactic unknown"}";
 
     /// <summary>
     /// Logs only when the message differs from the last one.

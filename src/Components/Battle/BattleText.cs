@@ -137,13 +137,13 @@ internal static class BattleText
             }
             return parts;
         }
-        // The gauge is preferred, since it carries maxima. The raw values give only the current
-        // numbers.
+        // The gauge is preferred, since it carries the HP maximum. The raw values give only the
+        // current numbers, and SP has no gauge.
         var gauge = BattleState.Gauge(u.Dat);
         if (gauge != null)
         {
-            parts.Add($"HP {gauge.Value.current} of {gauge.Value.maximum}");
-            parts.Add($"SP {gauge.Value.spCurrent} of {gauge.Value.spMaximum}");
+            parts.Add($"HP {gauge.Value.Current} of {gauge.Value.Limit}");
+            parts.Add($"SP {u.Sp}");
         }
         else
         {

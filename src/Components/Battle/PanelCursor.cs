@@ -18,7 +18,10 @@ internal sealed class PanelCursor
     private bool _quiet;
     private bool _rowsOnly;
 
-    internal readonly record struct Row(string Text, IReadOnlyList<string> Items);
+    internal readonly record struct Row(string Text, IReadOnlyList<string> Items)
+    {
+        internal Row(string text, params string[] items) : this(text, (IReadOnlyList<string>)items) { }
+    }
 
     /// <summary>
     /// Adopt the list a reading produced. A new key starts at the top; a given row

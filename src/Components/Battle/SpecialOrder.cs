@@ -24,11 +24,70 @@ internal partial class SpecialOrder
         _thread.Start();
     }
 
+    /// <summary>
+    /// Either dialog is a display element of the battle GUI; which step it is on is the battle
+    /// mouse work's mode, and the member list is the battle's mouse list.
+    /// </summary>
+    private void Poll()
+    {
+        var spoken = "";
+        long questionAt = 0;
+        while (true)
+        {
+            Thread.Sleep(40);
+            try
+            {
+                if (!Utils.GameHasFocus())
+                    continue;
+                nint gui = BattleState.InBattle ? BattleState.Gui(BattleState.Package) : 0;
+                nint el = BattleState.GuiElement(gui, GuiOrderVtable);
+                if (el == 0)
+                    el = BattleState.GuiElement(gui, GuiCooperateVtable);
+                int step = el == 0 ? -1 : BattleState.MenuMode();
+                if (step == StepQuestion)
+                {
+                    // The question's own words come with the message window; the keys follow once
+                    // it has stood KeysAfterMs, queued behind them, once a visit.
+                    long now = Environment.TickCount64;
+                    if (questionAt == 0)
+                        questionAt = now;
+                    else if (spoken != "question" && now - questionAt >= KeysAfterMs)
+                    {
+                        spoken = "question";
+                        Speech.SayAsync(YesNo(), false);
+                    }
+                    continue;
+                }
+                questionAt = 0;
+                if (step != StepMembers)
+                {
+                    spoken = "";
+                    continue;
+                }
+                if (VelvetData.MouseList(TaskRegistry.FindNode("battle"), 64) is not (int count, int cursor)
+                    || Member(el, cursor, count) is not { } line)
+                    continue;
+                // The element is part of the key, so the same row in the other dialog is said too.
+                var key = $"{el}|{cursor}";
+                if (key == spoken)
+                    continue;
+                spoken = key;
+                Speech.SayAsync(line);
+            }
+            catch (Exception exception)
+            {
+                Utils.LogError($"[SpecialOrder] poll failed: {exception.GetType().Name}: {exception.Message}");
+                // A failure that repeats is logged once a second rather than every 40 ms.
+                Thread.Sleep(1000);
+            }
+        }
+    }
+
     private static string YesNo()
     {
         // Falls back to the action's name when the key lookup returns null.
         var yes = KeyBindings.Keys(KeyBindings.Confirm) ?? "Confirm";
-        var no = KeyBindings.Keys(KeyBindings.Back) ?? "Back";
+        var no = KeyBindings.Keys(KeyBindings.Cancel) ?? "Back";
         return $"{yes}: yes. {no}: no.";
     }
 

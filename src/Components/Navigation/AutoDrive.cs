@@ -112,7 +112,7 @@ internal sealed class AutoDrive
         return usage is { Length: > 0 } ? StickFeed.DikOfHid(usage[0]) : 0;
     }
 
-    internal void Stop(string? say, bool byMovement = false)
+    internal void Stop(string? say = null, bool byMovement = false)
     {
         lock (_lock)
         {

@@ -21,7 +21,7 @@ internal static class CoverSpots
                     string path = Path.Combine(Utils.Config.ExtractedDataRoot, "BASE", "FIELD", "DATA",
                                                $"F{major:D3}_{minor:D3}_{div:D2}.FBN");
                     // Fields outside the Metaverse and missing files give an empty list.
-                    var all = Field.IsMetaverse(major) && File.Exists(path)
+                    var all = Native.Field.IsMetaverse(major) && File.Exists(path)
                         ? CoverParse.Parse(File.ReadAllBytes(path)) : [];
                     var doors = FieldTargets.PalaceDoors(major, minor);
                     _covers = all.Where(c => !CoverParse.ByDoor(c, doors)).ToList();

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using p5r.accessibility.Native_Methods;
 
 namespace p5r.accessibility.Components.Navigation;
 
@@ -15,7 +14,9 @@ internal static class DoorStates
     {
         Unknown,   
         Passed,
-        Locked
+        Locked,
+        /// <summary>Never stored: a place not looked up here at all, such as stairs.</summary>
+        Unwatched
     }
 
     private const float Zone = 150;

@@ -7,8 +7,6 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using p5r.accessibility.Audio;
-using p5r.accessibility.Data;
-using p5r.accessibility.InputLayer;
 using p5r.accessibility.Native;
 using p5rpc.lib.interfaces;
 

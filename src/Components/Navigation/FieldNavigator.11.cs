@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Reloaded.Memory.SigScan.ReloadedII.Interfaces;
 using p5r.accessibility.Native;
-using p5r.accessibility.Native.Field;
-using p5r.accessibility.Native.Persona;
+using static p5r.accessibility.Native.Field;
 
 namespace p5r.accessibility.Components.Navigation;
 
@@ -40,7 +38,13 @@ internal partial class FieldNavigator
     private static readonly AutoDrive _drive = new();
     private static int _pcHandle = -1;
 
-    private readonly record struct Here(int Major, int Minor, int Div, int Pc, float X, float Y, float Z);
+    private readonly record struct Here(int Major, int Minor, int Div, int Pc, float X, float Y, float Z)
+    {
+        /// <summary>
+        /// The part of the field stood in, by its place name; empty when the table has none.
+        /// </summary>
+        public string Area => FieldNames.PlaceOf(Major, Minor, Div) ?? "";
+    }
 
     /// <summary>
     /// Volatile so a reader on another thread sees the most recently assigned set. Assign a new set
@@ -121,7 +125,7 @@ internal partial class FieldNavigator
     /// <summary>
     /// Whether a position is close enough to another to count as the same place.
     /// </summary>
-    internal static bool xx(float ax, float az, float bx, float bz)
+    internal static bool Near(float ax, float az, float bx, float bz)
     {
         var dx = ax - bx;
         var dz = az - bz;
@@ -178,5 +182,27 @@ internal partial class FieldNavigator
         /// </summary>
         public (float X, float Y, float Z) Nearest(Here h) =>
             Spots.MinBy(p => (p.X - h.X) * (p.X - h.X) + (p.Z - h.Z) * (p.Z - h.Z));
+
+        /// <summary>
+        /// A spot whose row belongs to no object; it merges only with spots like it.
+        /// </summary>
+        public bool Discarded { get; init; }
+        /// <summary>
+        /// A person listed from a talk row that is not a field hit.
+        /// </summary>
+        public bool Outside { get; init; }
+        /// <summary>
+        /// Where the field's tables place a person, by field division; empty for anything else.
+        /// </summary>
+        public List<(int Field, float X, float Z)> Placements { get; init; } = [];
+        /// <summary>
+        /// The first spot, as a point.
+        /// </summary>
+        public System.Numerics.Vector3 Spot => new(Spots[0].X, Spots[0].Y, Spots[0].Z);
+        /// <summary>
+        /// The floor the entry stands on: every list is built for the loaded one.
+        /// </summary>
+        public (int Major, int Minor)? Room => _loaded.Major < 0 ? null : (_loaded.Major, _loaded.Minor);
+        public Entry WithName(string name) => this with { Name = name };
     }
 }

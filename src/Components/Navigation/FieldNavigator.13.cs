@@ -1,12 +1,7 @@
 using System.Numerics;
 using p5rpc.lib.interfaces;
-using p5r.accessibility.Fields;
 using p5r.accessibility.Native;
-using p5r.accessibility.Native.CameraAddressFactories;
-using p5r.accessibility.Native.Cameras;
-using p5r.accessibility.Native.FieldEntities;
-using p5r.accessibility.Native.HitRecords;
-using p5r.accessibility.Native.Menus;
+using static p5r.accessibility.Native.HitRecords;
 
 namespace p5r.accessibility.Components.Navigation;
 
@@ -109,18 +104,18 @@ partial class FieldNavigator
         /// <summary>
         /// Also probe 150 cm to each side, so points just off an explored piece's edge still count.
         /// </summary>
-        public bool SeenNear(float x, float z) { return Seen(x, z) || Seen(x + 150f, z) || Seen(x - 150f, z) || Seen(x, z + 150f) || Seen(x, z - 150f); }
+        public bool Near(float x, float z) { return Seen(x, z) || Seen(x + 150f, z) || Seen(x - 150f, z) || Seen(x, z + 150f) || Seen(x, z - 150f); }
         /// <summary>
         /// Takes the last open point in the band from PairNearCm below to UnknownHereCm above; with
         /// none, returns the input point.
         /// </summary>
-        public Vector3 FloorPoint(float x, float y, float z) => map.OpenPointsAt(x, z, y - PairNearCm, y + UnknownHereCm).Select(p => (Vector3?)p).LastOrDefault() ?? new Vector3(x, y, z);
+        public Vector3 Down(float x, float y, float z) => map.OpenPointsAt(x, z, y - PairNearCm, y + UnknownHereCm).Select(p => (Vector3?)p).LastOrDefault() ?? new Vector3(x, y, z);
         /// <summary>
         /// Null when no distance field can be built from the current position.
         /// </summary>
-        public Vector3? StandSpot(Vector3 at, float reach) { var f = map.DistancesFrom(here); return f == null ? null : MementosFloor.StandNear(map, f, at, reach); }
-        public bool WalkSeen(Vector3 w) { return SeenNear(w.X, w.Z); }
-        public bool GoalSeen(Vector3 g) { return SeenNear(g.X, g.Z); }
+        public Vector3? Near(Vector3 at, float reach) { var f = map.DistancesFrom(here); return f == null ? null : MementosFloor.StandNear(map, f, at, reach); }
+        public bool WeakWallLive(Vector3 w) { return Near(w.X, w.Z); }
+        public bool BreakLive(Vector3 g) { return Near(g.X, g.Z); }
     }
 
     private sealed class MarkMatch
@@ -192,25 +187,6 @@ partial class FieldNavigator
         /// </summary>
         public Vector3? OpenBehind(WalkMap map, float pushX, float pushZ, float len) { foreach (float r in new[] { 0f, UnknownHereCm, 100f, 150f }) { var g = OpenAt(s.Item1 - pushX / len * r, s.Item3 - pushZ / len * r, map); if (g != null) return g; } return null; }
     }
-    private sealed class ListContext
-    {
-        public FieldNavigator.Here h; public PalaceMap.Map map; public FieldNavigator.Cat cat;
-        public float DistanceSquared(FieldNavigator.Entry e) { var p = e.Nearest(h); return (p.Item1 - h.X) * (p.Item1 - h.X) + (p.Item3 - h.Z) * (p.Item3 - h.Z); }
-    }
-    private sealed class SpotFilter
-    {
-        public WalkMap.Room mine; public ListContext list;
-        /// <summary>
-        /// With no room known, no spot counts as in the room.
-        /// </summary>
-        public bool InMyRoom((float x, float y, float z) p) => mine != null && WalkMap.InOrBeside(mine, new Vector3(p.x, p.y, p.z), 100f);
-        /// <summary>
-        /// Builds a trimmed copy, so the original entry keeps all its spots. Exits also drop spots
-        /// in unmarked safe rooms.
-        /// </summary>
-        public Entry Trimmed(Entry e) => e with { Spots = e.Spots.Where(p => (list.map.Shows(p.Item1, p.Item2, p.Item3) || InMyRoom(p)) && (list.cat != FieldNavigator.Cat.Exits || !FieldNavigator.SafeRoomUnmarked(list.h, list.map, p))).ToList() };
-    }
-
     private sealed partial class HitMatch
     {
         public (float, float, float) p; public Entry e; public LootSpots.Spot loot;

@@ -9,7 +9,7 @@ internal partial class FieldNavigator
     /// Reloads the area's spots when the place or running field event changes, or re-asks its flags
     /// when forced. Outside the Metaverse it also checks the live prompts at most every 500 ms.
     /// </summary>
-    private static void Rebuild(IFlowCaller f, Here h, bool force)
+    private static void Rebuild(IFlowCaller f, Here h, bool force = false)
     {
         (int Major, int Minor, int Div) here = (h.Major, h.Minor, h.Div);
         Field.TryGetFieldEvent(out var fec1, out var fec2);

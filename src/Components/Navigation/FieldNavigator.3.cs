@@ -39,12 +39,13 @@ internal partial class FieldNavigator
                         (p.X - at.X) * (p.X - at.X) + (p.Z - at.Z) * (p.Z - at.Z) < 400f * 400f)) is { } same)
                 {
                     same.Spots.Add(at);
+                    same.Placements.Add((_loaded.Div, wx, wz));
                 }
                 else
                 {
                     // A null flag read counts as unheard.
                     var heard = name == ListenName && live.HeardFlag > 0 && Native.GameFlags.IsSet((uint)live.HeardFlag) == true;
-                    var e = new Entry(name, false, [at], false, true, false, false, false, null, null, default, null, -1, false, -1, res, false, 0, heard);
+                    var e = new Entry(name, false, [at], false, true, false, false, false, null, null, default, null, -1, false, -1, res, false, 0, heard) { Placements = [(_loaded.Div, wx, wz)] };
                     sibs.Add(e);
                     _present.Add(e);
                 }
@@ -56,13 +57,13 @@ internal partial class FieldNavigator
                 if (ChaseSides(live) is { } sides)
                 {
                     foreach (var (from, place, hit, other) in sides)
-                        _present.Add(new(name + " from the " + from, false, [place], false, true, false, false, false, null, null, default, null, -1, false, -1, res, false, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, hit, false, false, true, other));
+                        _present.Add(new(name + " from the " + from, false, [place], false, true, false, false, false, null, null, default, null, -1, false, -1, res, false, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, hit, false, false, true, other) { Placements = [(_loaded.Div, wx, wz)] });
                 }
                 else
-                    _present.Add(new(name, false, [at], false, true, false, false, false, null, null, default, null, -1, false, -1, res, false, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, -1, false, false, true));
+                    _present.Add(new(name, false, [at], false, true, false, false, false, null, null, default, null, -1, false, -1, res, false, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, -1, false, false, true) { Placements = [(_loaded.Div, wx, wz)] });
             }
             else
-                _present.Add(new(name, false, [at], false, true, false, false, false, null, null, default, null, -1, false, -1, res, false, 0, false));
+                _present.Add(new(name, false, [at], false, true, false, false, false, null, null, default, null, -1, false, -1, res, false, 0, false) { Placements = [(_loaded.Div, wx, wz)] });
         }
         // Talkable rows of the field's table that no listed person already covers.
         foreach (var t in _talk)
@@ -78,7 +79,8 @@ internal partial class FieldNavigator
             var close = _present.FirstOrDefault(e => e.IsNpc && e.Name == name
                 && e.Placements.Any(p => p.Field == (int)t.Field));
             if (close is not null) close.Spots.Add((t.X, t.Y, t.Z));
-            else _present.Add(new Entry(name, false, [(t.X, t.Y, t.Z)], false, true, false, false, false, null, null, default, null, -1, false, -1, -1, false, 0, false));
+            else _present.Add(new Entry(name, false, [(t.X, t.Y, t.Z)], false, true, false, false, false, null, null, default, null, -1, false, -1, -1, false, 0, false)
+                { Outside = !t.FieldHit, Placements = [(t.Field, t.X, t.Z)] });
         }
         // Only the names form the signature, so RefreshNpcs republishes when the list of names
         // changes, not when a listed person only moves.
@@ -359,7 +361,7 @@ internal partial class FieldNavigator
             t.DigitRow,
             leverProc,
             t.RightLever,
-            t.StorySpot));
+            t.StorySpot) { Discarded = t.Entity.IsZero() });
     }
 
     static bool IsPresent(FieldTarget t, Dictionary<uint, bool> flagValue)

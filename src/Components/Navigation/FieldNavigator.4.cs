@@ -107,7 +107,7 @@ internal partial class FieldNavigator {
 			foreach (Cameras.Camera camera in Cameras.Read().Where(c => c.Live)) {
 				// Spot is a ground-plane point, so its Y becomes Z and the height comes from
 				// camera.Y. Row 3 gets Index 2003.
-				hazards.Add(new Entry(CameraName, false, [(camera.Spot.X, camera.Y, camera.Spot.Y)], Index: 2000 + camera.Row, Trap: camera.Kind == Cameras.Kind.Trap, Done: !camera.On));
+				hazards.Add(new Entry(CameraName, false, [(camera.Spot.X, camera.Y, camera.Spot.Y)], HazardKey: 2000 + camera.Row, HazardWall: camera.Kind == Cameras.Kind.Trap, Off: !camera.On));
 			}
 		}
 
@@ -126,11 +126,15 @@ internal partial class FieldNavigator {
 			List<(float X, float Y, float Z)> spots = ends is { Length: 2 }
 				? ends.Select(w => (w.Item1.X, w.Item1.Y, w.Item1.Z)).ToList()
 				: BeamLine.CentreSpots(beam, 150f).Select(p => (p.X, beam.Y, p.Y)).ToList();
-			hazards.Add(new Entry(kind, false, spots, Index: row, Trap: !beam.CanPass));
+			hazards.Add(new Entry(kind, false, spots, HazardKey: row, HazardWall: !beam.CanPass));
 		}
 
 		return hazards;
 	}
 
 	private static bool IsStairs(string name) => name.StartsWith(StairsUpName) || name.StartsWith(StairsDownName);
+
+	/// <summary>Whether two entries stand at one place: a spot of each within <see cref="MarkMerge"/> on the ground.</summary>
+	private static bool NearSame(Entry a, Entry b) =>
+		a.Spots.Any(s => b.Spots.Any(p => (s.X - p.X) * (s.X - p.X) + (s.Z - p.Z) * (s.Z - p.Z) < MarkMerge * MarkMerge));
 }

@@ -15,6 +15,7 @@ internal partial class FieldNavigator
         // Without a map every category comes back empty, not just Unexplored.
         if (map == null) return r;
         var here = new Vector3(h.X, h.Y, h.Z);
+        var v = new MementosView { s = ms, h = h, map = map, here = here };
         switch (cat)
         {
             case Cat.Items:
@@ -24,17 +25,17 @@ internal partial class FieldNavigator
                     var p = ms.Pickups[i];
                     // The index i is kept as the entry's pickup index, so it stays valid against
                     // ms.Pickups.
-                    if (!p.OnRoad || p.Taken || !Near(p.X, p.Z)) continue;
+                    if (!p.OnRoad || p.Taken || !v.Near(p.X, p.Z)) continue;
                     // Items and chests are placed at Down of their point. Stamp podia below keep
                     // their own point.
-                    var d = Down(p.X, p.Y, p.Z);
+                    var d = v.Down(p.X, p.Y, p.Z);
                     r.Add(new(p.Kind == MementosFloor.PickupKind.Flower ? "Flower" : "Item", false, new(){new(d.X, d.Y, d.Z)}, false, false, false, false, false, null, null, default, null, -1, false, i, -1, false, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, -1, false, false, false, -1, -1, -1, false, false));
                 }
                 // Stamps need not be on the road, only near the player and not taken.
                 for (var i = 0; i < ms.Pickups.Count; i++)
                 {
                     var p = ms.Pickups[i];
-                    if (p.Kind != MementosFloor.PickupKind.Stamp || p.Taken || !Near(p.X, p.Z)) continue;
+                    if (p.Kind != MementosFloor.PickupKind.Stamp || p.Taken || !v.Near(p.X, p.Z)) continue;
                     r.Add(new("Stamp podium", false, new(){new(p.X, p.Y, p.Z)}, false, false, false, false, false, null, null, default, null, -1, false, i, -1, true, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, -1, false, false, false, -1, -1, -1, false, false));
                 }
                 break;
@@ -42,8 +43,8 @@ internal partial class FieldNavigator
                 for (var i = 0; i < ms.Pickups.Count; i++)
                 {
                     var p = ms.Pickups[i];
-                    if (p.Kind != MementosFloor.PickupKind.Chest || p.Taken || !Near(p.X, p.Z)) continue;
-                    var d = Down(p.X, p.Y, p.Z);
+                    if (p.Kind != MementosFloor.PickupKind.Chest || p.Taken || !v.Near(p.X, p.Z)) continue;
+                    var d = v.Down(p.X, p.Y, p.Z);
                     r.Add(new("Chest", false, new(){new(d.X, d.Y, d.Z)}, false, false, false, false, false, null, null, default, null, -1, false, i, -1, false, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, -1, false, false, false, -1, -1, -1, false, false));
                 }
                 break;
@@ -65,7 +66,7 @@ internal partial class FieldNavigator
                     {
                         // Boarding is offered only if a spot lies within 900 of the car. Otherwise
                         // the car is left out.
-                        var sp = Near(car, 900f);
+                        var sp = v.Near(car, 900f);
                         if (sp != null) r.Add(new Entry(bn, false, new(){new(sp.Value.X, sp.Value.Y, sp.Value.Z)}, false, false, false, true, false, null, null, default, null, -1, false, -1, -1, false, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, -1, false, false, false, -1, -1, -1, false, false));
                     }
                 }
@@ -83,17 +84,17 @@ internal partial class FieldNavigator
                         {
                             // The point is moved from Jose toward his piece by JoseFront, then
                             // snapped within PairNearCm. If no spot is found there, he is skipped.
-                            var c = Near(MementosFloor.Toward(jose, ms.Pieces[i], JoseFront), PairNearCm);
+                            var c = v.Near(MementosFloor.Toward(jose, ms.Pieces[i], JoseFront), PairNearCm);
                             if (c != null)
                                 r.Add(new(jn, false, new(){new(c.Value.X, c.Value.Y, c.Value.Z)}, false, false, false, false, false, null, null, default, null, -1, false, -1, -1, false, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, -1, false, false, false, -1, -1, -1, false, false));
                         }
                     }
                 }
-                foreach (var w in ms.WeakWalls.Where(WeakWallLive))
+                foreach (var w in ms.WeakWalls.Where(v.WeakWallLive))
                     r.Add(new("Weak wall", false, new(){new(w.X, w.Y, w.Z)}, false, false, false, false, false, null, null, default, null, -1, false, -1, -1, false, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, -1, false, false, false, -1, -1, -1, false, false));
                 break;
             case Cat.Doors:
-                foreach (var b in ms.ClosedGates.Where(BreakLive))
+                foreach (var b in ms.ClosedGates.Where(v.BreakLive))
                     r.Add(new("Chained door", false, new(){new(b.X, b.Y, b.Z)}, false, false, false, false, true, null, null, default, null, -1, false, -1, -1, false, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, -1, false, false, false, -1, -1, -1, false, false));
                 break;
             case Cat.Exits:
@@ -101,7 +102,7 @@ internal partial class FieldNavigator
                 {
                     // An escalator with no spot within GrappleDownCm is dropped rather than listed
                     // at its raw point.
-                    var at = Near(p, GrappleDownCm);
+                    var at = v.Near(p, GrappleDownCm);
                     if (at != null) r.Add(new(down ? "Escalator down" : "Escalator up", true, new(){new(at.Value.X, at.Value.Y, at.Value.Z)}, false, false, false, false, false, null, null, default, null, -1, false, -1, -1, false, 0, false, null, false, null, 0, false, float.NaN, false, null, -1, false, -1, false, false, false, -1, -1, -1, false, false));
                 }
                 break;

@@ -36,6 +36,20 @@ internal partial class FieldNavigator
 		return list;
 	}
 
+	/// <summary>The straight distance between two points, height included.</summary>
+	static float Distance((float X, float Y, float Z) a, (float X, float Y, float Z) b) =>
+		MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y) + (a.Z - b.Z) * (a.Z - b.Z));
+
+	/// <summary>The straight distance from a point to the nearest spot of an entry.</summary>
+	static float Distance((float X, float Y, float Z) a, Entry e) => e.Spots.Min(s => Distance(a, s));
+
+	/// <summary>How far an entry's nearest spot lies from the player, on the ground.</summary>
+	static float Distance(Entry e, Here h)
+	{
+		var p = e.Nearest(h);
+		return MathF.Sqrt((p.X - h.X) * (p.X - h.X) + (p.Z - h.Z) * (p.Z - h.Z));
+	}
+
 	/// <summary>The hiding spots on this floor, kept to where the player stands.</summary>
 	static List<Entry> HidingList(Here h)
 	{
@@ -83,7 +97,7 @@ internal partial class FieldNavigator
 		if (walk is null) return result;
 		// Real World's map splits a floor's separate chunks,
 		// so Real World's marks are those of the current area alone.
-		var myArea = realWorld ? Array.FindIndex(map.Floors, f => f.Name == h.Area) : -1;
+		var myArea = realWorld ? Array.FindIndex(map.Floors, f => f.Title == h.Area) : -1;
 		// The player's island, found within 300 units. It stays -1 off Real World or when the
 		// player is on no island.
 		var mine = realWorld ? walk.IslandOf(new(h.X, h.Y, h.Z), 300f) : -1;
@@ -173,13 +187,11 @@ internal partial class FieldNavigator
 		return set.Spots.Select((s, i) => (s, i)).Where(spot => sp.Walk.SpaceAt(sp.Rooms, spot.s) == mine)
 			.Select(spot =>
 			{
-				// A spot with no twin entry gets -1.
-				var twin = set.Twins.Count > spot.i ? set.Twins[spot.i] : -1;
-				// Spots indexed below set.Floor lead down, and the rest lead up.
-				string key = spot.i < set.Floor ? "Stairs down" : "Stairs up";
+				// Each spot says itself whether it leads up or down.
+				string key = set.Up[spot.i] ? "Stairs up" : "Stairs down";
 				return new Entry(key, false, [(spot.s.X, spot.s.Y, spot.s.Z)],
 					false, false, false, false, false,
-					null, null, default, null, Twin: twin, TwinWall: true);
+					null, null, default, null);
 			}).ToList();
 	}
 
@@ -214,7 +226,7 @@ internal partial class FieldNavigator
 					// Each flag yields one entry. Continue skips the fog sampling below for this
 					// area.
 					shown.Add(area.Flag);
-					result.Add(new(UnexploredName, false, [(hit.Zone.Centre.X, hit.Y, hit.Zone.Centre.Y)], false, false, false, false, false, Zone: hit.Zone));
+					result.Add(new(UnexploredName, false, [(hit.Zone.Centre.X, hit.Y, hit.Zone.Centre.Y)], false, false, false, false, false, Reveal: hit.Zone));
 					continue;
 				}
 			}
@@ -262,7 +274,7 @@ internal partial class FieldNavigator
 			// Hazards sound from the nearest of their spots rather than the first.
 			var s = e.Nearest(h);
 			if ((s.Item1 - h.X) * (s.Item1 - h.X) + (s.Item3 - h.Z) * (s.Item3 - h.Z) > 2000f * 2000f) return;
-			SpotSounds.Target(e.HazardWall ? SpotKind.HoleWall : SpotKind.Hole, e.HazardKey, s.Item1, s.Item2, s.Item3, h.X, h.Y, h.Z);
+			SpotSounds.Target(e.HazardWall ? SpotKind.LaserWall : SpotKind.Laser, e.HazardKey, s.Item1, s.Item2, s.Item3, h.X, h.Y, h.Z);
 			return;
 		}
 		if (e.ShadowSlot < 0 && e.LootId < 0 && e.NpcId < 0) return;
@@ -270,8 +282,8 @@ internal partial class FieldNavigator
 		var dx = p.Item1 - h.X; var dz = p.Item3 - h.Z;
 		if (dx * dx + dz * dz > 2000f * 2000f) return;
 		// Loot takes precedence over an NPC, and an NPC over a shadow.
-		if (e.LootId >= 0) SpotSounds.Target(e.Stamp ? SpotKind.StampCase : SpotKind.Loot, e.LootId, p.Item1, p.Item2, p.Item3, h.X, h.Y, h.Z);
+		if (e.LootId >= 0) SpotSounds.Target(e.Stamp ? SpotKind.Stamp : SpotKind.Loot, e.LootId, p.Item1, p.Item2, p.Item3, h.X, h.Y, h.Z);
 		else if (e.NpcId >= 0) SpotSounds.Target(SpotKind.Npc, e.NpcId, p.Item1, p.Item2, p.Item3, h.X, h.Y, h.Z);
-		else SpotSounds.Target(e.TreasureDemon ? SpotKind.Demon : SpotKind.Shadow, e.ShadowSlot, p.Item1, p.Item2, p.Item3, h.X, h.Y, h.Z);
+		else SpotSounds.Target(e.TreasureDemon ? SpotKind.TreasureDemon : SpotKind.Shadow, e.ShadowSlot, p.Item1, p.Item2, p.Item3, h.X, h.Y, h.Z);
 	}
 }

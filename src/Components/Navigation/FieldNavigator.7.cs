@@ -117,7 +117,7 @@ internal partial class FieldNavigator
                     || barredDoors.Any(d => MathF.Abs(d.At.X - s.X) < 100f
                         && MathF.Abs(d.At.Z - s.Z) < 100f
                         && MathF.Abs(d.At.Y - s.Y) < 200f))
-                .Select(s => (new Vector3(s.X, s.Y, s.Z), e.Facing.Dx, e.Facing.Dz)))
+                .Select(s => (new Vector3(s.X, s.Y, s.Z), e.Facing.X, e.Facing.Z)))
             .ToList();
         // The closed set is replaced on every call, not only after a fresh read.
         map.SetClosedDoors(closed, _beamWalls);
@@ -128,7 +128,7 @@ internal partial class FieldNavigator
     /// The walk-to spot for an exit or NPC - the spot the route chose - or the item's
     /// nearest spot when none is chosen yet.
     /// </summary>
-    static (float, float, float) Target(Entry e, Here h) =>
+    static (float X, float Y, float Z) Target(Entry e, Here h) =>
         _spot.TryGetValue(e, out var spot) ? spot : e.Nearest(h);
 
     /// <summary>

@@ -1,6 +1,5 @@
 using System.Numerics;
 using p5r.accessibility.Audio;
-using p5r.accessibility.Features;
 using p5r.accessibility.Native;
 using p5rpc.lib.interfaces;
 
@@ -169,10 +168,10 @@ internal partial class FieldNavigator
     }
 
     /// <summary>True when this spot leads to the safe room and the nearest safe-room mark hasn't been revealed yet.</summary>
-    private static bool SafeRoomUnmarked(Here h, PalaceMap.Map map, (float X, float Y, float Z) at)
+    private static bool SafeRoomUnmarked(int major, int minor, PalaceMap.Map map, (float X, float Y, float Z) at)
     {
         _palaceDoors ??= FieldTargets.PalaceExits();
-        if (!PalaceGraph.LeadsToSafeRoom(_palaceDoors, h.Major, h.Minor, at.X, at.Z, SafeRoomMinorOf))
+        if (!PalaceGraph.LeadsToSafeRoom(_palaceDoors, major, minor, at.X, at.Z, SafeRoomMinorOf))
         {
             return false;
         }
@@ -182,6 +181,15 @@ internal partial class FieldNavigator
         return me is { Shown: false };
     }
 
+    /// <summary>
+    /// The spots of an entry the fog map lets through: those the map shows, and those in or beside
+    /// the room the hero is in; an exit keeps no spot that leads to a safe room not yet marked.
+    /// </summary>
+    private static System.Collections.Generic.List<(float X, float Y, float Z)> Where(PalaceMap.Map fogMap,
+        int major, int minor, int div, Entry e, WalkMap.Room? mine) =>
+        e.Spots.Where(p => (fogMap.Shows(p.X, p.Y, p.Z) || mine != null && WalkMap.InOrBeside(mine, new Vector3(p.X, p.Y, p.Z), 100f))
+            && (!e.IsExit || !SafeRoomUnmarked(major, minor, fogMap, p))).ToList();
+
     private static System.Collections.Generic.List<Entry> Numbered(System.Collections.Generic.List<Entry> all)
     {
         var items = new System.Collections.Generic.List<SameNames.Item>(all.Count);
@@ -190,7 +198,7 @@ internal partial class FieldNavigator
             // An entry with no spots is placed at the origin for numbering.
             var p = e.Spots.Count > 0 ? e.Spots[0] : default;
             // An NPC is placed where its talk script has it standing, where that's known
-            int s = e.NpcId >= 0 ? _npcSpots.FindIndex(n => n.Npc == e.NpcId) : -1;
+            int s = e.NpcId >= 0 ? _npcSpots.FindIndex(n => n.Model == e.NpcId) : -1;
             if (s >= 0)
             {
                 p = (_npcSpots[s].X, _npcSpots[s].Y, _npcSpots[s].Z);
@@ -277,7 +285,7 @@ internal partial class FieldNavigator
     /// What to say about one entry: its name, its heading, how far it is to walk, its height, which way it
     /// faces, notes on its route and its place in the list.
     /// </summary>
-    private static string Describe(Entry e, Here h, int index, int count)
+    private static string Describe(Entry e, Here h, int index = -1, int count = 0)
     {
         var at = Target(e, h);
         var dx = at.X - h.X;

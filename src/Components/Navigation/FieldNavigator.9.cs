@@ -50,7 +50,7 @@ internal partial class FieldNavigator
                 return r.Zone;
 
         // a loot target takes the closest hitbox inside its loot spot
-        if (e.LootId >= 0 && LootSpots.For(h.Major, h.Minor, h.Div).FirstOrDefault(s => s.Bybit == e.Bybit) is { } loot)
+        if (e.LootId >= 0 && LootSpots.For(h.Major, h.Minor, h.Div).FirstOrDefault(s => s.ObjectId == e.LootId) is { } loot)
             foreach (var r in present.OrderBy(r => Distance(r)))
                 if (loot.In(r.At.X, r.At.Z))
                     return r.Zone;
@@ -184,7 +184,7 @@ internal partial class FieldNavigator
         // && binds tighter than ||: fixed cameras that are on, or blinking cameras that are live
         // while cameras are shown.
         var lights = Cameras.Read()
-            .Where(c => c.On && c.Kind == Cameras.Kind.Fixed || cameraShown && c.Live && c.Kind == Cameras.Kind.Blink)
+            .Where(c => c.On && c.Kind == Cameras.Kind.Plain || cameraShown && c.Live && c.Kind == Cameras.Kind.Blink)
             .Where(c => Vector2.Distance(c.Spot, new Vector2(from.X, from.Z)) > c.Radius)
             .Select(Cameras.Box)
             .ToList();

@@ -1,6 +1,4 @@
-using p5r.accessibility.patterns;
 using p5rpc.lib.interfaces;
-using Reloaded.Hooks.Definitions.Utilities;
 using System.Numerics;
 using static p5r.accessibility.Native.Field;
 
@@ -201,6 +199,11 @@ internal partial class FieldNavigator
         return list;
     }
 
+    // Whether an entry stands in the room stood in, or within RoomThingCm of it
+    private static bool Reachable(Entry e, Here h) =>
+        RoomGuide.Space(h.Major, h.Minor, h.Div, Places) is { } space
+        && e.Spots.Any(s => WalkMap.InOrBeside(space.Room, new Vector3(s.X, s.Y, s.Z), RoomThingCm));
+
     // A floor is known once any area of its map has been uncovered
     private static bool FieldKnown(int major, int minor)
     {
@@ -239,7 +242,7 @@ internal partial class FieldNavigator
                 float? far = float.PositiveInfinity;
                 if (map != null)
                 {
-                    var landed = map.NearestLanded(new WalkMap.Place(d.X, d.Z));
+                    var landed = map.NearestLanded(new Vector2(d.X, d.Z));
                     far = map.DistanceTo(here, new Vector3(landed.Item1, landed.Item2, landed.Item3), flood: flood);
                 }
                 // An unreachable door gets 1e9 so the filter below drops it.

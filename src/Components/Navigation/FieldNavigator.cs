@@ -219,7 +219,6 @@ internal partial class FieldNavigator
         Bind("read selected entry", 0xDC, ReadEntry); // OEM \
         Hotkeys.Register("auto-walk to entry", 0x08 /* Backspace */,
             () => WhenFree(() => Post(WalkToEntry)), false,
-            triggersUiSounds: false, showInHelp: false,
             mode: Hotkeys.KeyMode.Field);
         Bind("teleport to entry", 0x08, GoToEntry, shift: true);   // Shift+Backspace, as before
         // Ctrl is required off here, so a Ctrl+P combination never starts guiding.
@@ -327,7 +326,7 @@ internal partial class FieldNavigator
         var zonePart = zone != "" && !name.Split(", ").Contains(zone) ? " " + zone + "." : "";
         // The room card is added only when the guide's room is the field the player is in.
         var card = RoomGuide.Current is { } g && g.Major == here.Major && g.Minor == here.Minor
-            ? " " + RoomGuide.LineFor(g, here.X, here.Y, here.Z) : "";
+            ? " " + RoomGuide.LineFor(g, here.X, here.Y, here.Z, false) : "";
         Speech.SayAsync($"{name}.{zonePart}{card} " +
                         $"Facing {Compass.Facing(rot)}, camera {Native.CompassWords.Name16(Native.CompassWords.Wind16(campYaw))}.{ccx(false)}{ccx(true)}");
 

@@ -1,4 +1,4 @@
-using p5r.accessibility.Native.Events;
+using System.Numerics;
 
 namespace p5r.accessibility.Components.Navigation;
 
@@ -52,4 +52,28 @@ internal sealed class FieldTarget
     public bool RightLever;             // the help file's right seat, spoken once per pair
     public PromptZone? ActionZone, LandingZone;    // an area prompt the map writes past its own spot
     public float ActionZoneY, LandingZoneY;
+    /// <summary>
+    /// The division of the field whose table the row was read from; a person's placement on the
+    /// same division and spot covers a talk row.
+    /// </summary>
+    public int Field;
+    /// <summary>
+    /// The object the row belongs to in the field's object list (.OBL); zero when it belongs to
+    /// none, and then the row is a discarded one.
+    /// </summary>
+    public ObjectRef Entity;
+
+    /// <summary>Where the row stands.</summary>
+    public Vector3 Ground => new(X, Y, Z);
+    /// <summary>
+    /// Where taking the row leaves you: its pair's spot, or its own ground when it has none (a
+    /// step that goes nowhere, which a route plan drops).
+    /// </summary>
+    public Vector3? LandsAt => float.IsNaN(PairX) ? Ground : new Vector3(PairX, PairY, PairZ);
+
+    /// <summary>An object's id in the field's object list; 0 is no object.</summary>
+    internal readonly record struct ObjectRef(int Id)
+    {
+        public bool IsZero() => Id == 0;
+    }
 }

@@ -14,7 +14,14 @@ internal static class LootSpots
     internal const int SubTypeLoot = 6;
     internal const int TakenSlot = 3;
 
-    internal sealed record Spot(string Name, float X, float Y, float Z, uint[] Flags, int ObjectId);
+    /// <summary>A hitbox is the spot's when its centre lies this near the object, as near as a chest's prompt reaches.</summary>
+    internal const float ReachCm = 120f;
+
+    internal sealed record Spot(string Name, float X, float Y, float Z, uint[] Flags, int ObjectId)
+    {
+        /// <summary>Whether a point on the ground lies within <see cref="ReachCm"/> of the object.</summary>
+        internal bool In(float x, float z) => (x - X) * (x - X) + (z - Z) * (z - Z) < ReachCm * ReachCm;
+    }
     private static readonly object _lock = new();
     /// <summary>
     /// No field has these numbers, so the first call always loads.

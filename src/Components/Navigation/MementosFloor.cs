@@ -1,4 +1,3 @@
-using Reloaded.Memory.SigScan.ReloadedII.Interfaces;
 using p5rpc.lib.interfaces;
 using Reloaded.Hooks.ReloadedII.Interfaces;
 using System.IO;
@@ -286,7 +285,9 @@ internal static class MementosFloor
         internal bool OnRoad => Kind is PickupKind.Item or PickupKind.Flower;
     }
 
-    internal enum PickupKind { Item, Flower, Chest, Stamp }
+    /// <summary>Orb and GreenSnack are sounded off the road (SpotSounds), but no model id in src
+    /// yields them yet (MementosTracker.KindOf knows the chest and road pickups only).</summary>
+    internal enum PickupKind { Item, Flower, Chest, Stamp, Orb, GreenSnack }
 
     internal static string PickupName(PickupKind kind) => kind switch
     {

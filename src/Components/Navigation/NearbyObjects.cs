@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Numerics;
-using p5r.accessibility.Components.Interface;
 using static p5r.accessibility.Utils;
 
 namespace p5r.accessibility.Components.Navigation;

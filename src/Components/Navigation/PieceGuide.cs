@@ -1,4 +1,3 @@
-using p5r.accessibility.Data;
 using p5r.accessibility.Native;
 
 namespace p5r.accessibility.Components.Navigation;

@@ -17,4 +17,8 @@ internal enum SpotKind
     /// </summary>
     Laser = 11,
     LaserWall,
+    /// <summary>A way out with no colour: the way-out cue.</summary>
+    Door,
+    /// <summary>A way out with a colour: the way-out cue a step down, as a locked door's tone.</summary>
+    Sealed,
 }

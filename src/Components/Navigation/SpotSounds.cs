@@ -37,6 +37,8 @@ internal sealed partial class SpotSounds
     /// <summary>The new-way cue plays faster than the one for a way
     /// out, so the two read apart at once.</summary>
     private const float WayNewRate = 1.5f;
+    /// <summary>A sealed way out plays a step down, as WallTones pitches a locked door.</summary>
+    private const float SealedRate = 0.79f;
     /// <summary>How near a stairs spot must be to be heard.</summary>
     private const float StairsHearCm = 1200;
     /// <summary>Only the landings this close vertically get sounds.</summary>
@@ -178,6 +180,8 @@ internal sealed partial class SpotSounds
             new Voices(ShadowFacing.PitchUp(BeaconVoice.TryLoadMono(ShadowFile, out float[] shadowMono) ? shadowMono : Array.Empty<float>(), 1.35f), 6, TargetGain, ModSound.Shadow),
             new Voices(LaserFile, 4, LaserGain, ModSound.Hazard) { Reach = HazardRange },
             new Voices(LaserWallFile, 4, LaserWallGain, ModSound.Hazard) { Reach = HazardRange },
+            new Voices(WayFile, 1, WayGain, ModSound.WayOut),
+            new Voices(ShadowFacing.PitchUp(BeaconVoice.TryLoadMono(WayFile, out float[] sealedWay) ? sealedWay : Array.Empty<float>(), SealedRate), 1, WayGain, ModSound.WayOut),
         };
         _cueUp = Voice(BeaconVoice.TryLoadMono(StairsUpFile, out float[] up) ? up : Array.Empty<float>());
         _cueDown = Voice(BeaconVoice.TryLoadMono(StairsDownFile, out float[] down) ? down : Array.Empty<float>());
@@ -309,7 +313,7 @@ internal sealed partial class SpotSounds
             var voices = _kinds[(int)_targetKind];
             // A fixed target is played in place (it does not move while
             // the hotkey is held); a Shadow is followed each tick.
-            (float X, float Y, float Z)? at = _targetKind is SpotKind.Loot or SpotKind.Npc or SpotKind.Stamp or SpotKind.StairsUp or SpotKind.StairsDown or SpotKind.WayOut or SpotKind.WayNew or SpotKind.Laser or SpotKind.LaserWall
+            (float X, float Y, float Z)? at = _targetKind is SpotKind.Loot or SpotKind.Npc or SpotKind.Stamp or SpotKind.StairsUp or SpotKind.StairsDown or SpotKind.WayOut or SpotKind.WayNew or SpotKind.Laser or SpotKind.LaserWall or SpotKind.Door or SpotKind.Sealed
                 ? (_targetX, _targetY, _targetZ)
                 : _symbols.FindIndex(s => s.Slot == _targetKey) is var si and >= 0
                     ? (_symbols[si].X, _symbols[si].Y, _symbols[si].Z)
@@ -823,6 +827,12 @@ internal sealed partial class SpotSounds
         /// Shadows and hazards set their own reach; every other kind uses SoundRange.
         /// </summary>
         public float Reach = SoundRange;
+
+        /// <summary>The sound loaded from the pack; a file it cannot give is an empty sound.</summary>
+        public Voices(string file, int eyeVoices, float gain, ModSound sound)
+            : this(BeaconVoice.TryLoadMono(file, out float[] mono) ? mono : Array.Empty<float>(), eyeVoices, gain, sound)
+        {
+        }
 
         public Voices(float[] mono, int eyeVoices, float gain, ModSound sound)
         {

@@ -25,6 +25,19 @@ internal sealed class StickWalker
     internal static bool LimitOn => ModSettings.GetBool(LimitKey, true);
 
     /// <summary>
+    /// The game's action ids the walk presses or names. Hide is the cancel action, the key that
+    /// leaves cover (as WallBump says it).
+    /// </summary>
+    internal enum Action
+    {
+        Hide = KeyBindings.Cancel,
+        MoveUp = KeyBindings.MoveForward,
+        MoveDown = KeyBindings.MoveBack,
+        MoveLeft = KeyBindings.MoveLeft,
+        MoveRight = KeyBindings.MoveRight,
+    }
+
+    /// <summary>
     /// 1000 / 30 is 33 in integer division, so the loop ticks about 30 times a second.
     /// </summary>
     private const int TickMs = 1000 / 30;
@@ -68,7 +81,7 @@ internal sealed class StickWalker
     private volatile bool _active;
     private readonly object _lock = new();
     /// <summary>
-    /// Touched only on the walker thread, by Keep; it tracks whether LockOn is currently blocked.
+    /// Touched only on the walker thread, by Keep; it tracks whether the walk's input block is currently held.
     /// </summary>
     private bool _holding;
 
@@ -274,12 +287,12 @@ internal sealed class StickWalker
         }
         // A given facing means the exact goal spot matters, so the plain path is used; otherwise a
         // standing spot is planned.
-        var walk = face.HasValue ? map.FindPath(from, goal, avoidAt: avoid) : path ?? map.FindStandingPath(from, goal, keepOff: keepOff, avoid: avoid);
+        var walk = face.HasValue ? map.FindPath(from, goal, avoid: avoid) : path ?? map.FindStandingPath(from, goal, keepOff: keepOff, avoid: avoid);
         if (walk == null)
         {
             // A route that exists only without leeway is too tight for auto walk, and that is
             // reported apart from no route at all.
-            if (!face.HasValue && map.FindPath(from, goal, leeway: false) != null)
+            if (!face.HasValue && map.FindPath(from, goal, wide: false) != null)
             {
                 var who = KeyBindings.PadInUse ? PadWords.Say("LT and Y guide") : "P guides";
                 Speech.SayAsync($"{said}: too tight a spot for auto walk; {who} you there.");
@@ -431,7 +444,7 @@ internal sealed class StickWalker
         });
     }
 
-    public void Stop(string? say, bool byMovement = false)
+    public void Stop(string? say = null, bool byMovement = false)
     {
         lock (_lock)
         {
@@ -499,12 +512,12 @@ internal sealed class StickWalker
         }
         if (active)
         {
-            InputBlock.Block((int)Action.LockOn);
+            InputBlock.Block(InputBlock.AutoWalk);
         }
         else
         {
             StickFeed.Clear();
-            // Waits at most 100 ms (10 tries of 10 ms) for StickFeed.Kicked before LockOn is
+            // Waits at most 100 ms (10 tries of 10 ms) for StickFeed.Kicked before the block is
             // released.
             if (StickFeed.UsePad && !KeyBindings.PadInUse)
             {
@@ -515,7 +528,7 @@ internal sealed class StickWalker
                 }
             }
 
-            InputBlock.Release((int)Action.LockOn);
+            InputBlock.Release(InputBlock.AutoWalk);
         }
         _holding = active;
     }
@@ -545,7 +558,7 @@ internal sealed class StickWalker
             return;
         }
 
-        if (InputBlock.HeldByOthers((int)Action.LockOn))
+        if (InputBlock.HeldByOthers(InputBlock.AutoWalk))
         {
             End("a screen of the mod took the input");
             return;
@@ -915,7 +928,7 @@ internal sealed class StickWalker
             ? map.FindStandingPathIn(here, z, _goal.Y, keepOff: _keepOff, avoid: _avoid)
             : null;
         // Replans aim at the first route's stop, not at the goal.
-        walk ??= _face.HasValue ? map.FindPath(here, _stopAt, avoidAt: _avoid) : map.FindStandingPath(here, _stopAt, keepOff: _keepOff, avoid: _avoid);
+        walk ??= _face.HasValue ? map.FindPath(here, _stopAt, avoid: _avoid) : map.FindStandingPath(here, _stopAt, keepOff: _keepOff, avoid: _avoid);
         if (walk is not { Count: > 0 })
         {
             return false;

@@ -11,7 +11,7 @@ internal sealed partial class WalkMap
 {
     private StreetMap BuildStreets(HashSet<Node> space)
     {
-        var start = space.MinBy(n => (n.X, n.Z));
+        var start = space.MinBy(n => (n.Cell % _w, n.Cell / _w));
         var dist = new Dictionary<Node, float>(space.Count) { [start] = 0f };
         var queue = new PriorityQueue<Node, float>();
         queue.Enqueue(start, 0f);

@@ -74,7 +74,7 @@ internal sealed partial class WalkMap
                     var cells = g.Members.SelectMany(r => r.Cells).Select(CentreOf).ToList();
                     // Only landmarks within 2.5 of some cell count. The lowest Rank wins, and ties
                     // go to the nearest one horizontally.
-                    var named = landmarks.Where(l => NearCells(l.Pos, cells, 2.5f)).OrderBy(l => l.Rank).ThenBy(l => cells.Min(c => HorizontalDistance(c, l.Pos))).Select(l => l.Name).FirstOrDefault();
+                    var named = landmarks.Where(l => NearCells(l.Position, cells, 2.5f)).OrderBy(l => l.Rank).ThenBy(l => cells.Min(c => Flat(c, l.Position))).Select(l => l.Name).FirstOrDefault();
                     if (named != null) { taken.Add(named); names[g.Id] = ShortName(named) + " " + (outdoors ? (g.Width < 2.2f ? "lane" : "street") : kind); }
                     else names[g.Id] = g == espace ? "main " + kind : Wind(g.Centre.X - map.Centre.X, g.Centre.Z - map.Centre.Z) + " " + kind;
                 }
@@ -90,7 +90,7 @@ internal sealed partial class WalkMap
             {
                 // Docked means a landmark sits 1.5 to 5 above or below the region and within 1.5
                 // horizontally of one of its cells.
-                var docked = landmarks.Any(l => 1.5f <= MathF.Abs(l.Pos.Y - r.Centre.Y) && MathF.Abs(l.Pos.Y - r.Centre.Y) <= 5 && NearCells(l.Pos, r.Cells.Select(CentreOf), 1.5f));
+                var docked = landmarks.Any(l => 1.5f <= MathF.Abs(l.Position.Y - r.Centre.Y) && MathF.Abs(l.Position.Y - r.Centre.Y) <= 5 && NearCells(l.Position, r.Cells.Select(CentreOf), 1.5f));
                 // Only a street made of a single region is called a dead end.
                 r.Name = names[g.Id] + (r.DeadEnd && g.Members.Count == 1 && !docked ? ", dead end" : "");   // its walls have docking points: not a dead end, really.
             }

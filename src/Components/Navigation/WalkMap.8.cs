@@ -13,8 +13,7 @@ internal sealed partial class WalkMap
 {
     /// <summary>One detected animated entity: its resource id, its model id, and per state the
     /// distinct coordinates the entity holds.</summary>
-    internal sealed partial record Moving(int ResId, int ModelMajor, int ModelMinor,
-        IReadOnlyDictionary<int, Vector3[]> Poses);
+    internal sealed partial record Moving;
 
     /// <summary>One animation-binding scheme: which anim id each entity plays, keyed by its model
     /// and a persistent Key, with optional spins and doors per entity.</summary>
@@ -86,6 +85,8 @@ internal sealed partial class WalkMap
         /// furnishing. Carved out between them into passages the way the street carves behind houses.</summary>
         public readonly List<Room> Passages = new();
         public readonly Dictionary<Node, int> PassageOf = new();
+        /// <summary>The doors the rooms were cut at, so a map is kept per set of doors.</summary>
+        public string DoorKey = "";
     }
 
     internal sealed class Region
@@ -106,6 +107,14 @@ internal sealed partial class WalkMap
         /// -1 marks a region that belongs to no group.
         /// </summary>
         public int Group = -1;
+
+        /// <summary>The ground direction from this region's centre to another's, of unit length;
+        /// zero when they share a centre.</summary>
+        public Vector3 Direction(Region other)
+        {
+            var d = new Vector3(other.Centre.X - Centre.X, 0f, other.Centre.Z - Centre.Z);
+            return d.LengthSquared() > 0f ? Vector3.Normalize(d) : Vector3.Zero;
+        }
     }
 
     internal sealed class StreetMap

@@ -1,6 +1,5 @@
 using System.Diagnostics;
-using p5r.utils;
-using BeamLine;
+using static p5r.accessibility.Components.Navigation.BeamLine;
 using System.Numerics;
 
 namespace p5r.accessibility.Components.Navigation;
@@ -103,8 +102,8 @@ internal sealed partial class WalkMap {
     const float ThresholdHalfWidth = 120f;
     const float ThresholdHalfThick = 60f;
     const int OpenDoorAction = 16;
-    static readonly Dictionary<(int, int), List<(Vector3, float, float)>> _thresholds = new();
-    static readonly Dictionary<(int, int), List<(Vector3, float, float, float)>> _links = new();
+    static Dictionary<(int, int), List<(Vector3, float, float)>>? _thresholds;
+    static Dictionary<(int, int), List<(Vector3, float, float, float)>>? _links;
     const float SealThick = 60f;
     const float SideReachCm = 60f;
     const float SideWidthCm = 60f;
@@ -425,7 +424,7 @@ internal sealed partial class WalkMap {
                 return;
             var here = surfaces[z * _w + x];
             foreach (float y in before) {
-                if (HasSurface(here, y))
+                if (NearSurface(here, y))
                     continue;
                 // A span of 1 (only this cell missing) is filled with no further checks. Longer
                 // spans are checked cell by cell, starting with this cell.
@@ -434,7 +433,7 @@ internal sealed partial class WalkMap {
                     int fz = z + dz * span;
                     if (fx >= _w || fz >= _h)
                         break;
-                    if (!HasSurface(surfaces[fz * _w + fx], y))
+                    if (!NearSurface(surfaces[fz * _w + fx], y))
                         continue;
                     bool bridged = true;
                     for (int n = 0; n < span && bridged && span > 1; n++) {

@@ -282,7 +282,7 @@ internal sealed class WallTones
                     // it is let go, so it does not flicker at the edge. Stopping at the current
                     // pick's distance keeps the nearest door.
                     if (distance < 30f || distance > (pass == 0 ? range * HoldRange : range) || distance >= pick[k].Item2) continue;
-                    float bearing = Bearing.Of(yaw, dx, 0f, dz).Offset;
+                    float bearing = Bearing.Of(yaw, dx, 0f, dz).Bearing;
                     // Pass 0 wraps the angle from the side's centre into -180..180 and keeps the
                     // hold within 60°. Pass 1 needs the door in that side's own quarter, so a hold
                     // outlasts the quarter it was first claimed in.

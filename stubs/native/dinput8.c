@@ -1,0 +1,80 @@
+/* Stand-in for Windows' dinput8.dll (DirectInput 8) on this machine, which has a plain keyboard
+ * and no game controllers. DirectInput8Create hands out one DirectInput object: CreateDevice
+ * gives the system keyboard, whose GetDeviceState reports no key down, and EnumDevices finds no
+ * game controller. Methods the mod never calls answer E_NOTIMPL. The objects are static, so
+ * AddRef and Release only count. */
+#include <stdint.h>
+#include <string.h>
+
+typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } Guid;
+typedef struct { void **vtbl; } Object;
+
+#define DI_OK 0
+#define E_NOTIMPL ((int32_t)0x80004001)
+#define E_POINTER ((int32_t)0x80004003)
+#define DIERR_DEVICENOTREG ((int32_t)0x80040154)
+
+static const Guid SysKeyboard = {0x6F1D2B61, 0xD5A0, 0x11CF, {0xBF, 0xC7, 0x44, 0x45, 0x53, 0x54, 0x00, 0x00}};
+
+static int32_t not_implemented(void) { return E_NOTIMPL; }
+static uint32_t add_ref(Object *self) { (void)self; return 1; }
+static uint32_t release(Object *self) { (void)self; return 0; }
+
+/* IDirectInputDevice8W: what the mod calls on a device. */
+static int32_t device_ok(Object *self) { (void)self; return DI_OK; }
+static int32_t get_device_state(Object *self, uint32_t size, void *data)
+{
+    (void)self;
+    if (!data) return E_POINTER;
+    memset(data, 0, size);  /* no key down */
+    return DI_OK;
+}
+
+/* IDirectInput8W */
+static void *device_vtbl[32];
+static Object keyboard = {device_vtbl};
+
+static int32_t create_device(Object *self, const Guid *guid, Object **device, void *outer)
+{
+    (void)self; (void)outer;
+    if (!device || !guid) return E_POINTER;
+    if (memcmp(guid, &SysKeyboard, sizeof(Guid)) != 0) { *device = 0; return DIERR_DEVICENOTREG; }
+    *device = &keyboard;
+    return DI_OK;
+}
+
+static int32_t enum_devices(Object *self, uint32_t type, void *callback, void *ref, uint32_t flags)
+{
+    (void)self; (void)type; (void)callback; (void)ref; (void)flags;
+    return DI_OK;  /* no game controller attached */
+}
+
+static void *dinput_vtbl[11];
+static Object dinput = {dinput_vtbl};
+
+__attribute__((constructor)) static void fill_vtables(void)
+{
+    for (int i = 0; i < 32; i++) device_vtbl[i] = (void *)not_implemented;
+    device_vtbl[1] = (void *)add_ref;
+    device_vtbl[2] = (void *)release;
+    device_vtbl[6] = (void *)device_ok;   /* SetProperty */
+    device_vtbl[7] = (void *)device_ok;   /* Acquire */
+    device_vtbl[8] = (void *)device_ok;   /* Unacquire */
+    device_vtbl[9] = (void *)get_device_state;
+    device_vtbl[11] = (void *)device_ok;  /* SetDataFormat */
+    device_vtbl[13] = (void *)device_ok;  /* SetCooperativeLevel */
+    device_vtbl[25] = (void *)device_ok;  /* Poll */
+    for (int i = 0; i < 11; i++) dinput_vtbl[i] = (void *)not_implemented;
+    dinput_vtbl[1] = (void *)add_ref;
+    dinput_vtbl[2] = (void *)release;
+    dinput_vtbl[3] = (void *)create_device;
+    dinput_vtbl[4] = (void *)enum_devices;
+}
+
+int32_t DirectInput8Create(void *instance, uint32_t version, const Guid *riid, void **out, void *outer)
+{
+    (void)instance; (void)version; (void)riid; (void)outer;
+    if (!out) return E_POINTER;
+    *out = &dinput;
+    return DI_OK;
+}

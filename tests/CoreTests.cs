@@ -1,0 +1,79 @@
+using p5r.accessibility.Configuration;
+using p5r.accessibility.Template.Configuration;
+using Xunit;
+
+// The game image, the settings and the speech history are shared by the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace p5r.accessibility.Tests;
+
+public class CoreTests
+{
+    [Fact]
+    public unsafe void TryReadRawReadsTheGameImageAndRefusesUnmappedMemory()
+    {
+        nint image = Utils.BaseAddress;
+        Assert.Equal(unchecked((nint)0x140000000), image);
+        *(int*)(image + 0x1000) = 1234;
+        Assert.True(Utils.TryReadRaw(image + 0x1000, out int value));
+        Assert.Equal(1234, value);
+        *(int*)(image + 0x1000) = 0;
+
+        Assert.False(Utils.TryReadRaw(0x10, out value));
+        Assert.Equal(0, value);
+        int buffer = 7;
+        Assert.False(Utils.TryReadRaw(unchecked((nint)0x7ff0_0000_0000), &buffer, 4));
+    }
+
+    [Fact]
+    public void DataPathIsInTheModFolder()
+    {
+        Utils.ModDir = "/mods/access";
+        Assert.Equal(Path.Combine("/mods/access", "charsets", "P5R_EFIGS.tsv"), Utils.DataPath("P5R_EFIGS.tsv", "charsets"));
+        Assert.Equal(Path.Combine("/mods/access", "help_content.json"), Utils.DataPath("help_content.json"));
+    }
+
+    [Fact]
+    public void SettingsFallBackToTheCallersDefaultAndSurviveARestart()
+    {
+        Utils.ModDir = Directory.CreateTempSubdirectory().FullName;
+        ModSettings.Load();
+        Assert.True(ModSettings.GetBool("hrtf_3d", true));
+        Assert.Equal(1, ModSettings.GetInt("opening_where", 1));
+
+        ModSettings.SetBool("hrtf_3d", false);
+        ModSettings.SetInt("room_detail", 1);
+        ModSettings.SetStrings("looks_seen", ["camp.system", "title"]);
+        ModSettings.Load();
+        Assert.False(ModSettings.GetBool("hrtf_3d", true));
+        Assert.Equal(1, ModSettings.GetInt("room_detail", 0));
+        Assert.Equal(["camp.system", "title"], ModSettings.GetStrings("looks_seen"));
+        // A key that holds another type reads as the default.
+        Assert.Equal(3, ModSettings.GetInt("hrtf_3d", 3));
+
+        File.WriteAllText(Path.Combine(Utils.ModDir, "settings.json"), "{ not json");
+        ModSettings.Load();
+        Assert.True(ModSettings.GetBool("hrtf_3d", true));
+    }
+
+    [Fact]
+    public void ConfiguratorWritesTheDefaultsAndReportsAnEditedFile()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var config = new Configurator(folder).GetConfiguration<Config>(0);
+        Assert.True(config.DebugEnabled);
+        Assert.Equal("", config.ExtractedDataRoot);
+        var file = Path.Combine(folder, "Config.json");
+        Assert.True(File.Exists(file));
+
+        using var updated = new ManualResetEventSlim();
+        Config? seen = null;
+        config.ConfigurationUpdated += c => { seen = (Config)c; updated.Set(); };
+        File.WriteAllText(file, """{ "DebugEnabled": false, "ExtractedDataRoot": "/data" }""");
+        Assert.True(updated.Wait(5000));
+        Assert.False(seen!.DebugEnabled);
+        Assert.Equal("/data", seen.ExtractedDataRoot);
+        // A later start reads what was saved.
+        Assert.Equal("/data", new Configurator(folder).GetConfiguration<Config>(0).ExtractedDataRoot);
+    }
+}
