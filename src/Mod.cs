@@ -63,24 +63,16 @@ public class Mod : ModBase // <= Do not Remove.
     private GenericSelect _genericSelect;
     private JobListings _jobListings;
     private ItemSelect _itemSelect;
-#if HELD_OUT
     private DartsPartners _dartsPartners;
-#endif
     private Crossword _crossword;
-#if HELD_OUT
     private Darts _darts;
-#endif
-#if HELD_OUT
     private DartsRankUp _dartsRankUp;
-#endif
     private Batting _batting;
     private Fishing _fishing;
     private RetroGames _retroGames;
     private FriendSelect _friendSelect;
     private MoneyPanel _moneyPanel;
-#if HELD_OUT
     private VintageShop _vintageShop;
-#endif
     private MementosShop _mementosShop;
     private RequestBanner _requestBanner;
     private CampRequest _campRequest;
@@ -106,29 +98,21 @@ public class Mod : ModBase // <= Do not Remove.
     private ItemGetPanel _itemGetPanel;
     private AssistMenu _assistMenu;
     private HideoutMenu _hideoutMenu;
-#if HELD_OUT
     private VelvetMenus _velvetMenus;
-#endif
     private FusionScreens _fusionScreens;
     private StatusPagePanel _statusPagePanel;
     private ChallengeBattle _challengeBattle;
     private InfiltrationLog _infiltrationLog;
     private ThiefAssist _thiefAssist;
     private PasscodePad _passcodePad;
-#if HELD_OUT
     private VaultSwitches _vaultSwitches;
-#endif
     private PersonaStockFull _personaStockFull;
     private Components.Battle.BattleCommand _battleCommand;
     private Components.Battle.BattleKeys _battleKeys;
-#if HELD_OUT
     private Components.Battle.BattleSkills _battleSkills;
-#endif
     private Components.Battle.BattleFeed _battleFeed;
     private Components.Battle.BattlePanels _battlePanels;
-#if HELD_OUT
     private Components.Battle.BattleParty _battleParty;
-#endif
     private Components.Battle.ChallengeResult _challengeResult;
     private Components.Battle.SpecialOrder _specialOrder;
     private Components.Battle.BattleGoals _battleGoals;
@@ -148,9 +132,7 @@ public class Mod : ModBase // <= Do not Remove.
     private DayChange _dayChange;
     private NetworkPrompt _networkPrompt;
     private ReturnTitlePrompt _returnTitle;
-#if HELD_OUT
     private PicturePuzzle _picturePuzzle;
-#endif
     private Components.Navigation.DigitRowWatch _digitRows;
     private NotifyWindow _notifyWindow;
     private NameEntry _nameEntry;
@@ -158,29 +140,18 @@ public class Mod : ModBase // <= Do not Remove.
     private CutsceneDescriptions _cutscenes;
     private AnimeSubtitles _subtitles;
     private OpeningContract _openingContract;
-#if HELD_OUT
-    private CampSystemMenu _campSystemMenu;
-#endif
     private CampMenu _campMenu;
-#if HELD_OUT
     private CampStory _campStory;
-#endif
     private CampTutorial _campTutorial;
     private CampItem _campItem;
-#if HELD_OUT
     private CampSkill _campSkill;
-#endif
     private CampEquip _campEquip;
     private CampPersona _campPersona;
-#if HELD_OUT
     private CampStats _campStats;
-#endif
     private CampConfidant _campConfidant;
     private CampCalendar _campCalendar;
     private FieldMap _fieldMap;
-#if HELD_OUT
     private PhoneChat _phoneChat;
-#endif
     private TextLog _textLog;
     private PersonaSkillCursor _personaSkillCursor;
     private ShopMenu _shopMenu;
@@ -201,9 +172,7 @@ public class Mod : ModBase // <= Do not Remove.
     private Components.Navigation.GrappleGuide _grappleGuide;
     private Components.Navigation.SecurityLevel _securityLevel;
     private Components.Navigation.ShadowsIgnore _shadowsIgnore;
-#if HELD_OUT
     private Components.Navigation.MapCursor _mapCursor;
-#endif
     private Components.Navigation.MapScreen _mapScreen;
     private Components.Navigation.WallBump _wallBump;
     private Components.Navigation.OpeningWinds _openingWinds;
@@ -351,9 +320,7 @@ public class Mod : ModBase // <= Do not Remove.
                 _grappleGuide = new p5r.accessibility.Components.Navigation.GrappleGuide();
                 _securityLevel = new p5r.accessibility.Components.Navigation.SecurityLevel();
                 _shadowsIgnore = new p5r.accessibility.Components.Navigation.ShadowsIgnore();
-#if HELD_OUT
                 _mapCursor = new p5r.accessibility.Components.Navigation.MapCursor();
-#endif
                 _mapScreen = new p5r.accessibility.Components.Navigation.MapScreen();
                 _wallBump = new p5r.accessibility.Components.Navigation.WallBump();
                 _openingWinds = new p5r.accessibility.Components.Navigation.OpeningWinds();
@@ -423,10 +390,8 @@ public class Mod : ModBase // <= Do not Remove.
         catch (Exception ex) { Utils.LogError($"[Network] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _returnTitle = new ReturnTitlePrompt(); }
         catch (Exception ex) { Utils.LogError($"[ReturnTitle] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
         try { _picturePuzzle = new PicturePuzzle(); }
         catch (Exception ex) { Utils.LogError($"[PicturePuzzle] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         // Lives with the navigation types but is built out here, so it starts even when p5rpc.lib
         // is missing.
         try { _digitRows = new Components.Navigation.DigitRowWatch(); }
@@ -443,32 +408,22 @@ public class Mod : ModBase // <= Do not Remove.
         catch (Exception ex) { Utils.LogError($"[NameEntry] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _openingContract = new OpeningContract(); }
         catch (Exception ex) { Utils.LogError($"[Contract] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
-        try { _campSystemMenu = new CampSystemMenu(); }
-        catch (Exception ex) { Utils.LogError($"[CampSystem] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _campMenu = new CampMenu(); }
         catch (Exception ex) { Utils.LogError($"[Camp] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
         try { _campStory = new CampStory(); }
         catch (Exception ex) { Utils.LogError($"[Story] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _campTutorial = new CampTutorial(); }
         catch (Exception ex) { Utils.LogError($"[TutorialList] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _campItem = new CampItem(); }
         catch (Exception ex) { Utils.LogError($"[Item] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
         try { _campSkill = new CampSkill(); }
         catch (Exception ex) { Utils.LogError($"[Skill] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _campEquip = new CampEquip(); }
         catch (Exception ex) { Utils.LogError($"[Equip] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _campPersona = new CampPersona(); }
         catch (Exception ex) { Utils.LogError($"[Persona] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
         try { _campStats = new CampStats(); }
         catch (Exception ex) { Utils.LogError($"[Stats] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _campConfidant = new CampConfidant(); }
         catch (Exception ex) { Utils.LogError($"[Confidant] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _confidantCard = new ConfidantCard(); }
@@ -479,10 +434,8 @@ public class Mod : ModBase // <= Do not Remove.
         catch (Exception ex) { Utils.LogError($"[Jobs] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _itemSelect = new ItemSelect(); }
         catch (Exception ex) { Utils.LogError($"[ItemSel] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
         try { _dartsPartners = new DartsPartners(); }
         catch (Exception ex) { Utils.LogError($"[Darts] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _crossword = new Crossword(); }
         catch (Exception ex) { Utils.LogError($"[Crossword] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         // The minigame cue table is set up before any minigame component uses it.
@@ -491,14 +444,10 @@ public class Mod : ModBase // <= Do not Remove.
         // The minigame readers are built after the cue table's static constructor has been forced
         // to run above. A failure there is therefore logged under its own tag before any minigame
         // constructor first touches the table.
-#if HELD_OUT
         try { _darts = new Darts(); }
         catch (Exception ex) { Utils.LogError($"[Darts] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
-#if HELD_OUT
         try { _dartsRankUp = new DartsRankUp(); }
         catch (Exception ex) { Utils.LogError($"[DartsRankUp] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _batting = new Batting(); }
         catch (Exception ex) { Utils.LogError($"[Batting] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _fishing = new Fishing(); }
@@ -509,10 +458,8 @@ public class Mod : ModBase // <= Do not Remove.
         catch (Exception ex) { Utils.LogError($"[Friends] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _moneyPanel = new MoneyPanel(); }
         catch (Exception ex) { Utils.LogError($"[Money] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
         try { _vintageShop = new VintageShop(); }
         catch (Exception ex) { Utils.LogError($"[Vintage] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _mementosShop = new MementosShop(); }
         catch (Exception ex) { Utils.LogError($"[Jose] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _requestBanner = new RequestBanner(); }
@@ -563,10 +510,8 @@ public class Mod : ModBase // <= Do not Remove.
         catch (Exception ex) { Utils.LogError($"[Assist] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _hideoutMenu = new HideoutMenu(); }
         catch (Exception ex) { Utils.LogError($"[Hideout] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
         try { _velvetMenus = new VelvetMenus(); }
         catch (Exception ex) { Utils.LogError($"[Velvet] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _fusionScreens = new FusionScreens(); }
         catch (Exception ex) { Utils.LogError($"[Fusion] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _statusPagePanel = new StatusPagePanel(); }
@@ -579,28 +524,22 @@ public class Mod : ModBase // <= Do not Remove.
         catch (Exception ex) { Utils.LogError($"[ThiefAssist] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _passcodePad = new PasscodePad(); }
         catch (Exception ex) { Utils.LogError($"[PasscodePad] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
         try { _vaultSwitches = new VaultSwitches(); }
         catch (Exception ex) { Utils.LogError($"[VaultSwitches] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _personaStockFull = new PersonaStockFull(); }
         catch (Exception ex) { Utils.LogError($"[StockFull] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _battleCommand = new Components.Battle.BattleCommand(); }
         catch (Exception ex) { Utils.LogError($"[BattleCommand] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _battleKeys = new Components.Battle.BattleKeys(); }
         catch (Exception ex) { Utils.LogError($"[BattleKeys] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
         try { _battleSkills = new Components.Battle.BattleSkills(); }
         catch (Exception ex) { Utils.LogError($"[BattleSkills] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _battleFeed = new Components.Battle.BattleFeed(); }
         catch (Exception ex) { Utils.LogError($"[BattleFeed] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _battlePanels = new Components.Battle.BattlePanels(); }
         catch (Exception ex) { Utils.LogError($"[BattlePanels] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
         try { _battleParty = new Components.Battle.BattleParty(); }
         catch (Exception ex) { Utils.LogError($"[BattleParty] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _challengeResult = new Components.Battle.ChallengeResult(); }
         catch (Exception ex) { Utils.LogError($"[ChallengeResult] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _specialOrder = new Components.Battle.SpecialOrder(); }
@@ -638,10 +577,8 @@ public class Mod : ModBase // <= Do not Remove.
         // is.
         try { _fieldMap = new FieldMap(_hooks); }
         catch (Exception ex) { Utils.LogError($"[Map] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#if HELD_OUT
         try { _phoneChat = new PhoneChat(); }
         catch (Exception ex) { Utils.LogError($"[Phone] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
-#endif
         try { _textLog = new TextLog(); }
         catch (Exception ex) { Utils.LogError($"[TextLog] start FAILED: {ex.GetType().Name}: {ex.Message}"); }
         try { _personaSkillCursor = new PersonaSkillCursor(); }
