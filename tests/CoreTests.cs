@@ -28,15 +28,27 @@ public class CoreTests
     [Fact]
     public void DataPathIsInTheModFolder()
     {
-        Utils.ModDir = "/mods/access";
-        Assert.Equal(Path.Combine("/mods/access", "charsets", "P5R_EFIGS.tsv"), Utils.DataPath("P5R_EFIGS.tsv", "charsets"));
-        Assert.Equal(Path.Combine("/mods/access", "help_content.json"), Utils.DataPath("help_content.json"));
+        var dir = Utils.ModDir;
+        Assert.Equal(Path.Combine(dir, "charsets", "P5R_EFIGS.tsv"), Utils.DataPath("P5R_EFIGS.tsv", "charsets"));
+        Assert.Equal(Path.Combine(dir, "help_content.json"), Utils.DataPath("help_content.json"));
     }
 
     [Fact]
     public void SettingsFallBackToTheCallersDefaultAndSurviveARestart()
     {
+        var modDir = Utils.ModDir;
         Utils.ModDir = Directory.CreateTempSubdirectory().FullName;
+        try { SettingsRules(); }
+        finally
+        {
+            // The started mod's own settings come back.
+            Utils.ModDir = modDir;
+            ModSettings.Load();
+        }
+    }
+
+    private static void SettingsRules()
+    {
         ModSettings.Load();
         Assert.True(ModSettings.GetBool("hrtf_3d", true));
         Assert.Equal(1, ModSettings.GetInt("opening_where", 1));

@@ -1,9 +1,11 @@
 // Stand-in for the Reloaded hooks library's controller (Reloaded.Hooks.ReloadedII.Interfaces):
 // with no game code here nothing is patched. Each hook is kept by the address it was made for, so
-// a run or test can call its detour as the game would; its OriginalFunction stands for the game's
-// function, which is not here, and does nothing.
+// a run or test can call its detour as the game would. Its OriginalFunction, for a function in the
+// blank game image, stands for game code that is not here and does nothing; for one outside it (a
+// stand-in DLL's export, such as XInputGetState) it calls that function.
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
+using System.Runtime.InteropServices;
 using Reloaded.Hooks.Definitions;
 
 namespace ModHost;
@@ -15,7 +17,7 @@ public sealed class Hooks : Reloaded.Hooks.ReloadedII.Interfaces.IReloadedHooks
 
     public IHook<TFunction> CreateHook<TFunction>(TFunction function, long functionAddress, int minHookLength = -1)
     {
-        var hook = new Hook<TFunction>(function);
+        var hook = new Hook<TFunction>(function, functionAddress);
         Made[functionAddress] = hook;
         return hook;
     }
@@ -24,15 +26,17 @@ public sealed class Hooks : Reloaded.Hooks.ReloadedII.Interfaces.IReloadedHooks
     public static TFunction Detour<TFunction>(long address) => ((Hook<TFunction>)Made[address]).Function;
 }
 
-public sealed class Hook<TFunction>(TFunction function) : IHook<TFunction>
+public sealed class Hook<TFunction>(TFunction function, long address) : IHook<TFunction>
 {
     /// <summary>The mod's detour.</summary>
     public TFunction Function { get; } = function;
 
     public bool IsActive { get; private set; }
 
-    /// <summary>Takes the delegate's parameters and returns its return type's default.</summary>
-    public TFunction OriginalFunction { get; } = DoNothing();
+    /// <summary>Inside the blank game image (kernel32.c: 0x140000000, 0x3000000 bytes), takes the
+    /// delegate's parameters and returns its return type's default; outside it, the native function there.</summary>
+    public TFunction OriginalFunction { get; } = address is >= 0x140000000 and < 0x143000000
+        ? DoNothing() : Marshal.GetDelegateForFunctionPointer<TFunction>((nint)address);
 
     public IHook<TFunction> Activate()
     {

@@ -13,10 +13,15 @@ namespace p5r.accessibility.Tests.Navigation;
 public class FieldTargetsTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("targets").FullName;
+    private readonly string _dataRoot = Utils.Config.ExtractedDataRoot;
 
     public FieldTargetsTests() => Utils.Config.ExtractedDataRoot = _root;
 
-    public void Dispose() => Directory.Delete(_root, true);
+    public void Dispose()
+    {
+        Utils.Config.ExtractedDataRoot = _dataRoot;
+        Directory.Delete(_root, true);
+    }
 
     /// <summary>A block of an .FBN or .HTB: type, size with the header, record count, records from +32.</summary>
     private static byte[] Block(int type, params byte[][] records)
@@ -86,6 +91,7 @@ public class FieldTargetsTests : IDisposable
     public void WarpRowsBecomeTargetsWithTheirHitRowsAndFogTriggersAreFound()
     {
         var mod = Directory.CreateTempSubdirectory("mod").FullName;
+        var modDir = Utils.ModDir;
         Utils.ModDir = mod;
         Directory.CreateDirectory(Path.Combine(mod, "navmesh"));
         File.WriteAllLines(Path.Combine(mod, "navmesh", "warp_rows.txt"),
@@ -115,7 +121,7 @@ public class FieldTargetsTests : IDisposable
             // Subtype 14 with the flag in slot 3; row 4 is a dead trigger.
             Assert.Equal([1], FieldTargets.FogTriggers("F120_002_00", 0xABC));
         }
-        finally { Directory.Delete(mod, true); }
+        finally { Utils.ModDir = modDir; Directory.Delete(mod, true); }
     }
 
     [Fact]

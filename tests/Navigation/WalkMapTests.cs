@@ -10,7 +10,7 @@ namespace p5r.accessibility.Tests.Navigation;
 /// parted by a 3 m wall at x 900 with a door gap at z 320..480; from B a ramp of stairs climbs east
 /// to a landing D 240 above; a yard stands apart, 4 m north of A.
 /// </summary>
-public class WalkMapTests
+public class WalkMapTests : IDisposable
 {
     private const int Major = 151, Minor = 7;
     private static readonly string Mod = MakeMod();
@@ -18,6 +18,9 @@ public class WalkMapTests
         InYard = new(200, 0, 1400), Door = new(900, 0, 400);
 
     private readonly WalkMap _map;
+    private readonly string _modDir = Utils.ModDir;
+
+    public void Dispose() => Utils.ModDir = _modDir;
 
     public WalkMapTests()
     {

@@ -52,6 +52,23 @@ internal static unsafe class Game
         return work;
     }
 
+    /// <summary>
+    /// Waits for the started mod (ModStart) to say a line containing <paramref name="text"/> and
+    /// returns it, or null when none came in time. Lines said before it are passed over; call
+    /// ModStart.Spoken() first to drop what was said before the test.
+    /// </summary>
+    internal static string? Said(string text, int timeoutMs = 5000)
+    {
+        var until = Environment.TickCount64 + timeoutMs;
+        do
+        {
+            foreach (var line in ModStart.Spoken())
+                if (line.Contains(text, StringComparison.Ordinal)) return line;
+            Thread.Sleep(20);
+        } while (Environment.TickCount64 < until);
+        return null;
+    }
+
     /// <summary>Empties the task lists and zeroes everything written into the image.</summary>
     internal static void Reset()
     {

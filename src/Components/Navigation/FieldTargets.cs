@@ -25,14 +25,21 @@ internal static class FieldTargets
     private static readonly Dictionary<string, string[]> _names = [];
 
     // The mod's tables. src names no file for any of them; each is named after the class that
-    // parses it and ships under navmesh/. Read once, on first use.
-    private static readonly Lazy<List<WarpRows.Row>> _warps =
-        new(() => Table("warp_rows.txt").Select(WarpRows.Parse).OfType<WarpRows.Row>().ToList());
-    private static readonly Lazy<List<DigitRows.Row>> _digits = new(() => DigitRows.Parse(Table("digit_rows.txt")));
-    private static readonly Lazy<List<KickParts.Part>> _kicks = new(() => KickParts.Parse(Table("kick_parts.txt")));
-    private static readonly Lazy<Dictionary<(string Stem, int Id), DoorLocks.Bit[]>> _locks =
-        new(() => DoorLocks.Parse(Table("door_locks.txt")));
-    private static readonly Lazy<HashSet<(string Field, int Trigger)>> _dead = new(() => DeadTriggers.Parse(Table("dead_triggers.txt")));
+    // parses it and ships under navmesh/. Read once for the mod folder in use, on first use.
+    private sealed record Tables(string Dir, List<WarpRows.Row> Warps, List<DigitRows.Row> Digits, List<KickParts.Part> Kicks,
+        Dictionary<(string Stem, int Id), DoorLocks.Bit[]> Locks, HashSet<(string Field, int Trigger)> Dead);
+
+    private static Tables? _tables;
+
+    private static Tables Mine()
+    {
+        var dir = Utils.ModDir;
+        if (_tables is { } t && t.Dir == dir) return t;
+        return _tables = new Tables(dir,
+            Table("warp_rows.txt").Select(WarpRows.Parse).OfType<WarpRows.Row>().ToList(),
+            DigitRows.Parse(Table("digit_rows.txt")), KickParts.Parse(Table("kick_parts.txt")),
+            DoorLocks.Parse(Table("door_locks.txt")), DeadTriggers.Parse(Table("dead_triggers.txt")));
+    }
 
     /// <summary>
     /// The field's targets: one per warp row of the field (its word, stand and hit), with the
@@ -44,9 +51,9 @@ internal static class FieldTargets
         var stem = $"F{major:D3}_{minor:D3}_{div:D2}";
         var rows = HitRows(stem);
         var targets = new List<FieldTarget>();
-        foreach (var w in _warps.Value)
+        foreach (var w in Mine().Warps)
         {
-            if (w.Field != stem || _dead.Value.Contains((stem, w.Hit))) continue;
+            if (w.Field != stem || Mine().Dead.Contains((stem, w.Hit))) continue;
             var t = new FieldTarget { Name = w.Word, Index = w.Hit, FieldHit = true, Warp = w, X = w.Stand.X, Y = w.Stand.Y, Z = w.Stand.Z };
             if (w.Hit >= 0 && w.Hit < rows.Count)
             {
@@ -56,7 +63,7 @@ internal static class FieldTargets
                 t.PromptType = r[25];
                 t.TextId = BinaryPrimitives.ReadUInt16LittleEndian(r.AsSpan(0x20));
             }
-            t.DigitRow = _digits.Value.FindIndex(d => d.Stem == stem && d.Hit == t.Index);
+            t.DigitRow = Mine().Digits.FindIndex(d => d.Stem == stem && d.Hit == t.Index);
             targets.Add(t);
         }
         return targets;
@@ -81,11 +88,11 @@ internal static class FieldTargets
     internal static string? PromptName(int text, int selector) =>
         text > 0 && CheckPrompt.NameOf(selector, text) is { Length: > 0 } name ? name : null;
 
-    internal static List<DigitRows.Row> DigitRowTable() => _digits.Value;
+    internal static List<DigitRows.Row> DigitRowTable() => Mine().Digits;
 
-    internal static List<KickParts.Part> KickTable() => _kicks.Value;
+    internal static List<KickParts.Part> KickTable() => Mine().Kicks;
 
-    internal static Dictionary<(string Stem, int Id), DoorLocks.Bit[]> DoorLockTable() => _locks.Value;
+    internal static Dictionary<(string Stem, int Id), DoorLocks.Bit[]> DoorLockTable() => Mine().Locks;
 
     /// <summary>The palace's doors with the floors they lead to: none, since no table in src
     /// gives a door's far side.</summary>
@@ -107,7 +114,7 @@ internal static class FieldTargets
         var rows = HitRows(stem);
         for (var i = 0; i < rows.Count; i++)
             if (rows[i][30] == FogSub && BinaryPrimitives.ReadUInt32LittleEndian(rows[i].AsSpan(12)) == flag
-                && !_dead.Value.Contains((stem, i)))
+                && !Mine().Dead.Contains((stem, i)))
                 yield return i;
     }
 
