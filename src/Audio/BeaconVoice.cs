@@ -104,13 +104,14 @@ internal sealed class BeaconVoice : ISampleProvider
         }
     }
 
-    /// <summary>Drop everything held: the voice is silent at once and its tail is gone.</summary>
+    /// <summary>Drop what the voice still holds from before: its gain starts again from silence and
+    /// its filters' tail is gone. Where it was placed and whether it plays stay, so a sound started
+    /// just before the device opens is still heard.</summary>
     internal void Cut()
     {
         lock (_lock)
         {
-            Playing = false;
-            _gain = _targetGain = 0f;
+            _gain = 0f;
             _lowPass = 0f;
             _head?.Reset();
         }

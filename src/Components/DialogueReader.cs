@@ -74,9 +74,9 @@ internal class DialogueReader
                 interrupt = false;
             }
         }
-        if (!ReaderOn && !BattleState.TutorialTalkUp && IsVoiced(context, textAt) == false)
+        if (!ReaderOn && !BattleState.TutorialTalkUp && IsVoiced(context, textAt) == true)
         {
-            // False only, not null: an unknown line is always said.
+            // True only, not null: an unknown line is always said.
             Speech.RecordForBraille(line);
             return;
         }

@@ -7,26 +7,15 @@ namespace p5r.accessibility.Components;
 internal partial class FieldMap
 {
     /// <summary>
-    /// The list's cursor block: its layout (state +2, scroll and cursor +12, count +13648) is the
-    /// one Tycoon reads for this task.
-    /// </summary>
-    private const string SelectTask = "ITF_MPW_SELECT_SIMPLE";
-
-    /// <summary>Looks and their ids by <see cref="MapTasks"/> index.</summary>
-    private static readonly (string Id, string Text)[] MapLooks =
-        [("map.mementos", MementosLook), ("map.palace", PalaceLook), ("map.list", ListLook), ("map.overview", OverviewLook)];
-
-    /// <summary>
-    /// Follows the travel screens: the destination list of a district, a Palace or Mementos (the
-    /// focused row and its hint, the place's name first), the train map (the focused station with
-    /// its fare and who waits there, and the side panel), and the Mementos overview's focused floor.
-    /// src does not say which block each reader takes: the list's texts and the train map are read
-    /// from the found map task's own work, the train map while that work is fld_r1_menu's and takes
-    /// rail input. Nor does src locate a hangout state, so fares are always named.
+    /// Follows the Mementos overview (OverviewTask run by OverviewFunction): its focused floor,
+    /// spoken when it changes, the first time after the screen opens with its look. The other
+    /// travel screens are not followed: ListLine needs a list's cursor block and the block of its
+    /// texts, and RailLine and Offer the train map's block, and src names the task of none of
+    /// them. So ListUp and ListIntroAt stay unset, and the people the CityPerson hook records are
+    /// read by nothing until the train map's block is known.
     /// </summary>
     private void Poll()
     {
-        var mode = Mode.None;
         string said = null;
         while (true)
         {
@@ -34,33 +23,12 @@ internal partial class FieldMap
             try
             {
                 if (!Utils.GameHasFocus()) continue;
-                nint work = TaskRegistry.WorkOf(TaskRegistry.FindAny(MapTasks, out int which));
-                if (which == 3) work = TaskRegistry.WorkOf(TaskRegistry.FindNode(OverviewTask, OverviewFunction));
-                var now = work == 0 ? Mode.None : which == 3 ? Mode.Overview
-                    : which == 2 && RailTakesInput(work) ? Mode.Rail : Mode.List;
-                // A new screen speaks its first line whole again, with the place and the look.
-                if (now != mode)
-                {
-                    if (mode == Mode.Rail) Withdraw();
-                    mode = now;
-                    said = null;
-                }
-                ListUp = mode == Mode.List;
-                string line = null;
-                if (mode == Mode.List) line = ListLine(TaskRegistry.WorkOf(TaskRegistry.FindNode(SelectTask)), work);
-                else if (mode == Mode.Overview) line = OverviewLine(work);
-                else if (mode == Mode.Rail && (line = RailLine(work, false, out int station, out bool cardUp, out _)) != null)
-                    Offer(work, station, false, cardUp);
+                nint work = TaskRegistry.WorkOf(TaskRegistry.FindNode(OverviewTask, OverviewFunction));
+                if (work == 0) { said = null; continue; }
+                string line = OverviewLine(work);
                 if (line == null || line == said) continue;
-                string speech = line;
-                if (said == null)
-                {
-                    var (id, look) = mode == Mode.Rail ? ("map.rail", RailLook) : MapLooks[which];
-                    speech = Looks.After(mode == Mode.List && Here() is { } place ? place + " " + line : line, id, look);
-                    if (mode == Mode.List) ListIntroAt = Environment.TickCount64;
-                }
+                Speech.SayAsync(said == null ? Looks.After(line, "map.overview", OverviewLook) : line, true);
                 said = line;
-                Speech.SayAsync(speech, true);
             }
             catch (Exception ex)
             {

@@ -651,6 +651,8 @@ internal sealed class ModMenu
             ModSettings.SetBool("street_names", true);
             ModSettings.SetBool("auto_walk_limit", true);
             ModSettings.SetBool("mapCursorMinimap", false);
+            ModSettings.SetBool("windows_voice", true);
+            PrismOutput.SetWindowsVoice(true);
             // The settings key is set to true above, but 3D sound is only switched on now if the
             // head file was loaded.
             BeaconVoice.Hrtf3D = NavAudio.Hrtf != null;

@@ -10,7 +10,7 @@ namespace p5r.accessibility.Components;
 internal class StatUpPanel
 {
     private const string TaskName = "STATUS_HERO_PARAMUP";
-    private const int PanelFunction = 13393792;   // 0xC90000
+    private const int PanelFunction = 13393792;   // 0xCC5F80
     private const int StateShowing = 5;
 
     private const string Look =

@@ -311,6 +311,11 @@ internal static partial class InputBlock
         ushort* buttonsAt = (ushort*)(state + 4);
         short* right = (short*)(state + 12);
         ushort buttons = *buttonsAt;
+        byte leftTrigger = *(byte*)(state + 6);
+        byte rightTrigger = *(byte*)(state + 7);
+        // The triggers go to PadKeys before the buttons are stored, so its poll never sees a button
+        // without the trigger that came down in the same read (LT and D-pad up at once is [).
+        PadKeys.Triggers(user, leftTrigger, rightTrigger);
         // Stored before anything is hidden, so PadButtons and TryGetPad see what the player really
         // holds.
         Volatile.Write(ref _padRaw[user], buttons);
@@ -318,8 +323,6 @@ internal static partial class InputBlock
         Volatile.Write(ref _padRy[user], right[1]);
         Volatile.Write(ref _padSeenAt[user], Environment.TickCount64);
 
-        byte leftTrigger = *(byte*)(state + 6);
-        byte rightTrigger = *(byte*)(state + 7);
         short* left = (short*)(state + 8);
         // Bit 1 is the left trigger, 2 the right trigger, 4 the left stick, 8 the right stick,
         // each past its dead zone.
@@ -340,8 +343,6 @@ internal static partial class InputBlock
         }
         _padLastButtons[user] = buttons;
         _padLastOut[user] = past;
-
-        PadKeys.Triggers(user, leftTrigger, rightTrigger);
 
         if (_blocking)
         {

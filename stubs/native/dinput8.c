@@ -1,13 +1,17 @@
 /* Stand-in for Windows' dinput8.dll (DirectInput 8) on this machine, which has a plain keyboard
  * and no game controllers. DirectInput8Create hands out one DirectInput object: CreateDevice
- * gives the system keyboard, whose GetDeviceState reports no key down, and EnumDevices finds no
- * game controller. Methods the mod never calls answer E_NOTIMPL. The objects are static, so
- * AddRef and Release only count. */
+ * gives the system keyboard, and EnumDevices finds no game controller. GetDeviceState, shared by
+ * every device as in DirectInput, hands out the state the device it is called on holds: the
+ * system keyboard's has no key down, and a device a run or test lays out as Device below has its
+ * own. Methods the mod never calls answer E_NOTIMPL. The objects are static, so AddRef and
+ * Release count nothing. */
 #include <stdint.h>
 #include <string.h>
 
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } Guid;
 typedef struct { void **vtbl; } Object;
+/* A device: its vtable, then its state (a keyboard's 256 key bytes, the top bit meaning down). */
+typedef struct { void **vtbl; uint8_t state[256]; } Device;
 
 #define DI_OK 0
 #define E_NOTIMPL ((int32_t)0x80004001)
@@ -22,19 +26,20 @@ static uint32_t release(Object *self) { (void)self; return 0; }
 
 /* IDirectInputDevice8W: what the mod calls on a device. */
 static int32_t device_ok(Object *self) { (void)self; return DI_OK; }
-static int32_t get_device_state(Object *self, uint32_t size, void *data)
+static int32_t get_device_state(Device *self, uint32_t size, void *data)
 {
-    (void)self;
-    if (!data) return E_POINTER;
-    memset(data, 0, size);  /* no key down */
+    if (!self || !data) return E_POINTER;
+    uint32_t n = size < sizeof self->state ? size : sizeof self->state;
+    memcpy(data, self->state, n);
+    memset((uint8_t *)data + n, 0, size - n);
     return DI_OK;
 }
 
 /* IDirectInput8W */
 static void *device_vtbl[32];
-static Object keyboard = {device_vtbl};
+static Device keyboard = {device_vtbl, {0}};  /* no key down */
 
-static int32_t create_device(Object *self, const Guid *guid, Object **device, void *outer)
+static int32_t create_device(Object *self, const Guid *guid, Device **device, void *outer)
 {
     (void)self; (void)outer;
     if (!device || !guid) return E_POINTER;

@@ -32,10 +32,10 @@ internal class BattlePanels
         {
             Say(Cursor.Step(step, out var itemEdge), itemEdge || edge);
         }
-        Hotkeys.Register("panel row up", 73, () => Listener(-1, false));
-        Hotkeys.Register("panel row down", 75, () => Listener(1, false));
-        Hotkeys.Register("panel item left", 74, () => Stepper(-1, false));
-        Hotkeys.Register("panel item right", 76, () => Stepper(1, false));
+        Hotkeys.Register("panel row up", 73, () => Listener(-1, false), null, true);
+        Hotkeys.Register("panel row down", 75, () => Listener(1, false), null, true);
+        Hotkeys.Register("panel item left", 74, () => Stepper(-1, false), null, true);
+        Hotkeys.Register("panel item right", 76, () => Stepper(1, false), null, true);
 
         // A background thread, so it never keeps the process alive on exit.
         _thread = new Thread(Poll) { IsBackground = true, Name = "P5RAccess.BattlePanels" };
