@@ -41,9 +41,23 @@ internal static class Utils
         if (Config.DebugEnabled) _logger?.WriteLine("[P5RAccess] [DEBUG] " + message);
     }
 
-    /// <summary>A data file the mod ships, e.g. DataPath("P5R_EFIGS.tsv", "charsets").</summary>
+    /// <summary>
+    /// A data file the mod ships, e.g. DataPath("P5R_EFIGS.tsv", "charsets"). A game table of
+    /// "gamedata" that the mod does not ship is taken from the extracted game data, the English
+    /// archive's copy first.
+    /// </summary>
     internal static string DataPath(string file, string? folder = null)
-        => folder == null ? Path.Combine(ModDir, file) : Path.Combine(ModDir, folder, file);
+    {
+        var path = folder == null ? Path.Combine(ModDir, file) : Path.Combine(ModDir, folder, file);
+        if (folder != "gamedata" || File.Exists(path)) return path;
+        foreach (var archive in new[] { "EN", "BASE" })
+        {
+            var root = Path.Combine(Config.ExtractedDataRoot, archive);
+            if (Directory.Exists(root) && Directory.EnumerateFiles(root, file, SearchOption.AllDirectories).FirstOrDefault() is { } found)
+                return found;
+        }
+        return path;
+    }
 
     private static nint _baseAddress;
 

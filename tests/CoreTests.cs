@@ -26,11 +26,29 @@ public class CoreTests
     }
 
     [Fact]
-    public void DataPathIsInTheModFolder()
+    public void DataPathIsInTheModFolderAndGameTablesComeFromTheExtractedData()
     {
         var dir = Utils.ModDir;
         Assert.Equal(Path.Combine(dir, "charsets", "P5R_EFIGS.tsv"), Utils.DataPath("P5R_EFIGS.tsv", "charsets"));
         Assert.Equal(Path.Combine(dir, "help_content.json"), Utils.DataPath("help_content.json"));
+
+        var dataRoot = Utils.Config.ExtractedDataRoot;
+        Utils.Config.ExtractedDataRoot = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            Assert.Equal(Path.Combine(dir, "gamedata", "MYPTABLE.BIN"), Utils.DataPath("MYPTABLE.BIN", "gamedata"));
+            foreach (var archive in new[] { "BASE", "EN" })
+            {
+                var ftd = Path.Combine(Utils.Config.ExtractedDataRoot, archive, "FIELD", "FTD");
+                Directory.CreateDirectory(ftd);
+                File.WriteAllBytes(Path.Combine(ftd, "FLDPLACENAME.FTD"), []);
+            }
+            Assert.Equal(Path.Combine(Utils.Config.ExtractedDataRoot, "EN", "FIELD", "FTD", "FLDPLACENAME.FTD"),
+                Utils.DataPath("FLDPLACENAME.FTD", "gamedata"));
+            // A table the mod ships stays the mod's.
+            Assert.Equal(Path.Combine(dir, "gamedata", "persona_looks.txt"), Utils.DataPath("persona_looks.txt", "gamedata"));
+        }
+        finally { Utils.Config.ExtractedDataRoot = dataRoot; }
     }
 
     [Fact]

@@ -250,6 +250,8 @@ public class DialogueTests : IDisposable
         read.DynamicInvoke(device, 256u, keys);
         Game.Write<byte>(Game.Image + 0x2855212, 0x40);
         Heard("Auto on.");
+        Game.Write<byte>(Game.Image + 0x2855212, 0);
+        Heard("Auto off.");
     }
 
     [Fact]
