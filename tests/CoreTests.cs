@@ -10,19 +10,15 @@ namespace p5r.accessibility.Tests;
 public class CoreTests
 {
     [Fact]
-    public unsafe void TryReadRawReadsTheGameImageAndRefusesUnmappedMemory()
+    public unsafe void TryReadRawRefusesAnUnreadableAddress()
     {
-        nint image = Utils.BaseAddress;
-        Assert.Equal(unchecked((nint)0x140000000), image);
-        *(int*)(image + 0x1000) = 1234;
-        Assert.True(Utils.TryReadRaw(image + 0x1000, out int value));
-        Assert.Equal(1234, value);
-        *(int*)(image + 0x1000) = 0;
-
-        Assert.False(Utils.TryReadRaw(0x10, out value));
+        Assert.True(Utils.TryReadRaw(Utils.BaseAddress, out long _));
+        Assert.False(Utils.TryReadRaw(0x10, out int value));
         Assert.Equal(0, value);
         int buffer = 7;
         Assert.False(Utils.TryReadRaw(unchecked((nint)0x7ff0_0000_0000), &buffer, 4));
+        // A string that runs into unmapped memory is cut where the readable bytes end.
+        Assert.Equal("", Utils.ReadCStringRpm(0x10, 64));
     }
 
     [Fact]

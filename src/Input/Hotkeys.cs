@@ -129,7 +129,7 @@ internal static class Hotkeys
                 // Samples last one pass, so each poll reads keys afresh.
                 Array.Clear(_keyState);
                 List<Binding>? overlays = null;
-                var taken = new HashSet<int>();
+                HashSet<int>? taken = null;
                 lock (_bindings)
                 {
                     foreach (var b in _bindings)
@@ -162,7 +162,7 @@ internal static class Hotkeys
                             (overlays ??= []).Add(b);
                         else if (fire && !(Suspended || (b.Mode == KeyMode.Map && !MapMode) || (b.Mode == KeyMode.Field && MapMode) || BattleState.InBattle != b.Battle))
                         {
-                            taken.Add(b.Vk);
+                            (taken ??= []).Add(b.Vk);
                             b.OnPress();
                         }
                         else if (fire)
@@ -171,7 +171,7 @@ internal static class Hotkeys
                     // An overlay fires only on a key that no ordinary binding took in this pass.
                     if (overlays != null)
                         foreach (var b in overlays)
-                            if (!taken.Contains(b.Vk)) b.OnPress();
+                            if (taken?.Contains(b.Vk) != true) b.OnPress();
                 }
             }
             catch (Exception ex)

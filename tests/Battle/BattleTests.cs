@@ -1,4 +1,3 @@
-using System.Text;
 using ModHost;
 using p5r.accessibility.Components.Battle;
 using p5r.accessibility.Native;
@@ -107,21 +106,8 @@ public unsafe class BattleTests : IDisposable
         Game.Write(_gui + 0x28, head);
     }
 
-    /// <summary>A name section of ItemText: the count, the id table of offsets and the strings.</summary>
-    private static void Names(int idTable, int countSlot, int strings, params string[] names)
-    {
-        nint ids = Game.Alloc(names.Length * 2), text = Game.Alloc(0x400);
-        for (int i = 0, at = 0; i < names.Length; at += names[i++].Length + 1)
-        {
-            Game.Write(ids + i * 2, (ushort)at);
-            Game.Bytes(text + at, Encoding.ASCII.GetBytes(names[i]));
-        }
-        Game.Write(Game.Image + countSlot, (ushort)names.Length);
-        Game.Write(Game.Image + idTable, ids);
-        Game.Write(Game.Image + strings, text);
-    }
-
-    private static void EnemyNames() => Names(0x028E7A68, 0x028E7A64, 0x028E7A70, "", "Pixie", "Slime");
+    /// <summary>Enemy names (ItemText section 3).</summary>
+    private static void EnemyNames() => Game.Names(3, "", "Pixie", "Slime");
 
     /// <summary>The game's key lists (KeyBindings): per action at input+0x1A0+0x118+action*0x40, kind 2 keys.</summary>
     private static void Keys(params (int Action, int Hid)[] keys)
@@ -224,7 +210,7 @@ public unsafe class BattleTests : IDisposable
     [Fact]
     public void TheItemListSaysTheRowWithItsCountAndPlace()
     {
-        Names(0x028E7AE0, 0x028E7ADC, 0x028E7AE8, "", "Medicine");
+        Game.Names(8, "", "Medicine");
         Game.Write(Game.Image + 0x02854184 + 1, (byte)3); // three of item 0x3001 owned
         nint skull = Unit(false, 2), items = Block();
         Battle(skull);
@@ -238,7 +224,7 @@ public unsafe class BattleTests : IDisposable
     [Fact]
     public void TheSkillListSaysThePersonasSkillWithItsCostAndPlace()
     {
-        Names(0x028E7A40, 0x028E7A3C, 0x028E7A48, "", "Agi");
+        Game.Names(1, "", "Agi");
         nint record = Game.Image + 0x2310C04 + 48; // skill 1: usable (bit 2), 6 SP
         Game.Write(record, (byte)2);
         Game.Write(record + 2, (byte)2);

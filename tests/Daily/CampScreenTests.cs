@@ -1,6 +1,7 @@
 using p5r.accessibility.Tests.Support;
 using Xunit;
 using static p5r.accessibility.Tests.Daily.DailyLayout;
+using static p5r.accessibility.Tests.Support.MessageFile;
 
 namespace p5r.accessibility.Tests.Daily;
 
@@ -40,7 +41,7 @@ public class CampScreenTests
     }
 
     [Fact]
-    public void CampMenuSaysTheMoneyTheCommandAndTheSystemSubmenu() => Screen(() =>
+    public void CampMenuSaysTheMoneyTheCommandAndTheSystemSubmenu() => Game.Screen(() =>
     {
         Game.Write(Game.Image + 0x28551FC, 1234567);
         var w = Camp(3, 2, 0, w =>
@@ -60,9 +61,9 @@ public class CampScreenTests
     });
 
     [Fact]
-    public void ItemSaysTheCategoryAndTheItemUnderTheCursor() => Screen(() =>
+    public void ItemSaysTheCategoryAndTheItemUnderTheCursor() => Game.Screen(() =>
     {
-        Items("", "Medicine");
+        Game.Names(11, "", "Medicine"); // items of type 0
         Camp(6, 4, 1, w =>
         {
             var b = w + 4176;
@@ -76,9 +77,9 @@ public class CampScreenTests
     });
 
     [Fact]
-    public void EquipSaysTheMemberAndTheItemWithItsTag() => Screen(() =>
+    public void EquipSaysTheMemberAndTheItemWithItsTag() => Game.Screen(() =>
     {
-        Items("", "Medicine", "Hammer");
+        Game.Names(11, "", "Medicine", "Hammer");
         Ren();
         Game.Write(Game.Image + 0x2851D30 + 0x284, (ushort)2);
         Camp(6, 10, 2, w =>
@@ -94,9 +95,9 @@ public class CampScreenTests
     });
 
     [Fact]
-    public void PersonaSaysTheListRowAndTheKeys() => Screen(() =>
+    public void PersonaSaysTheListRowAndTheKeys() => Game.Screen(() =>
     {
-        Personas("", "Arsene");
+        Game.Names(4, "", "Arsene"); // Personas
         Game.Write(Game.Image + 0x2851D74 + 2, (ushort)1);
         Game.Write(Game.Image + 0x2851D74 + 4, (ushort)5);
         Camp(6, 4, 3, w => Game.Write(w + 0x4D680 + 326, (short)1));
@@ -104,10 +105,10 @@ public class CampScreenTests
     });
 
     [Fact]
-    public void RequestSaysTheTabAndTheRequestsStateAndDifficulty() => Screen(() =>
+    public void RequestSaysTheTabAndTheRequestsStateAndDifficulty() => Game.Screen(() =>
     {
-        Ftd(unchecked((nint)0x1428C4188), 64, "Lost Cat");
-        var data = Ftd(unchecked((nint)0x1428C4140), 36, "", "");
+        Game.Ftd(unchecked((nint)0x1428C4188), 64, "Lost Cat");
+        var data = Game.Ftd(unchecked((nint)0x1428C4140), 36, "", "");
         Game.Write(data + 36 + 2, (byte)3);
         Game.Write(unchecked((nint)0x142865578) + 8 + 3, (byte)2);
         var ids = Game.Alloc(8);
@@ -121,12 +122,12 @@ public class CampScreenTests
     });
 
     [Fact]
-    public void CalendarSaysThePastDayWithItsEventLogAndJobs() => Screen(() =>
+    public void CalendarSaysThePastDayWithItsEventLogAndJobs() => Game.Screen(() =>
     {
-        Ftd(unchecked((nint)0x1428C4180), 64, "Festival");
-        Ftd(unchecked((nint)0x1428C43F0), 52, "", "----Studied at the library");
-        Ftd(unchecked((nint)0x1428C41C8), 64, "Flower Shop");
-        Ftd(unchecked((nint)0x1428C4148), 48, "");
+        Game.Ftd(unchecked((nint)0x1428C4180), 64, "Festival");
+        Game.Ftd(unchecked((nint)0x1428C43F0), 52, "", "----Studied at the library");
+        Game.Ftd(unchecked((nint)0x1428C41C8), 64, "Flower Shop");
+        Game.Ftd(unchecked((nint)0x1428C4148), 48, "");
         // 30 April is day 29; its log bytes are said +1 first.
         Game.Write(unchecked((nint)0x14286942C) + 29 * 2 + 1, (byte)1);
         Camp(6, 4, 7, w =>
@@ -144,10 +145,10 @@ public class CampScreenTests
     });
 
     [Fact]
-    public void TutorialListSaysTheTabAndTheEntry() => Screen(() =>
+    public void TutorialListSaysTheTabAndTheEntry() => Game.Screen(() =>
     {
         Game.Write(Game.Image + 26661712 + 2 * 4, 3);
-        Ftd(Game.Image + 43357856 + (3 + 2) * 8, 64, "Studying");
+        Game.Ftd(Game.Image + 43357856 + (3 + 2) * 8, 64, "Studying");
         var entries = Game.Alloc(8);
         Game.Write(entries, (short)2);
         var w = Game.AddTask("CMP_TUTORIAL_PROC");
@@ -158,11 +159,11 @@ public class CampScreenTests
     });
 
     [Fact]
-    public void StatusPageOffersItsRowsAndTheSkillCursorSaysCostAndDescription() => Screen(() =>
+    public void StatusPageOffersItsRowsAndTheSkillCursorSaysCostAndDescription() => Game.Screen(() =>
     {
-        Personas("", "Arsene");
-        Skills("", "Agi");
-        Context(8, Bmd(0, "", "Deals light Fire damage."));
+        Game.Names(4, "", "Arsene");
+        Game.Names(1, "", "Agi"); // skills
+        Register(8, Plain("", "Deals light Fire damage."));
         Game.Write(Game.Image + 0x2310C08 + 48 - 2, (byte)2);
         Game.Write(Game.Image + 0x2310C08 + 48, (ushort)4);
         var w = Game.AddTask("shdPersonaStatusDraw");
@@ -177,7 +178,7 @@ public class CampScreenTests
     });
 
     [Fact]
-    public void StatsOffersEachLineUpMembersSummary() => Screen(() =>
+    public void StatsOffersEachLineUpMembersSummary() => Game.Screen(() =>
     {
         Ren(12);
         Game.Write(Game.Image + 0x2851D30 + 12, 80);

@@ -28,7 +28,7 @@ public class DailyRulesTests
     }
 
     [Fact]
-    public void SlotAndWeatherWordsComeFromTheDaysRowAndTheTimeChangeSaysBoth() => Screen(() =>
+    public void SlotAndWeatherWordsComeFromTheDaysRowAndTheTimeChangeSaysBoth() => Game.Screen(() =>
     {
         // Day 10's row: the daytime mark, then the morning, daytime and night codes.
         var weather = Game.Alloc(64 * 4);
@@ -66,7 +66,7 @@ public class DailyRulesTests
     }
 
     [Fact]
-    public void SkillCostsAreSaidInSpOrHpAndInPercentWithoutTheMaximum() => Screen(() =>
+    public void SkillCostsAreSaidInSpOrHpAndInPercentWithoutTheMaximum() => Game.Screen(() =>
     {
         // Skill n's entry starts 2 bytes before n * 48: the kind (1 HP, 2 SP), then the amount at +2.
         Game.Write(Game.Image + 0x2310C08 + 48 - 2, (byte)1);

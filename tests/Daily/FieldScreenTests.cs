@@ -4,6 +4,7 @@ using p5r.accessibility.Components;
 using p5r.accessibility.Tests.Support;
 using Xunit;
 using static p5r.accessibility.Tests.Daily.DailyLayout;
+using static p5r.accessibility.Tests.Support.MessageFile;
 
 namespace p5r.accessibility.Tests.Daily;
 
@@ -15,7 +16,7 @@ public class FieldScreenTests
         Game.AddTask(name, size, function == 0 ? 0 : Game.Image + function);
 
     [Fact]
-    public void CheckPromptSaysTheVerbAndTheName() => Screen(() =>
+    public void CheckPromptSaysTheVerbAndTheName() => Game.Screen(() =>
     {
         var names = Game.Alloc(0x200);
         Game.Write(names + 0x10 + 2 * 4, 0x40);
@@ -28,9 +29,9 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void ItemGetSaysEachGrant() => Screen(() =>
+    public void ItemGetSaysEachGrant() => Game.Screen(() =>
     {
-        Items("", "Medicine");
+        Game.Names(11, "", "Medicine"); // items of type 0
         var w = Task("got search object(FLD)", 0x12BB5F0);
         Game.Write(w + 48, 1);
         Game.Write(w + 52, (ushort)1);
@@ -43,7 +44,7 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void MoneyPanelSaysTheYenHeld() => Screen(() =>
+    public void MoneyPanelSaysTheYenHeld() => Game.Screen(() =>
     {
         var w = Task("CMP_DRAW_MONEY_PANEL", 0xC4C500);
         Game.Write(w + 32, 1234567);
@@ -52,7 +53,7 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void DayChangeSaysTheCardDayTheDateOnDemandAndNewGoals() => Screen(() =>
+    public void DayChangeSaysTheCardDayTheDateOnDemandAndNewGoals() => Game.Screen(() =>
     {
         Calendar(30, 5);
         var w = Task("cldDayChange", 0xB99FB0, 0xA000);
@@ -85,11 +86,11 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void StatUpSaysWhatRoseAndWhereEachStatStands() => Screen(() =>
+    public void StatUpSaysWhatRoseAndWhereEachStatStands() => Game.Screen(() =>
     {
-        Ftd(unchecked((nint)0x1428C4450), 20, "Knowledge", "Guts", "Proficiency", "Kindness", "Charm");
-        Ftd(unchecked((nint)0x1428C4420), 20, [.. from s in "KGPIC" from r in "12345" select $"{s}{r}"]);
-        var thresholds = Ftd(unchecked((nint)0x1428C4368), 8, "", "", "", "", "");
+        Game.Ftd(unchecked((nint)0x1428C4450), 20, "Knowledge", "Guts", "Proficiency", "Kindness", "Charm");
+        Game.Ftd(unchecked((nint)0x1428C4420), 20, [.. from s in "KGPIC" from r in "12345" select $"{s}{r}"]);
+        var thresholds = Game.Ftd(unchecked((nint)0x1428C4368), 8, "", "", "", "", "");
         for (var s = 0; s < 5; s++)
             for (var r = 0; r < 4; r++) Game.Write(thresholds + s * 8 + r * 2, (short)(10 * (r + 1)));
         // Running sums 10, 30, 60, 100: one point short of a sum, on it, and past the last.
@@ -103,9 +104,9 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void BookMenuSaysTheBookAndHowFarItIsRead() => Screen(() =>
+    public void BookMenuSaysTheBookAndHowFarItIsRead() => Game.Screen(() =>
     {
-        Items("", "Book A", "Book B");
+        Game.Names(11, "", "Book A", "Book B");
         var w = Task("cmp_book", 0xBE8DF0);
         Game.Write(w + 0x1010, 2);
         Game.Write(w + 0x17A4, (short)1);
@@ -117,13 +118,13 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void JobListingsSayTheJobAndItsNote() => Screen(() =>
+    public void JobListingsSayTheJobAndItsNote() => Game.Screen(() =>
     {
-        var jobs = Ftd(unchecked((nint)0x1428C4148), 48, "");
+        var jobs = Game.Ftd(unchecked((nint)0x1428C4148), 48, "");
         Game.Write(jobs + 8, (short)0);
         Game.Write(jobs + 10, (short)0);
-        Ftd(unchecked((nint)0x1428C41C8), 64, "Flower Shop");
-        Context(5, Bmd(0, "Members: florists."));
+        Game.Ftd(unchecked((nint)0x1428C41C8), 64, "Flower Shop");
+        Register(5, Plain("Members: florists."));
         var w = Task("CMP_ARBEIT_BOOK");
         Game.Write(w + 24, 1);
         Game.Write(w + 48, 5);
@@ -132,9 +133,9 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void FriendSelectSaysTheFriendUnderTheCursor() => Screen(() =>
+    public void FriendSelectSaysTheFriendUnderTheCursor() => Game.Screen(() =>
     {
-        Context(6, Bmd(1, "Ryuji", "Ann"));
+        Register(6, Write([], new Message("", [Text("Ryuji"), Text("Ann")], Kind: 1)).File);
         var w = Task("CMP_FRIEND_SELECT_PROC", 0xC81780);
         Game.Write(w + 14, (short)1);
         Game.Write(w + 32, (short)2);
@@ -145,13 +146,13 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void EveryoneAnswersNamesTheLessonOfTheDatedRowAndEachShare() => Screen(() =>
+    public void EveryoneAnswersNamesTheLessonOfTheDatedRowAndEachShare() => Game.Screen(() =>
     {
         Calendar(70, 3);
         var rows = Game.Alloc(8);
         Game.Bytes(rows + 4, [6, 1, 6, 30]);
         var w = Task("AudienceUI");
-        Game.Write(w + 24, Bmd(0, [.. Enumerable.Repeat("", 10), "Literature"]));
+        Game.Write(w + 24, Plain([.. Enumerable.Repeat("", 10), "Literature"]));
         Game.Write(w + 0x10A0, rows);
         Game.Write(w + 0x10A8, 1);
         Game.Bytes(w + 0xB88, "Mr. Ushimaru"u8);
@@ -165,7 +166,7 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void PhanSitePollSaysTheMoveAndOnTheKeyTheFigureAndComment() => Screen(() =>
+    public void PhanSitePollSaysTheMoveAndOnTheKeyTheFigureAndComment() => Game.Screen(() =>
     {
         var comments = Game.Alloc(0x200);
         Game.Write(comments + 14, (ushort)2);
@@ -184,20 +185,20 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void ActivityLogSaysEachCategoryInScreenOrder() => Screen(() =>
+    public void ActivityLogSaysEachCategoryInScreenOrder() => Game.Screen(() =>
     {
         var w = Task("drawVoiceThiefProc");
         Game.Write(w + 0x1C, 42);
         Game.Write(w + 0x17D4, 30);
         Game.Write(w + 0x17D8, 30);
         Game.Write(w + 0x17DC, 40);
-        Game.Write(w + 0x3460 + 20 * 8, Text("Study w/ friends"));
+        Game.Write(w + 0x3460 + 20 * 8, Game.Text("Study w/ friends"));
         Game.Write(w, 3);
         Hears("Everyone's Activity Log. Daily Life, 40 percent: Study with friends. Thievery, 30 percent. Confidants, 30 percent. Everyone's average level: 42.");
     });
 
     [Fact]
-    public void AssistSaysItsButtonsAndWhichCanBeUsed() => Screen(() =>
+    public void AssistSaysItsButtonsAndWhichCanBeUsed() => Game.Screen(() =>
     {
         var w = Task("FLD_PANEL_ASSIST", 0x11F4210);
         Game.Write(w + 8, 0x200);
@@ -206,7 +207,7 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void HideoutCountsOnlyTheRowsItsMaskShows() => Screen(() =>
+    public void HideoutCountsOnlyTheRowsItsMaskShows() => Game.Screen(() =>
     {
         var w = Task("safety room", 0x12B0D60);
         Game.Write(w + 16, 0b100_0011);
@@ -219,9 +220,9 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void ThiefAssistSaysTheItemAndThePromptWhenThePickTurnsToAutoRecover() => Screen(() =>
+    public void ThiefAssistSaysTheItemAndThePromptWhenThePickTurnsToAutoRecover() => Game.Screen(() =>
     {
-        Items("", "Medicine");
+        Game.Names(11, "", "Medicine");
         var rows = Game.Alloc(32);
         Game.Write(rows + 16, 1UL | 2UL << 32);
         var w = Task("SEL_HERO_PROC");
@@ -235,12 +236,12 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void InfiltrationLogSaysThePalaceAndHowManyEntriesAreNew() => Screen(() =>
+    public void InfiltrationLogSaysThePalaceAndHowManyEntriesAreNew() => Game.Screen(() =>
     {
         var list = Game.Alloc(16);
         Game.Write(list + 8, 1UL | 1UL << 32);
         var w = Task("dungeon result");
-        Game.Write(w + 264, Bmd(0, "Entered the palace!", "Found a safe room"));
+        Game.Write(w + 264, Plain("Entered the palace!", "Found a safe room"));
         Game.Write(w + 2488, list);
         Game.Write(w + 296, 2);
         Game.Write(w + 2480, 2);
@@ -248,9 +249,9 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void RequestBannerNamesTheCompletedRequest() => Screen(() =>
+    public void RequestBannerNamesTheCompletedRequest() => Game.Screen(() =>
     {
-        Ftd(unchecked((nint)0x1428C4188), 64, "Lost Cat", "Stolen Bike");
+        Game.Ftd(unchecked((nint)0x1428C4188), 64, "Lost Cat", "Stolen Bike");
         var w = Task("msn_window_proc", 0x1485A30);
         Game.Write(w + 8, 2);
         Game.Write(w + 12, 1);
@@ -259,7 +260,7 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void PasscodePadSaysTheKeyTheEntryAndARefusal() => Screen(() =>
+    public void PasscodePadSaysTheKeyTheEntryAndARefusal() => Game.Screen(() =>
     {
         // The key under the cursor in the high half; the digits one a byte, 10 for 0.
         var w = Task("field script passcode");
@@ -273,7 +274,7 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void SayuriPaintingsDescribeTheNearestEaselsVersion() => Screen(() =>
+    public void SayuriPaintingsDescribeTheNearestEaselsVersion() => Game.Screen(() =>
     {
         Field(153, 8);
         Laid((1, 53, 82, 2, new Vector3(100, 0, 100)), (2, 53, 82, 0, new Vector3(400, 0, 0)));
@@ -284,7 +285,7 @@ public class FieldScreenTests
     });
 
     [Fact]
-    public void DigitRowsSayADigitLightingAndTheRowsCode() => Screen(() =>
+    public void DigitRowsSayADigitLightingAndTheRowsCode() => Game.Screen(() =>
     {
         var modDir = Utils.ModDir;
         var mod = Directory.CreateTempSubdirectory("digits").FullName;

@@ -1,26 +1,16 @@
-using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Text;
 using p5r.accessibility.Native;
 using p5r.accessibility.Tests.Support;
 
 namespace p5r.accessibility.Tests.Daily2;
 
 /// <summary>
-/// Lays out the game's tables the way the readers of shops, the Den, the Velvet Room, minigames,
-/// travel menus and confidants find them, with the offsets the mod's own Native readers name.
+/// What the tests of shops, the Den, the Velvet Room, minigames, travel menus and confidants share
+/// beyond Support: the game's lists and stock the way their readers find them, with the offsets the
+/// mod's own Native readers name, and the tones the minigames play.
 /// </summary>
 internal static unsafe class Lay
 {
-    /// <summary>Starts a test: the mod is up, the readers have seen the last test's screen go, and
-    /// what was said before is dropped.</summary>
-    internal static void Begin()
-    {
-        _ = ModStart.Loader;
-        Thread.Sleep(150);
-        ModStart.Spoken();
-    }
-
     /// <summary>Waits until each text was in a line said, in any order, at most 5 s.</summary>
     internal static bool Heard(params string[] texts)
     {
@@ -28,16 +18,6 @@ internal static unsafe class Lay
         for (var until = Environment.TickCount64 + 5000; left.Count > 0 && Environment.TickCount64 < until; Thread.Sleep(20))
             foreach (var line in ModStart.Spoken()) left.RemoveAll(line.Contains);
         return left.Count == 0;
-    }
-
-    /// <summary>A task whose work is filled before the task takes its name, so no reader sees it
-    /// half laid out. <paramref name="function"/> is an offset into the image, as readers name it.</summary>
-    internal static nint Task(string name, Action<nint> fill, int size = 0x4000, int function = 0)
-    {
-        var work = Game.AddTask("~" + name, size, function == 0 ? 0 : Game.Image + function);
-        fill(work);
-        Game.Write(TaskRegistry.FindNode("~" + name) + 24, Game.Text(name));
-        return work;
     }
 
     /// <summary>The game's list object behind a task's slot (VelvetData.MouseList).</summary>
@@ -49,22 +29,6 @@ internal static unsafe class Lay
         Game.Write(list + 92, index);
         Game.Write(lists + slot, list);
         Game.Write(TaskRegistry.FindNode(task) + 80, lists);
-    }
-
-    /// <summary>Names in one of ItemText's string sections, by index.</summary>
-    internal static void Names(int section, params string[] names)
-    {
-        var (ids, count, texts) = (((int, int, int)[])typeof(ItemText)
-            .GetField("Sections", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!)[section];
-        nint table = Game.Alloc(names.Length * 2), strings = Game.Alloc(names.Length * 64);
-        for (int i = 0; i < names.Length; i++)
-        {
-            Game.Write(table + i * 2, (ushort)(i * 64));
-            Game.Bytes(strings + i * 64, Encoding.ASCII.GetBytes(names[i]));
-        }
-        Game.Write(Game.Image + count, (ushort)names.Length);
-        Game.Write(Game.Image + ids, table);
-        Game.Write(Game.Image + texts, strings);
     }
 
     /// <summary>Consumables (item type 3: ItemData's row table 3, the price at +16, the owned
@@ -79,32 +43,6 @@ internal static unsafe class Lay
         }
         Game.Write(Game.Image + 0x028DF2C8, rows);
         Game.Write(Game.Image + 0x028DF2C4, (ushort)items.Length);
-    }
-
-    /// <summary>A loaded field table (FtdTable): rows of <paramref name="stride"/> bytes.</summary>
-    internal static void Ftd(nint slot, int stride, params string[] rows)
-    {
-        nint buffer = Game.Alloc(0x30 + rows.Length * stride);
-        Game.Write(buffer + 0x10, 0x20);
-        Game.Write(buffer + 0x28, rows.Length);
-        for (int i = 0; i < rows.Length; i++) Game.Bytes(buffer + 0x30 + i * stride, Encoding.ASCII.GetBytes(rows[i]));
-        Game.Write(slot, buffer);
-    }
-
-    /// <summary>A message file (MessagePanel.ReadMessageAt): one page a message.</summary>
-    internal static nint Bmd(params string[] messages)
-    {
-        nint bmd = Game.Alloc(0x20 + messages.Length * (8 + 0x120));
-        Game.Write(bmd + 0x18, messages.Length);
-        for (int i = 0; i < messages.Length; i++)
-        {
-            nint pair = bmd + (i + 4) * 8, record = bmd + 0x20 + messages.Length * 8 + i * 0x120;
-            Game.Write(pair + 4, (uint)(record - pair - 4));
-            Game.Write(record + 0x18, (short)1);
-            Game.Write(record + 0x1c, 4u);
-            Game.Bytes(record + 0x20, Encoding.ASCII.GetBytes(messages[i]));
-        }
-        return bmd;
     }
 
     /// <summary>Runs <paramref name="play"/> with the winmm stand-in writing what is played to a

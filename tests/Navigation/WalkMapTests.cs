@@ -53,7 +53,7 @@ public class WalkMapTests : IDisposable
     }
 
     [Fact]
-    public void IslandsJoinWhatIsWalkedToAndRouteDistanceGoesThroughTheDoor()
+    public void IslandsJoinWhatIsWalkedToSnapWithinTheirRadiusAndRouteDistanceGoesThroughTheDoor()
     {
         int home = _map.IslandOf(InA);
         Assert.True(home >= 0);
@@ -61,6 +61,10 @@ public class WalkMapTests : IDisposable
         Assert.Equal(home, _map.IslandOf(OnD));
         Assert.NotEqual(home, _map.IslandOf(InYard));
         Assert.True(_map.IslandOf(InYard) >= 0);
+        // A point off the floor snaps to it only within the radius.
+        var off = new Vector3(400, 0, 950);     // 150 north of A's edge
+        Assert.Equal(-1, _map.IslandOf(off, 100f));
+        Assert.Equal(home, _map.IslandOf(off, 200f));
 
         var field = _map.DistancesFrom(InA)!;
         // 1000 straight across, but the walk bends through the door at z 400.
@@ -71,10 +75,13 @@ public class WalkMapTests : IDisposable
     }
 
     [Fact]
-    public void PathLengthBendsThroughTheDoorAndClearDistanceStopsAtTheWall()
+    public void PathLengthBendsThroughTheDoorUnlessAvoidedAndClearDistanceStopsAtTheWall()
     {
         Assert.InRange(_map.PathLength(InA, InB)!.Value, 1000f, 1250f);
         Assert.Null(_map.PathLength(InA, InYard));
+        // A band avoided across the door closes the only way through; one that leaves the door open does not.
+        Assert.Null(_map.PathLength(InA, InB, (x, z) => x > 860 && x < 940));
+        Assert.NotNull(_map.PathLength(InA, InB, (x, z) => x > 860 && x < 940 && z > 600));
 
         // The wall's foot takes the tiles from 880 on.
         Assert.InRange(_map.ClearDistance(new Vector3(400, 0, 200), 1, 0, 1000f), 460f, 480f);
@@ -126,25 +133,10 @@ public class WalkMapTests : IDisposable
     }
 
     [Fact]
-    public void SnapReachesFloorOnlyWithinItsRadius()
-    {
-        var off = new Vector3(400, 0, 950);     // 150 north of A's edge
-        Assert.Equal(-1, _map.IslandOf(off, 100f));
-        Assert.Equal(_map.IslandOf(InA), _map.IslandOf(off, 200f));
-    }
-
-    [Fact]
     public void LeewayKeepsAWidePathOffTheWall()
     {
         Vector3 from = new(30, 0, 100), to = new(30, 0, 700);
         Assert.All(_map.FindPath(from, to)!, p => Assert.True(p.X < 40f));
         Assert.Contains(_map.FindPath(from, to, wide: true)!, p => p.X > 60f);
-    }
-
-    [Fact]
-    public void AvoidClosesTheOnlyWayThrough()
-    {
-        Assert.Null(_map.PathLength(InA, InB, (x, z) => x > 860 && x < 940));
-        Assert.NotNull(_map.PathLength(InA, InB, (x, z) => x > 860 && x < 940 && z > 600));
     }
 }

@@ -4,7 +4,7 @@ using p5r.accessibility.Components;
 using p5r.accessibility.Tests.Support;
 using p5rpc.lib.interfaces;
 using Xunit;
-using static p5r.accessibility.Tests.TextScreens.MessageFile;
+using static p5r.accessibility.Tests.Support.MessageFile;
 
 namespace p5r.accessibility.Tests.TextScreens;
 
@@ -13,30 +13,9 @@ namespace p5r.accessibility.Tests.TextScreens;
 /// game calls them, the other readers' screens are laid out in the blank game image, and the spoken line is
 /// checked.
 /// </summary>
-public class DialogueTests : IDisposable
+public class DialogueTests : TextScreenTest
 {
     private const int ShowMessage = 0x1670740, EmitPages = 0x16690B0, SetText = 0x162D9B0, ChatUpdate = 0x1663F50;
-    private readonly string _modDir = Utils.ModDir;
-
-    public DialogueTests()
-    {
-        _ = ModStart.Loader;
-        // Whatever an earlier test left laid out goes first.
-        Game.Reset();
-        ModStart.Spoken();
-        Utils.ModDir = Directory.CreateTempSubdirectory("text").FullName;
-    }
-
-    public void Dispose()
-    {
-        Game.Reset();
-        // The dialogue window counts as up for half a second after its last update, and its panel with it.
-        SpinWait.SpinUntil(() => !MenuPanel.Offered, 2000);
-        Directory.Delete(Utils.ModDir, true);
-        Utils.ModDir = _modDir;
-    }
-
-    private static void Heard(string line) => Assert.Equal("[speech] " + line, Game.Said(line));
 
     /// <summary>The detour the mod hooked at that offset into the game.</summary>
     private static Delegate Detour(int offset)
@@ -178,13 +157,8 @@ public class DialogueTests : IDisposable
     [Fact]
     public void ItemPickerSpeaksTheItemHowManyAreOwnedAndWhere()
     {
-        // Item 0x3001: section 8's count, its 2-byte offsets into the names, the names, and the owned count.
-        var ids = Game.Alloc(8);
-        var names = Game.Alloc(64);
-        Game.Bytes(names, Text("Medicine"));
-        Game.Write<ushort>(Game.Image + 0x28E7ADC, 4);
-        Game.Write(Game.Image + 0x28E7AE0, ids);
-        Game.Write(Game.Image + 0x28E7AE8, names);
+        // Item 0x3001: name 1 of section 8, and its owned count.
+        Game.Names(8, "", "Medicine");
         Game.Write<byte>(Game.Image + 0x2854185, 3);
         var list = Game.Alloc(8);
         Game.Write<ushort>(list + 2, 0x3001);

@@ -3,7 +3,7 @@ using p5r.accessibility.Components;
 using p5r.accessibility.Tests.Support;
 using p5rpc.lib.interfaces;
 using Xunit;
-using static p5r.accessibility.Tests.TextScreens.MessageFile;
+using static p5r.accessibility.Tests.Support.MessageFile;
 
 namespace p5r.accessibility.Tests.TextScreens;
 
@@ -11,31 +11,8 @@ namespace p5r.accessibility.Tests.TextScreens;
 /// The boot, title and system screens (jobs.md D, #17-#28) in the started mod: each screen is laid out in the
 /// blank game image under its reader's task name and offsets, and the spoken line is checked.
 /// </summary>
-public class SystemScreenTests : IDisposable
+public class SystemScreenTests : TextScreenTest
 {
-    private readonly string _modDir = Utils.ModDir;
-
-    public SystemScreenTests()
-    {
-        _ = ModStart.Loader;
-        // Whatever an earlier test left laid out goes first.
-        Game.Reset();
-        ModStart.Spoken();
-        // Settings changed here are written to a folder of the test's own.
-        Utils.ModDir = Directory.CreateTempSubdirectory("text").FullName;
-    }
-
-    public void Dispose()
-    {
-        Game.Reset();
-        // The load screen's panel goes with its screen.
-        SpinWait.SpinUntil(() => !MenuPanel.Offered, 2000);
-        Directory.Delete(Utils.ModDir, true);
-        Utils.ModDir = _modDir;
-    }
-
-    private static void Heard(string line) => Assert.Equal("[speech] " + line, Game.Said(line));
-
     [Fact]
     public void BootScreensSpeakTheWarningAndTheLogoAndTheWarningAgainOnTheNextRun()
     {
@@ -159,12 +136,8 @@ public class SystemScreenTests : IDisposable
     [Fact]
     public void KeyConfigSpeaksTheDeviceCategoryRowAndItsKey()
     {
-        // The config text's names: the block's offset at +0x10 leads to the count (+8) and the 64-byte rows (+16).
-        var names = Game.Alloc(0x30 + 4 * 64);
-        Game.Write(names + 0x10, 0x20);
-        Game.Write(names + 0x28, 4);
-        Game.Bytes(names + 0x30 + 3 * 64, Text("Confirm"));
-        Game.Write(Game.Image + 0x28C41F8, names);
+        // The config text's names, 64-byte rows.
+        Game.Ftd(Game.Image + 0x28C41F8, 64, "", "", "", "Confirm");
         // Row 1 of three: action 2, name 3, unlocked on the keyboard; the action's key is Enter (usage 40).
         var rowList = Game.Alloc(48);
         Game.Write(rowList + 16, 2);

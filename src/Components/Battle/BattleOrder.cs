@@ -62,16 +62,16 @@ internal partial class BattleOrder
                     (step, stepSince, element, spoken) = (phase, now, 0, "");
                 if (package == 0 || phase is not (StepOrder or StepTactics))
                     continue;
-                var members = Members(package);
                 if (phase == StepOrder)
                 {
                     if (spoken == "")
                     {
                         spoken = "order";
-                        Speech.SayAsync("Order. " + string.Join(" ", members.Select(m => Said(m) + ".")));
+                        Speech.SayAsync("Order. " + string.Join(" ", Members(package).Select(m => Said(m) + ".")));
                     }
                     continue;
                 }
+                var members = Members(package);
                 nint node = TaskRegistry.FindNode("battle");
                 nint current = VelvetData.MouseListElement(node, 64) ?? 0;
                 if (VelvetData.MouseList(node, 64) is not (int rows, int cursor))

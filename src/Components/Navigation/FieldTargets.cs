@@ -50,10 +50,11 @@ internal static class FieldTargets
     {
         var stem = $"F{major:D3}_{minor:D3}_{div:D2}";
         var rows = HitRows(stem);
+        var tables = Mine();
         var targets = new List<FieldTarget>();
-        foreach (var w in Mine().Warps)
+        foreach (var w in tables.Warps)
         {
-            if (w.Field != stem || Mine().Dead.Contains((stem, w.Hit))) continue;
+            if (w.Field != stem || tables.Dead.Contains((stem, w.Hit))) continue;
             var t = new FieldTarget { Name = w.Word, Index = w.Hit, FieldHit = true, Warp = w, X = w.Stand.X, Y = w.Stand.Y, Z = w.Stand.Z };
             if (w.Hit >= 0 && w.Hit < rows.Count)
             {
@@ -63,7 +64,7 @@ internal static class FieldTargets
                 t.PromptType = r[25];
                 t.TextId = BinaryPrimitives.ReadUInt16LittleEndian(r.AsSpan(0x20));
             }
-            t.DigitRow = Mine().Digits.FindIndex(d => d.Stem == stem && d.Hit == t.Index);
+            t.DigitRow = tables.Digits.FindIndex(d => d.Stem == stem && d.Hit == t.Index);
             targets.Add(t);
         }
         return targets;
@@ -112,9 +113,10 @@ internal static class FieldTargets
     internal static IEnumerable<int> FogTriggers(string stem, uint flag)
     {
         var rows = HitRows(stem);
+        var dead = Mine().Dead;
         for (var i = 0; i < rows.Count; i++)
             if (rows[i][30] == FogSub && BinaryPrimitives.ReadUInt32LittleEndian(rows[i].AsSpan(12)) == flag
-                && !Mine().Dead.Contains((stem, i)))
+                && !dead.Contains((stem, i)))
                 yield return i;
     }
 

@@ -332,8 +332,7 @@ internal sealed partial class WalkMap
                     for (int r = 0; r < col.Length; r++)
                     {
                         var n = new Node(j * _w + i, r);
-                        if (!_open[n.Cell][r] || MathF.Abs(col[r] - goal.Y) > SnapHeight || Sealed(n.Cell, col[r])
-                            || found.Any(k => _islands[k].Contains(n))) continue;
+                        if (!_open[n.Cell][r] || MathF.Abs(col[r] - goal.Y) > SnapHeight || Sealed(n.Cell, col[r])) continue;
                         found.Add(IslandIndex(n));
                     }
                 }

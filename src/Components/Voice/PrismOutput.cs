@@ -33,7 +33,7 @@ internal static unsafe class PrismOutput
             _stop = (delegate* unmanaged<int>)NativeLibrary.GetExport(lib, "prism_stop");
             _setWindowsVoice = (delegate* unmanaged<int, void>)NativeLibrary.GetExport(lib, "prism_set_windows_voice");
             _name = (delegate* unmanaged<byte*>)NativeLibrary.GetExport(lib, "prism_name");
-            if (_init(windowsVoice ? 1 : 0) == 0) { Utils.LogError("[Speech] the screen-reader library did not start"); return; }
+            if (_init(windowsVoice ? 1 : 0) == 0) { _output = null; Utils.LogError("[Speech] the screen-reader library did not start"); return; }
             Using = Marshal.PtrToStringUTF8((nint)_name());
         }
         catch (Exception ex)

@@ -1,8 +1,7 @@
 using System.Buffers.Binary;
 using System.Text;
-using p5r.accessibility.Tests.Support;
 
-namespace p5r.accessibility.Tests.TextScreens;
+namespace p5r.accessibility.Tests.Support;
 
 /// <summary>
 /// A game message file (bmd) as the text readers walk it: its size at +4, its message count at +24, a (kind,
@@ -58,6 +57,9 @@ internal static class MessageFile
         Game.Bytes(file, b.AsSpan(0, end));
         return (file, records.Select(r => file + r).ToArray());
     }
+
+    /// <summary>A file of nameless one-page messages, one a text.</summary>
+    internal static nint Plain(params string[] texts) => Write([], [.. texts.Select(t => new Message("", [Text(t)]))]).File;
 
     /// <summary>Puts a context whose file is <paramref name="file"/> (at +8) in slot
     /// <paramref name="slot"/> of the game's context registry; returns the context.</summary>
