@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.InteropServices;
 using ModHost;
 using p5r.accessibility.Input;
@@ -32,6 +33,9 @@ public unsafe class InputBlockTests
 
     [DllImport("xinput1_4.dll")]
     private static extern void standin_set_pad(uint user, Pad* state);
+
+    [DllImport("dinput8.dll")]
+    private static extern void standin_set_joystick(uint product, byte* state);
 
     /// <summary>The detour kept at the address the install logged.</summary>
     private static T Detour<T>(string logged) where T : Delegate
@@ -148,6 +152,48 @@ public unsafe class InputBlockTests
         Assert.Equal(first, *(Pad*)State);
         // Only user 0: an empty user 2 stays not connected.
         Assert.Equal(1167u, PadDetour(2, State));
+    }
+
+    [Fact]
+    public void ADirectInputPadTheGameListsIsServedAsUserZero()
+    {
+        // The game's first row of pads: the product, sticks on joystick axes 0, 1, 2 and 5, and
+        // joystick button 2 as the game's 0x8000 (XInput's X), the list ended by slot 255.
+        const uint product = 0x5678_1234;
+        nint row = Game.Image + 0x1796B20;
+        Game.Write(row, product);
+        Game.Bytes(row + 80, [0, 0, 0, 0, 1, 0, 0, 0, 2, 0, 0, 0, 5, 0, 0, 0]);
+        Game.Bytes(row + 104, [2, 0, 0, 0, 0x00, 0x80, 0, 0, 255]);
+        // The bridge read the list as the mod started, when it was still blank: read it again.
+        var list = typeof(PadBridge).GetField("_list", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var blank = list.GetValue(null);
+        // DIJOYSTATE: x 500, y -1000, the POVs centred, button 2 down.
+        var joy = new byte[80];
+        BitConverter.TryWriteBytes(joy.AsSpan(0), 500);
+        BitConverter.TryWriteBytes(joy.AsSpan(4), -1000);
+        joy.AsSpan(32, 16).Fill(0xFF);
+        joy[48 + 2] = 0x80;
+        try
+        {
+            list.SetValue(null, typeof(PadBridge).GetMethod("ReadList", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null));
+            fixed (byte* j = joy) standin_set_joystick(product, j);
+            // The bridge enumerates every ten seconds; until then user 0 is the virtual pad, at rest.
+            var got = default(Pad);
+            for (var until = Environment.TickCount64 + 15_000; got.Buttons == 0 && Environment.TickCount64 < until; Thread.Sleep(100))
+            {
+                Assert.Equal(0u, PadDetour(0, State));
+                got = *(Pad*)State;
+            }
+            Assert.Equal(new Pad(got.Packet, X, 0, 0, 16383, 32767, 0, 0), got);
+        }
+        finally
+        {
+            standin_set_joystick(0, null);
+            list.SetValue(null, blank);
+            // A key comes down after the pad's button, so keys are named for the keyboard again.
+            ReadKeys(); ReadKeys(DikA); ReadKeys();
+            Game.Reset();
+        }
     }
 
     [Fact]

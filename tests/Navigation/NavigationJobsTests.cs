@@ -20,11 +20,11 @@ namespace p5r.accessibility.Tests.Navigation;
 /// </summary>
 public class NavigationJobsTests : IDisposable
 {
-    private static readonly string Mod = MakeMod();
+    internal static readonly string Mod = MakeMod();
     private static readonly Vector3 Start = new(400, 0, 400), AtGate = new(400, 0, 1380), AtShrine = new(1590, 0, 210);
     private const int Pc = 7;
     private readonly string _modDir = Utils.ModDir;
-    private nint _work, _model;
+    internal nint _work, _model;
 
     public NavigationJobsTests()
     {
@@ -64,11 +64,11 @@ public class NavigationJobsTests : IDisposable
     }
 
     /// <summary>Lays out the field as Native.Field reads it and has the flow answer the same.</summary>
-    private void Lay(int major, int minor)
+    internal void Lay(int major, int minor)
     {
         Utils.ModDir = Mod;
         nint node = Game.Alloc(0x100), slot = Game.Alloc(0x400);
-        _work = Game.Alloc(0x10000);
+        _work = Game.Alloc(0x20000);                  // up to the floor pickups at +0x14AB0
         _model = Game.Alloc(0x100);
         Game.Write(node + 0xb8, 1L);
         Game.Write(node + 72, _work);
@@ -92,7 +92,7 @@ public class NavigationJobsTests : IDisposable
         Assert.True(Until(() => FieldNavigator.PlayerHandle == Pc && p5r.accessibility.Native.Camera.Yaw == 0));
     }
 
-    private void MoveTo(Vector3 at)
+    internal void MoveTo(Vector3 at)
     {
         Game.Write(_model + 0xa0, at);
         Game.Write(_work + 0x2a30, at);
@@ -127,17 +127,17 @@ public class NavigationJobsTests : IDisposable
         return line!["[speech] ".Length..];
     }
 
-    private static bool Until(Func<bool> done, int ms = 5000)
+    internal static bool Until(Func<bool> done, int ms = 5000)
     {
         for (var until = Environment.TickCount64 + ms; !done(); Thread.Sleep(20))
             if (Environment.TickCount64 > until) return false;
         return true;
     }
 
-    private static object Get(object? of, string name, Type? type = null) =>
+    internal static object Get(object? of, string name, Type? type = null) =>
         (type ?? of!.GetType()).GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)!.GetValue(of)!;
 
-    private static (float Azimuth, float Gain) Placed(BeaconVoice v) => ((float)Get(v, "_azimuth"), (float)Get(v, "_targetGain"));
+    internal static (float Azimuth, float Gain) Placed(BeaconVoice v) => ((float)Get(v, "_azimuth"), (float)Get(v, "_targetGain"));
 
     private static BeaconVoice Beacon(string which) => (BeaconVoice)Get(Get(null, "_guide", typeof(FieldNavigator)), which);
 
