@@ -15,8 +15,8 @@ namespace p5r.accessibility.Tests.Navigation;
 /// it (the field task's static node and work, the zone, the control bit, the player's slot and
 /// model), the flow answering the same, a made walk mesh, and the navmesh warp rows as the
 /// things on it. Real-world field 5_1 and Metaverse fields 166_1 and 166_2 are one 30 x 18 m
-/// floor, 166_3 a crossing of corridors, and 155_13 has no walk mesh. The player stands at
-/// (400, 0, 400) facing south, camera south.
+/// floor, 166_3 a crossing of corridors, 166_4 two rooms joined by a corridor, and 155_13 has
+/// no walk mesh. The player stands at (400, 0, 400) facing south, camera south.
 /// </summary>
 public class NavigationJobsTests : IDisposable
 {
@@ -53,12 +53,16 @@ public class NavigationJobsTests : IDisposable
             Mesh(f, (0, 0, 3000, 1800));
         // Four corridors 3 m wide crossing where the player stands.
         Mesh("F166_003", (250, 250, 550, 550), (-700, 250, 250, 550), (550, 250, 1500, 550), (250, -700, 550, 250), (250, 550, 550, 1500));
+        // Room A and room B, 9 by 8 m, joined by a corridor 1.5 m wide.
+        Mesh("F166_004", (0, 0, 900, 800), (900, 325, 1200, 475), (1200, 0, 2100, 800));
         File.WriteAllLines(Path.Combine(mod, "navmesh", "warp_rows.txt"),
         [
             "F005_001_00 3 Gate 400 0 1400 * 400 0 1400",
             "F005_001_00 4 Shrine 1600 0 200 * 1600 0 200",
             "F005_001_00 5 Tower 2800 0 1700 * 2800 0 1700",
             "F166_001_00 3 Gate 400 0 1400 * 400 0 1400",
+            "F166_004_00 3 Gate 800 0 600 * 800 0 600",
+            "F166_004_00 4 Shrine 1900 0 400 * 1900 0 400",
         ]);
         return mod;
     }
@@ -164,6 +168,28 @@ public class NavigationJobsTests : IDisposable
             Assert.StartsWith("Interactables, 3.", Say("-", "Interactables"));
         }
         finally { CustomBookmarks.Clear(); }
+    }
+
+    [Fact]
+    public void UnderTheFogAnEntryKeepsTheSpotsTheMapShowsOrThatAreInTheRoomStoodIn()
+    {
+        // Field 166_4's map: the player's area (x < 500) and, fogged, the rest of room A with the
+        // Gate and room B with the Shrine; both flags read clear.
+        var maps = (System.Collections.IDictionary)Get(null, "_maps", typeof(PalaceMap));
+        lock (Get(null, "_lock", typeof(PalaceMap)))
+            maps[(166, 4, 0)] = new PalaceMap.Map(166, 4, 0, [new(-1000, float.PositiveInfinity, "")],
+                [new(0x50000001, 0, [(0, 0, 500, 800)]), new(0x50000002, 0, [(500, 0, 2100, 800)])], []);
+        Game.Write(Game.Image + 0x2511310 + 5 * 16, Game.Alloc(0x40));
+        try
+        {
+            Lay(166, 4);
+            Assert.True(Until(() => RoomGuide.Space(166, 4, 0, FieldNavigator.Places) != null, 10000));
+            // The map's unexplored areas fill a category too, so = steps on until Interactables.
+            string? line = null;
+            Assert.True(Until(() => { ModStart.Spoken(); Keyboard.Press("="); return (line = Game.Said("[speech] Interactables", 1000)) != null; }, 10000));
+            Assert.Equal("[speech] Interactables, 1. Gate, south east, 4.3 meters, 1 of 1", line);
+        }
+        finally { lock (Get(null, "_lock", typeof(PalaceMap))) maps.Remove((166, 4, 0)); }
     }
 
     [Fact]

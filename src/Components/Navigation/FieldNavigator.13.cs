@@ -187,6 +187,25 @@ partial class FieldNavigator
         /// </summary>
         public Vector3? OpenBehind(WalkMap map, float pushX, float pushZ, float len) { foreach (float r in new[] { 0f, UnknownHereCm, 100f, 150f }) { var g = OpenAt(s.Item1 - pushX / len * r, s.Item3 - pushZ / len * r, map); if (g != null) return g; } return null; }
     }
+    private sealed class ListContext
+    {
+        public FieldNavigator.Here h; public PalaceMap.Map map; public FieldNavigator.Cat cat;
+        public float DistanceSquared(FieldNavigator.Entry e) { var p = e.Nearest(h); return (p.Item1 - h.X) * (p.Item1 - h.X) + (p.Item3 - h.Z) * (p.Item3 - h.Z); }
+    }
+    private sealed class SpotFilter
+    {
+        public WalkMap.Room mine; public ListContext list;
+        /// <summary>
+        /// With no room known, no spot counts as in the room.
+        /// </summary>
+        public bool InMyRoom((float x, float y, float z) p) => mine != null && WalkMap.InOrBeside(mine, new Vector3(p.x, p.y, p.z), 100f);
+        /// <summary>
+        /// Builds a trimmed copy, so the original entry keeps all its spots. Exits also drop spots
+        /// in unmarked safe rooms.
+        /// </summary>
+        public Entry Trimmed(Entry e) => e with { Spots = e.Spots.Where(p => (list.map.Shows(p.Item1, p.Item2, p.Item3) || InMyRoom(p)) && (list.cat != FieldNavigator.Cat.Exits || !FieldNavigator.SafeRoomUnmarked(list.h, list.map, p))).ToList() };
+    }
+
     private sealed partial class HitMatch
     {
         public (float, float, float) p; public Entry e; public LootSpots.Spot loot;

@@ -138,7 +138,8 @@ internal partial class FieldNavigator
             var mine = RoomGuide.Space(h.Major, h.Minor, h.Div, Places)?.Room;
             // Each entry keeps only the spots the fog map lets through, and one with none left is
             // dropped.
-            all = all.Select(e => e with { Spots = Where(fogMap, h.Major, h.Minor, h.Div, e, mine) }).Where(e => e.Spots.Count > 0).ToList();
+            var filter = new SpotFilter { mine = mine, list = new ListContext { h = h, map = fogMap, cat = cat } };
+            all = all.Select(filter.Trimmed).Where(e => e.Spots.Count > 0).ToList();
             if (all.Count < was)
             {
                 Utils.LogDebug($"[Nav] fog hides {was - all.Count} of {was} in {cat}");
@@ -168,10 +169,10 @@ internal partial class FieldNavigator
     }
 
     /// <summary>True when this spot leads to the safe room and the nearest safe-room mark hasn't been revealed yet.</summary>
-    private static bool SafeRoomUnmarked(int major, int minor, PalaceMap.Map map, (float X, float Y, float Z) at)
+    private static bool SafeRoomUnmarked(Here h, PalaceMap.Map map, (float X, float Y, float Z) at)
     {
         _palaceDoors ??= FieldTargets.PalaceExits();
-        if (!PalaceGraph.LeadsToSafeRoom(_palaceDoors, major, minor, at.X, at.Z, SafeRoomMinorOf))
+        if (!PalaceGraph.LeadsToSafeRoom(_palaceDoors, h.Major, h.Minor, at.X, at.Z, SafeRoomMinorOf))
         {
             return false;
         }
@@ -180,15 +181,6 @@ internal partial class FieldNavigator
         var me = map.Marks?.Where(i => i.Type == 4).MinBy(i => (i.X - at.X) * (i.X - at.X) + (i.Z - at.Z) * (i.Z - at.Z));
         return me is { Shown: false };
     }
-
-    /// <summary>
-    /// The spots of an entry the fog map lets through: those the map shows, and those in or beside
-    /// the room the hero is in; an exit keeps no spot that leads to a safe room not yet marked.
-    /// </summary>
-    private static System.Collections.Generic.List<(float X, float Y, float Z)> Where(PalaceMap.Map fogMap,
-        int major, int minor, int div, Entry e, WalkMap.Room? mine) =>
-        e.Spots.Where(p => (fogMap.Shows(p.X, p.Y, p.Z) || mine != null && WalkMap.InOrBeside(mine, new Vector3(p.X, p.Y, p.Z), 100f))
-            && (!e.IsExit || !SafeRoomUnmarked(major, minor, fogMap, p))).ToList();
 
     private static System.Collections.Generic.List<Entry> Numbered(System.Collections.Generic.List<Entry> all)
     {

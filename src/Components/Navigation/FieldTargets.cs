@@ -73,8 +73,8 @@ internal static class FieldTargets
     /// <summary>The field's NPC placements: none, since no block src names holds them.</summary>
     internal static List<(int Model, float X, float Y, float Z)> LoadNpcs(int major, int minor, int div) => [];
 
-    /// <summary>A field event's own spots and NPC placements: none, since src names neither
-    /// the event's files (KF_EVENT) nor their blocks.</summary>
+    /// <summary>A field event's own spots and NPC placements: none. GameDataFiles extracts the
+    /// event's files (FIELD/KF_EVENT/DATA/*.FBN, HIT/*.HTB), but src names none of their blocks or records.</summary>
     internal static (List<FieldTarget> Spots, List<(int Model, float X, float Y, float Z)> FieldEvent) LoadFieldEvent(
         int generation, int worldId, int div, IReadOnlyList<FieldTarget> targets) => ([], []);
 
