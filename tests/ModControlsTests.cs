@@ -236,6 +236,7 @@ public class ModControlsTests
 
             // Held with Ctrl: once at the press, again 400 ms later, then every 150 ms.
             standin_set_key(VkCtrl, 1);
+            Thread.Sleep(Keyboard.HoldMs);
             standin_set_key(VkF12, 1);
             Thread.Sleep(300);
             Assert.Equal(2, _held);

@@ -36,14 +36,18 @@ public static class Keyboard
         return 0;
     }
 
-    /// <summary>Presses a chord: its keys go down in order, are held, and come up in reverse.
-    /// False, with nothing pressed, when a name is unknown.</summary>
+    /// <summary>Presses a chord: its keys go down in order, a hold apart as a hand presses them, so
+    /// a poll sees the modifiers first; are held, and come up in reverse. False, with nothing
+    /// pressed, when a name is unknown.</summary>
     public static bool Press(string chord)
     {
         var keys = chord.Split('+').Select(Code).ToArray();
         if (keys.Length == 0 || keys.Contains(0)) return false;
-        foreach (var vk in keys) standin_set_key(vk, 1);
-        Thread.Sleep(HoldMs);
+        foreach (var vk in keys)
+        {
+            standin_set_key(vk, 1);
+            Thread.Sleep(HoldMs);
+        }
         foreach (var vk in keys.Reverse()) standin_set_key(vk, 0);
         Thread.Sleep(HoldMs);
         return true;
