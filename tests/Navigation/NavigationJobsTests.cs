@@ -108,18 +108,17 @@ public class NavigationJobsTests : IDisposable
     [DllImport("user32.dll")]
     private static extern void standin_set_key(int vk, int down);
 
-    /// <summary>Holds a chord down, modifiers first, until <paramref name="done"/> (at most 5 s), then
-    /// lets it go: a press the key poll is slow to see on a busy machine is still taken once.</summary>
+    /// <summary>Holds a chord down, modifiers first, until <paramref name="done"/> or for 300 ms (under
+    /// the keys' 400 ms repeat delay), then lets it go and waits on, at most 5 s: a press the key poll
+    /// is slow to see on a busy machine is still taken once.</summary>
     private static bool Hold(string chord, Func<bool> done)
     {
         var keys = chord.Split('+').Select(Keyboard.Code).ToArray();
         foreach (var k in keys) { standin_set_key(k, 1); Thread.Sleep(Keyboard.HoldMs); }
-        try { return Until(done); }
-        finally
-        {
-            foreach (var k in keys.Reverse()) standin_set_key(k, 0);
-            Thread.Sleep(Keyboard.HoldMs);
-        }
+        var taken = Until(done, 300);
+        foreach (var k in keys.Reverse()) standin_set_key(k, 0);
+        Thread.Sleep(Keyboard.HoldMs);
+        return taken || Until(done);
     }
 
     /// <summary>Presses a key and returns the spoken line that starts so.</summary>
