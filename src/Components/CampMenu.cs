@@ -135,7 +135,11 @@ internal class CampMenu
                         entering = true;
                     }
                     if (command == CommandSystem)
-                        PollSystem(work, *(int*)(w + 4), info, ref spokenSub, ref entering);
+                    {
+                        int listState = -1;
+                        Utils.TryReadRaw(work + SystemBlock + 4, &listState, 4);
+                        PollSystem(work, listState, info, ref spokenSub, ref entering);
+                    }
                     continue;
                 }
                 // Leaving the command state means reopening the same command counts as new.

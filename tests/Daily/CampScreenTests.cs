@@ -55,8 +55,8 @@ public class CampScreenTests
         Game.Write(w + 0x53DA8 + 196, (short)6);
         Game.Write(w + 0x53DA8 + 56, (short)2);
         Game.Write(w + 10, (short)8);
+        Game.Write(w + 0x53DA8 + 4, 4);
         Game.Write(w, 6);
-        Game.Write(w + 4, 4);
         Hears("System. Config, 3 of 6. Change Game Settings");
     });
 
