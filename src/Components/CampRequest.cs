@@ -28,7 +28,7 @@ internal class CampRequest
     /// <summary>
     /// Read whenever camp's Request page isn't open.
     /// </summary>
-    private const string HideoutTask = " CMP_QUEST_DISP_LIST";
+    private const string HideoutTask = "CMP_QUEST_DISP_LIST";
     /// <summary>The hideout task's list and info states (at +6).</summary>
     private const int HideoutList = 4;
     private const int HideoutInfo = 7;
