@@ -393,7 +393,7 @@ internal sealed class MementosShop {
         string effect = row switch {
             0 => $"EXP {table[0]} percent",
             1 => $"money {table[1]} percent",
-            _ => $"items times {table[2] / 100}",
+            _ => $"items times {table[2] / 100.0:0.##}",
         };
 
         return $"{effect}, level {level} of {MaxLevel}";
@@ -408,7 +408,7 @@ internal sealed class MementosShop {
         // read.
         if (items == null) return null;
 
-        return $"EXP {exp[0]} percent, money {money[1]} percent, items times {items[2] / 100}.";
+        return $"EXP {exp[0]} percent, money {money[1]} percent, items times {items[2] / 100.0:0.##}.";
     }
 
     /// <summary>
