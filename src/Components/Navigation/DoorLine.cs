@@ -73,7 +73,10 @@ internal static class DoorLine
             return Vector2.Distance(a + step * u0, jamb) <= HalfWidthCm ? u0 : -1;
         }
         // No plane: the step must pass close by the door and go on past it.
-        var u = Math.Clamp(Vector2.Dot(jamb - a, step) / (stepLen * stepLen), 0, 1);
+        var t = Vector2.Dot(jamb - a, step) / (stepLen * stepLen);
+        // A door behind the step's start is not crossed by it.
+        if (t < 0) return -1;
+        var u = Math.Min(t, 1f);
         var p = a + step * u;
         // A door at or beyond the step's end clamps u to 1, so p equals b and the step does not
         // count.
