@@ -46,7 +46,7 @@ internal partial class FieldNavigator
 
         // the hitbox closest to the target, not the first in the file
         foreach (var r in present.OrderBy(r => Distance(r)))
-            if (Active(r))
+            if (e.IsDoor && Active(r))
                 return r.Zone;
 
         // a loot target takes the closest hitbox inside its loot spot
