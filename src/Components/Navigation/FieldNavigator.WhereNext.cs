@@ -321,7 +321,9 @@ internal partial class FieldNavigator
                 var other = map.IslandOf(to, 300f);
                 // Stored per pair of islands: every pair of doors on those two islands shares the
                 // first answer. A negative island is on none, so only a planned route joins it.
-                if (!joined.TryGetValue((island, other), out var open))
+                bool open;
+                if (island < 0 || other < 0) open = RoutePlanner.Plan(map, from, to, edges) != null;
+                else if (!joined.TryGetValue((island, other), out open))
                     joined[(island, other)] = open = (island >= 0 && island == other) || RoutePlanner.Plan(map, from, to, edges) != null;
                 if (open) reached.Add(DoorKey(to.X, to.Z));
             }
