@@ -358,7 +358,7 @@ internal sealed class MapDrawing
                 // Only filled when every row of this side closed within reach. Example: a doorway
                 // at x 10..14 with floor at x 9, 8, 7 and a line at 6 adds three pixels on that
                 // row.
-                if (open) foreach (var r in run) _class[r] = Door;
+                if (open) foreach (var r in run) { _class[r] = Door; seen[r] = true; }
             }
         }
     }
