@@ -228,7 +228,7 @@ internal sealed class MapScreen
         var fragment = -1;
         var sheet = -1;
         var map = !menu && frozen && MapState(out fragment, out sheet);
-        var roadUp = !menu && !map && frozen && StreetMapUp();
+        var roadUp = !menu && frozen && StreetMapUp();
         if (IsOpen)
         {
             var live = _mm is not null ? menu : _street ? roadUp : map;
