@@ -139,4 +139,9 @@ public class WalkMapTests : IDisposable
         Assert.All(_map.FindPath(from, to)!, p => Assert.True(p.X < 40f));
         Assert.Contains(_map.FindPath(from, to, wide: true)!, p => p.X > 60f);
     }
+
+    [Fact]
+    public void AMementosGateLineOfItsEightFieldsIsRead() =>
+        Assert.Equal(new MementosGates.Gate(20, 1, 3000, 20, 2, 0, 0, 400, 100, -50),
+            MementosGates.Parse("F020_001 3000 F020_002 0 0 400 100 -50"));
 }

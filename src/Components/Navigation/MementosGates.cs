@@ -102,9 +102,9 @@ internal static class MementosGates
     {
         var p = line.Split(' ');
         float F(int i) => float.Parse(p[i], CultureInfo.InvariantCulture);
-        // The length check runs first, so indexes 0–8 exist before parsing. Name characters 1–3
+        // The length check runs first, so indexes 0–7 exist before parsing. Name characters 1–3
         // and 5–7 hold major and minor, and character 4 is skipped.
-        return p.Length < 9 || p[0].Length != 8 || p[0][0] != 'F'
+        return p.Length < 8 || p[0].Length != 8 || p[0][0] != 'F'
             || p[2].Length != 8 || p[2][0] != 'F'
             ? null
             : new Gate(int.Parse(p[0].AsSpan(1, 3)), int.Parse(p[0].AsSpan(5, 3)),
