@@ -57,7 +57,7 @@ internal sealed class OpeningRules
     {
         // Picks the nearest eighth by dot product, and ties go to the earlier direction.
         var t = _tracks.OrderByDescending(x => Vector2.Dot(x.Dir, dir)).First();
-        return (t.Line, t.Far, t.InWay, t.Off, t.Armed);
+        return (t.Line, t.Far, t.Armed, t.Off, t.InWay);
     }
 
     internal IEnumerable<(Vector2 dir, float far)> Armed =>
