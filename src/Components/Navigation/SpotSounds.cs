@@ -313,7 +313,7 @@ internal sealed partial class SpotSounds
             var voices = _kinds[(int)_targetKind];
             // A fixed target is played in place (it does not move while
             // the hotkey is held); a Shadow is followed each tick.
-            (float X, float Y, float Z)? at = _targetKind is SpotKind.Loot or SpotKind.Npc or SpotKind.Stamp or SpotKind.StairsUp or SpotKind.StairsDown or SpotKind.WayOut or SpotKind.WayNew or SpotKind.Laser or SpotKind.LaserWall or SpotKind.Door or SpotKind.Sealed
+            (float X, float Y, float Z)? at = _targetKind is SpotKind.Loot or SpotKind.Npc or SpotKind.Action or SpotKind.Stamp or SpotKind.StairsUp or SpotKind.StairsDown or SpotKind.WayOut or SpotKind.WayNew or SpotKind.Laser or SpotKind.LaserWall or SpotKind.Door or SpotKind.Sealed
                 ? (_targetX, _targetY, _targetZ)
                 : _symbols.FindIndex(s => s.Slot == _targetKey) is var si and >= 0
                     ? (_symbols[si].X, _symbols[si].Y, _symbols[si].Z)
