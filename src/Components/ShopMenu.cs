@@ -584,7 +584,7 @@ internal class ShopMenu
 		int gun = *(ushort*)(b + 4);
 		// Bits 12 to 15 of the id must be 8; 0x8012 passes, 0x3012 is rejected.
 		if ((gun >> 12 & 15) != 8) return null;
-		return new PartRowData(gun, b[6] == 1, *(ushort*)(b + 22), *(ushort*)(b + 26), *(ushort*)(b + 28), *(ushort*)(b + 30), *(ushort*)(b + 32), *(uint*)b);
+		return new PartRowData(gun, b[6] == 2, *(ushort*)(b + 22), *(ushort*)(b + 26), *(ushort*)(b + 28), *(ushort*)(b + 30), *(ushort*)(b + 32), *(uint*)b);
 	}
 
 	// The gun's numbers after the job, against what it has now

@@ -25,6 +25,15 @@ public class ShopTests
         Assert.NotNull(Game.Said("Airsoft Shop Untouchable, Munehisa Iwai. Whaddya want? Buy Melee Weapon, 1 of 3. 12,345 yen."));
         Game.Write(w + 0x1DC, 2);
         Assert.NotNull(Game.Said("[speech] Sell, 3 of 3"));
+
+        // A custom job row of kind 2, for gun 0x8012, takes the fitted part off.
+        nint rows = Game.Alloc(36);
+        Game.Write(rows + 4, (ushort)0x8012);
+        Game.Write(rows + 6, (byte)2);
+        Game.Write(w + 0x88, rows);
+        Game.Write(w + 0x90, 1);
+        Game.Write(w + 4, (short)22);
+        Assert.NotNull(Game.Said("What job it'll be? Remove Custom Part, 1 of 1"));
     });
 
     [Fact]
