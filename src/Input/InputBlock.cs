@@ -328,8 +328,8 @@ internal static partial class InputBlock
         // each past its dead zone.
         int past = (leftTrigger > TriggerThreshold ? 1 : 0)
             | (rightTrigger > TriggerThreshold ? 2 : 0)
-            | (Math.Abs(left[0]) > LeftDeadZone || Math.Abs(left[1]) > LeftDeadZone ? 4 : 0)
-            | (Math.Abs(right[0]) > RightDeadZone || Math.Abs(right[1]) > RightDeadZone ? 8 : 0);
+            | (Math.Abs((int)left[0]) > LeftDeadZone || Math.Abs((int)left[1]) > LeftDeadZone ? 4 : 0)
+            | (Math.Abs((int)right[0]) > RightDeadZone || Math.Abs((int)right[1]) > RightDeadZone ? 8 : 0);
 
         if (PlayerMove.StickMove(left[0], left[1], ref _stickArmed[user])
             && (Volatile.Read(ref _owners) & WalkKeys) != 0)
@@ -381,7 +381,7 @@ internal static partial class InputBlock
         {
             // A taken stick stays hidden wherever it is. Otherwise it stays hidden until it is
             // back near centre on both axes.
-            if (!stickTaken && Math.Abs(right[0]) < StickCentre && Math.Abs(right[1]) < StickCentre)
+            if (!stickTaken && Math.Abs((int)right[0]) < StickCentre && Math.Abs((int)right[1]) < StickCentre)
                 _stickHidden[user] = false;
             else { right[0] = 0; right[1] = 0; }
         }

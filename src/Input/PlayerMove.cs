@@ -23,7 +23,7 @@ internal static class PlayerMove
         }
         return false;
     }
-    internal static bool StickMove(short lx, short ly, ref bool armed)
+    internal static bool StickMove(int lx, int ly, ref bool armed)
     {
         // The stick rearms only when both axes are back at rest. Between 5200 and 7849 neither
         // arming nor a move happens, so one push reports one move.
@@ -33,7 +33,7 @@ internal static class PlayerMove
         armed = false;
         return last;
     }
-    internal static bool Past(short lx, short ly) =>
+    internal static bool Past(int lx, int ly) =>
         Math.Abs(lx) > LeftDeadZone || Math.Abs(ly) > LeftDeadZone;
     internal static bool GivenBack(int dik, int[] moveDiks) =>
         dik is DikLeftShift or DikRightShift || Array.IndexOf(moveDiks, dik) >= 0;

@@ -86,6 +86,9 @@ public unsafe class InputBlockTests
             var held = new Pad(7, X, 0, 0, 0, 20000, 3000, -2000);
             Assert.Equal([DikA, DikSpace], ReadKeys(DikA, DikSpace));
             Assert.Equal(held, ReadPad(held));
+            // Both sticks pushed fully left and down read the lowest axis value, and pass as they are.
+            var corner = new Pad(8, 0, 0, 0, short.MinValue, short.MinValue, short.MinValue, short.MinValue);
+            Assert.Equal(corner, ReadPad(corner));
 
             ModStart.Spoken();
             Keyboard.Press("F1");
