@@ -154,7 +154,7 @@ internal static class ConfidantAbility
         if (!Utils.TryReadRaw(at, &address, 8) ||
             address < 0x10000 ||
             !Utils.TryReadRaw(address + 16, &offset, 4) ||
-            !Utils.TryReadRaw(address + (nint)offset + 8, &number, 4)) return false;
+            !Utils.TryReadRaw(address + 16 + (nint)offset + 8, &number, 4)) return false;
 
         data = address + 16 + (nint)offset;
         count = number;
