@@ -3,7 +3,7 @@ using p5r.accessibility.Components;
 using p5r.accessibility.Tests.Support;
 using Xunit;
 
-namespace p5r.accessibility.Tests.Daily2;
+namespace p5r.accessibility.Tests.Daily;
 
 /// <summary>The minigames: fishing, the retro games, Tycoon and the crossword, laid out with each
 /// reader's own task, offsets and states; the tones are measured as the winmm stand-in wrote them.</summary>

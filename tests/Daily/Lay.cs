@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using p5r.accessibility.Native;
 using p5r.accessibility.Tests.Support;
 
-namespace p5r.accessibility.Tests.Daily2;
+namespace p5r.accessibility.Tests.Daily;
 
 /// <summary>
 /// What the tests of shops, the Den, the Velvet Room, minigames, travel menus and confidants share

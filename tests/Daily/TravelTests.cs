@@ -3,7 +3,7 @@ using p5r.accessibility.Components;
 using p5r.accessibility.Tests.Support;
 using Xunit;
 
-namespace p5r.accessibility.Tests.Daily2;
+namespace p5r.accessibility.Tests.Daily;
 
 /// <summary>The Mementos travel overview with the CityPerson hook, the confidant rank-up card and
 /// the camp's confidant list, laid out with each reader's own task, offsets and steps.</summary>

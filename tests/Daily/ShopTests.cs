@@ -1,7 +1,7 @@
 using p5r.accessibility.Tests.Support;
 using Xunit;
 
-namespace p5r.accessibility.Tests.Daily2;
+namespace p5r.accessibility.Tests.Daily;
 
 /// <summary>The shops: Iwai's and Takemi's (ShopMenu), the public shops, Jose's shop and stamps,
 /// and tool crafting, laid out with each reader's own task, offsets and states.</summary>

@@ -1,7 +1,7 @@
 using p5r.accessibility.Tests.Support;
 using Xunit;
 
-namespace p5r.accessibility.Tests.Daily2;
+namespace p5r.accessibility.Tests.Daily;
 
 /// <summary>The Velvet Room and the Personas: the Compendium among the fusion screens, the
 /// Challenge Battle selection, level-ups and the full stock, laid out with each reader's own task,
