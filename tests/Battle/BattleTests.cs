@@ -7,7 +7,7 @@ using Xunit;
 namespace p5r.accessibility.Tests.Battle;
 
 /// <summary>
-/// The battle readers (jobs.md L, #94-#105) and the developer runners (#15) in the started mod, on a battle laid out
+/// The battle readers and the developer runners in the started mod, on a battle laid out
 /// with the readers' own offsets: the "battle" task's work is the package (BattleState.PackageVtable at +0), its GUI
 /// at +0x330, the party list at +0x110 and the enemies at +0x130; the battle node's mouse work hangs at +0x50.
 /// </summary>

@@ -8,7 +8,7 @@ using Xunit;
 namespace p5r.accessibility.Tests.GameData;
 
 /// <summary>
-/// The game data extraction (jobs.md #16), in the started mod. The game folder is the host process's folder; under
+/// The game data extraction, in the started mod. The game folder is the host process's folder; under
 /// the test runner that is the dotnet folder, so the extraction body (GameDataSetup.Run) is handed the test's game
 /// folder as StartIfMissing hands it the process's.
 /// </summary>

@@ -9,7 +9,7 @@ using static p5r.accessibility.Tests.Support.MessageFile;
 namespace p5r.accessibility.Tests.TextScreens;
 
 /// <summary>
-/// Dialogue and text (jobs.md E, #29-#38) in the started mod. The dialogue reader's hooks are called as the
+/// Dialogue and text in the started mod. The dialogue reader's hooks are called as the
 /// game calls them, the other readers' screens are laid out in the blank game image, and the spoken line is
 /// checked.
 /// </summary>

@@ -8,7 +8,7 @@ using static p5r.accessibility.Tests.Support.MessageFile;
 namespace p5r.accessibility.Tests.TextScreens;
 
 /// <summary>
-/// The boot, title and system screens (jobs.md D, #17-#28) in the started mod: each screen is laid out in the
+/// The boot, title and system screens in the started mod: each screen is laid out in the
 /// blank game image under its reader's task name and offsets, and the spoken line is checked.
 /// </summary>
 public class SystemScreenTests : TextScreenTest
