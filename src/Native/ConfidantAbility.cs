@@ -65,7 +65,7 @@ internal static class ConfidantAbility
         if (slot == 0)
         {
             // The swap partner's slot stands in while this one is missing.
-            var master = Swap1(confidant);
+            var master = FixedPartner(confidant);
             // With neither this slot nor the partner's slot, the ability is not available.
             if (master == 0 || (slot = Slot(master)) == 0) return false;
         }
@@ -88,13 +88,13 @@ internal static class ConfidantAbility
 
         if (primary != 0)
         {
-            ushort swap = 0;
+            ushort mode = 0;
 
-            if (!Utils.TryReadRaw(primary + 4, &swap, 2)) return null;
+            if (!Utils.TryReadRaw(primary + 4, &mode, 2)) return null;
 
             // Bit 0 or bit 1 of the slot's mode disables entries of type bit 1.
-            if (((swap & 1) != 0 && (type & 2) != 0) ||
-                (swap & 2) != 0 && (type & 2) != 0) return false;
+            if (((mode & 1) != 0 && (type & 2) != 0) ||
+                (mode & 2) != 0 && (type & 2) != 0) return false;
         }
 
         // Overrides are 8-byte records, with the ability id at +0 and the flag at +4, read up to
@@ -192,30 +192,30 @@ internal static class ConfidantAbility
     {
         if (Slot(row) != 0) return row;
 
-        var target = Swap2(row);
+        var target = TablePartner(row);
 
         if (target != row)
         {
             if (target != 0 && Slot(target) != 0) return target;
 
-            var master = Swap1(target);
+            var master = FixedPartner(target);
 
             if (master != target && master != 0 && Slot(master) != 0) return master;
         }
 
-        target = Swap1(row);
+        target = FixedPartner(row);
 
         if (target != row)
         {
             if (target != 0 && Slot(target) != 0) return target;
 
-            var second = Swap2(target);
+            var second = TablePartner(target);
 
             if (second != target)
             {
                 if (second != 0 && Slot(second) != 0) return second;
 
-                var master = Swap1(second);
+                var master = FixedPartner(second);
 
                 if (master != second && master != 0 && Slot(master) != 0) return master;
             }
@@ -228,7 +228,7 @@ internal static class ConfidantAbility
     /// <summary>
     /// Fixed pairs in both directions, for example 3 and 23. Unlisted ids map to themselves.
     /// </summary>
-    internal static int Swap1(int id)
+    internal static int FixedPartner(int id)
     {
         return id switch
         {
@@ -262,7 +262,7 @@ internal static class ConfidantAbility
 
     // The swap table's two pairs: the first half maps to the second while
     // the pair's flag is set, the second maps back while it is clear.
-    static unsafe int Swap2(int id)
+    static unsafe int TablePartner(int id)
     {
         for (int lp = 0; lp < 2; lp++)
         {
