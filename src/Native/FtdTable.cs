@@ -11,13 +11,13 @@ internal static class FtdTable
         nint buffer = 0;
         // A buffer address below 0x10000 means the table is not loaded.
         if (!Utils.TryReadRaw(tableStatic, &buffer, 8) || buffer < 0x10000) return 0;
-        uint stride2 = 0, count = 0;
+        uint offset = 0, count = 0;
         // An offset above 4096 is taken as an unloaded or unreadable table.
-        if (!Utils.TryReadRaw(buffer + 0x10, &stride2, 4) || stride2 > 4096) return 0;
-        if (!Utils.TryReadRaw(buffer + (nint)stride2 + 8, &count, 4) || index >= count) return 0;
+        if (!Utils.TryReadRaw(buffer + 0x10, &offset, 4) || offset > 4096) return 0;
+        if (!Utils.TryReadRaw(buffer + (nint)offset + 8, &count, 4) || index >= count) return 0;
         // For offset 0x20, stride 48 and index 2, the row is at buffer + 0x20 + 16 + 96 = buffer +
         // 0x90.
-        return buffer + (nint)stride2 + 16 + (nint)(uint)((int)index * stride);
+        return buffer + (nint)offset + 16 + (nint)(uint)((int)index * stride);
     }
 
     // The address of the first row of a loaded table and the number of rows.
@@ -25,12 +25,12 @@ internal static class FtdTable
     {
         count = 0;
         nint buffer = 0;
-        uint stride2 = 0, c = 0;
+        uint offset = 0, c = 0;
         if (!Utils.TryReadRaw(tableStatic, &buffer, 8) || buffer < 0x10000) return 0;
-        if (!Utils.TryReadRaw(buffer + 0x10, &stride2, 4) || stride2 > 4096) return 0;
-        if (!Utils.TryReadRaw(buffer + (nint)stride2 + 8, &c, 4)) return 0;
+        if (!Utils.TryReadRaw(buffer + 0x10, &offset, 4) || offset > 4096) return 0;
+        if (!Utils.TryReadRaw(buffer + (nint)offset + 8, &c, 4)) return 0;
         count = c;
-        return buffer + (nint)stride2 + 16;
+        return buffer + (nint)offset + 16;
     }
 
     internal static unsafe string Text(nint tableStatic, uint index, int stride)
