@@ -49,10 +49,10 @@ internal static class TaskRegistry
     {
         var head = stackalloc byte[HeadBytes];
         var count = 0;
-        foreach (var (head1, link) in Lists)
+        foreach (var (headOffset, link) in Lists)
         {
             var node = (nint)0;
-            if (!Utils.TryReadRaw(Utils.BaseAddress + head1, &node, 8)) continue;
+            if (!Utils.TryReadRaw(Utils.BaseAddress + headOffset, &node, 8)) continue;
             for (var n = 0; node != 0 && n < MaxNodes; n++)
             {
                 // An unreadable node ends only this list. The walk moves on to the next one.
@@ -77,10 +77,10 @@ internal static class TaskRegistry
     internal static unsafe nint FindAny(string[] names, out int which)
     {
         var head = stackalloc byte[HeadBytes];
-        foreach (var (head1, link) in Lists)
+        foreach (var (headOffset, link) in Lists)
         {
             var node = (nint)0;
-            if (!Utils.TryReadRaw(Utils.BaseAddress + head1, &node, 8)) continue;
+            if (!Utils.TryReadRaw(Utils.BaseAddress + headOffset, &node, 8)) continue;
             for (var n = 0; node != 0 && n < MaxNodes; n++)
             {
                 if (!Utils.TryReadRaw(node, head, HeadBytes)) break;
