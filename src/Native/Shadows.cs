@@ -148,9 +148,9 @@ internal static class Shadows {
         if (!(context == 1 ? root == 1 : context == 2)) return null;
         if (!Utils.TryReadRaw(unchecked((nint)0x142851D48L), &encounter, 2) || encounter < 1 || encounter > 99) return null;
 
-        var work3 = Field.Work();
+        var work = Field.Work();
         uint flags = 0;
-        if (work3 == 0 || !Utils.TryReadRaw(work3 + 0x2C54, &flags, 4)) return null;
+        if (work == 0 || !Utils.TryReadRaw(work + 0x2C54, &flags, 4)) return null;
         // With bit 26 set, the typing is known without reading the focus chain, and the nature is
         // reported as 0.
         if ((flags & 0x04000000) != 0) return ((int)encounter, true, 0);
