@@ -297,22 +297,22 @@ internal static class PersonaData
         }
 
         // Reading 132 bytes covers the id word plus 32 four-byte entries, 4 + 128.
-        var entry2 = stackalloc byte[132];
+        var row = stackalloc byte[132];
         for (var cell = 0; cell < 49; cell++)
         {
-            if (!Utils.TryReadRaw(Utils.BaseAddress + 0x236B2F0 + (cell * 622), entry2, 132))
+            if (!Utils.TryReadRaw(Utils.BaseAddress + 0x236B2F0 + (cell * 622), row, 132))
             {
                 return null;
             }
 
-            if (*(ushort*)entry2 != member)
+            if (*(ushort*)row != member)
             {
                 continue;
             }
 
             for (var slot = 0; slot < MaxStock; slot++)
             {
-                var e = entry2 + 4 + (slot * 4);
+                var e = row + 4 + (slot * 4);
                 // Party learnset levels are absolute, with no base level added.
                 int lvl = *e;
                 if (e[1] == 1 && lvl > level)
