@@ -45,13 +45,13 @@ internal static unsafe class DungeonTable
 	{
 		nint t = 0, n = 0;
 		uint toStamps = 0, toRows = 0, rows = 0;
-		byte floor = 0;
+		byte stamp = 0;
 
 		// A table pointer below 0x10000 or a stamp offset above 0x1000 is rejected before it is
 		// used. Stamp entries are 16 bytes apart.
 		if (dng <= 0 || dng > 16 || !TryReadRaw(Utils.BaseAddress + StampTable, &t, 8)
 			|| t < 0x10000 || !TryReadRaw(t + 0x10, &toStamps, 4) || toStamps > 0x1000
-			|| !TryReadRaw(t + (nint)toStamps + 0x10 + dng * 16, &floor, 1))
+			|| !TryReadRaw(t + (nint)toStamps + 0x10 + dng * 16, &stamp, 1))
 		{
 			return 0;
 		}
@@ -65,13 +65,13 @@ internal static unsafe class DungeonTable
 			|| !TryReadRaw(n + (nint)toRows + 8, &rows, 4) || rows > 64)
 			return 0;
 
-		int marks = floor;
+		int marks = stamp;
 		// The first row is never counted.
 		for (int l = 1; l < (long)rows; l++)
 		{
-			byte rq = 0;
+			byte flags = 0;
 			// A row that cannot be read adds nothing.
-			if (TryReadRaw(n + (nint)toRows + 0x10 + l * RowSize + 14, &rq, 1) && (rq & 0x10) == 0)
+			if (TryReadRaw(n + (nint)toRows + 0x10 + l * RowSize + 14, &flags, 1) && (flags & 0x10) == 0)
 				marks++;
 		}
 		return marks;
@@ -106,15 +106,15 @@ internal static unsafe class DungeonTable
 			return false;
 
 		var row = Row(dng, lvl);
-		byte f24 = 0, quest = 0, rq = 0;
-		if (row == 0 || !TryReadRaw(row + 14, &f24, 1)
+		byte flags = 0, quest = 0, rq = 0;
+		if (row == 0 || !TryReadRaw(row + 14, &flags, 1)
 			|| !TryReadRaw(row + OffQuest, &quest, 1)
 			|| (quest >= 100 || quest == 0))
 			return false;
 
 		// A floor with both 0x04 and 0x20 set fails unless the swap flag is known to be off. An
 		// unknown state counts as set.
-		if ((f24 & 0x24) == 0x24 && GameFlags.IsSet(SwapFlag) != false)
+		if ((flags & 0x24) == 0x24 && GameFlags.IsSet(SwapFlag) != false)
 			return false;
 
 		// Request entries are 8 bytes apart. Only the value 3 counts as identified.
