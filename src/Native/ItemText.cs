@@ -42,17 +42,17 @@ internal static class ItemText
     {
         // The unsigned cast also rejects negative sections.
         if ((uint)section >= (uint)Sections.Length || index < 0) return null;
-        var (idTable, cnt, fn) = Sections[section];
-        ushort count = 0, id = 0;
+        var (idTable, cnt, nameSection) = Sections[section];
+        ushort count = 0, offset = 0;
         nint id2Sec = 0, strSec = 0;
         if (!Utils.TryReadRaw(Utils.BaseAddress + cnt, &count, 2) || index >= count) return null;
         // Pointer slots hold the table bases; both must look like real pointers.
         if (!Utils.TryReadRaw(Utils.BaseAddress + idTable, &id2Sec, 8) || id2Sec < 0x10000) return null;
-        if (!Utils.TryReadRaw(Utils.BaseAddress + fn, &strSec, 8) || strSec < 0x10000) return null;
+        if (!Utils.TryReadRaw(Utils.BaseAddress + nameSection, &strSec, 8) || strSec < 0x10000) return null;
         // The id table holds 2-byte offsets into the string section. The name is decoded from the
         // string section base plus that offset, up to 64 bytes.
-        if (!Utils.TryReadRaw(id2Sec + index * 2, &id, 2)) return null;
-        return Decode(strSec + id, 64);
+        if (!Utils.TryReadRaw(id2Sec + index * 2, &offset, 2)) return null;
+        return Decode(strSec + offset, 64);
     }
 
     private static unsafe int SectionCount(int section)
