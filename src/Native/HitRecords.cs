@@ -82,8 +82,8 @@ internal static partial class HitRecords
         uint count = 0;
         if (WORK == 0 || !Utils.TryReadRaw(WORK + OffMap, &map, 8) || map == 0 ||
             !Utils.TryReadRaw(map, &tag, 8) || (int)(tag >> 58) != KindMap) return texts;
-        (int list16Slot, int fixedSlot) = Lists[1];
-        if (!Utils.TryReadRaw(map + list16Slot * 8, &list, 8) ||
+        (int listSlot, int fixedSlot) = Lists[1];
+        if (!Utils.TryReadRaw(map + listSlot * 8, &list, 8) ||
             !Utils.TryReadRaw(map + fixedSlot * 8, &fixedText, 8) || list == 0 || fixedText == 0 ||
             !Utils.TryReadRaw(list, &count, 4)) return texts;
 
