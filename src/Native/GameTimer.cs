@@ -19,6 +19,6 @@ internal static class GameTimer
 
     // Whole minutes read as minutes alone. Anything else reads as its minutes and its seconds.
     internal static string Words(int seconds) => seconds / 60 is var m && seconds % 60 is var s
-        ? m == 0 ? wk(s, "second") : s == 0 ? wk(m, "minute") : wk(m, "minute") + " " + wk(s, "second") : "";
-    internal static string wk(int n, string unit) => $"{n} {unit}{(n == 1 ? "" : "s")}";
+        ? m == 0 ? Units(s, "second") : s == 0 ? Units(m, "minute") : Units(m, "minute") + " " + Units(s, "second") : "";
+    internal static string Units(int n, string unit) => $"{n} {unit}{(n == 1 ? "" : "s")}";
 }
