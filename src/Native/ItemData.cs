@@ -44,7 +44,7 @@ internal static class ItemData
     /// Owned counts, one byte per item, by type: Melee 0x400, Armor 0x400,
     /// Accessory 0x200, Consumable 0x400, Key items 0x100, Valuables 0x400,
     /// unknown 0x400, Outfit 0x200, Firearms 0x400.
-    private static readonly (int Slot, int Width)[] Owned_ =
+    private static readonly (int Slot, int Width)[] OwnedCounts =
     [
         (0x02853784, 1024),
         (0x02853B84, 1024),
@@ -247,8 +247,8 @@ internal static class ItemData
         byte o = 0;
         // The width bounds the index. Accessory index 0x250 (592) is at least 512, so it returns
         // -1.
-        return type >= Owned_.Length || index >= Owned_[type].Width ||
-            !Utils.TryReadRaw(Utils.BaseAddress + Owned_[type].Slot + index, &o, 1) ? -1 : o;
+        return type >= OwnedCounts.Length || index >= OwnedCounts[type].Width ||
+            !Utils.TryReadRaw(Utils.BaseAddress + OwnedCounts[type].Slot + index, &o, 1) ? -1 : o;
     }
     // ---- world ids (p5_allitemdata.json §3) ---------------------------------
 
