@@ -632,7 +632,7 @@ internal static class Field
             bool inBattle = BattleState.InBattle;
             // The value is 1 when the player can act and 0 otherwise. It is stored in _couldMove,
             // which starts at -1.
-            int pizza = Utils.GameHasFocus() && !inBattle && PlayerHasControl() ? 1 : 0;
+            int canMove = Utils.GameHasFocus() && !inBattle && PlayerHasControl() ? 1 : 0;
             // Seen the whole stretch: a battle during the hold discards it.
             if (inBattle)
             {
@@ -642,12 +642,12 @@ internal static class Field
             }
             // Exchange returns the previous value, so NoteHold runs only on a change. Because
             // _couldMove starts at -1, the first call always counts as one.
-            if (Interlocked.Exchange(ref _couldMove, pizza) != pizza)
+            if (Interlocked.Exchange(ref _couldMove, canMove) != canMove)
             {
-                Utils.LogDebug(pizza == 1 ? "[Field] Joker can move: sounds on" : "[Field] Joker held (menu, talk, scene, battle or load): sounds off");
-                NoteHold(pizza == 1);
+                Utils.LogDebug(canMove == 1 ? "[Field] Joker can move: sounds on" : "[Field] Joker held (menu, talk, scene, battle or load): sounds off");
+                NoteHold(canMove == 1);
             }
-            return pizza == 1;
+            return canMove == 1;
         }
 
         // The held move a hold's release judged: moves below the threshold never land here.
