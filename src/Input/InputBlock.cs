@@ -208,7 +208,7 @@ internal static partial class InputBlock
     static unsafe void FilterKeyboard(byte* data)
     {
         ulong* keys = (ulong*)data;
-        bool something = false;
+        bool used = false;
         // This check must run before the loop below overwrites _lastKeyWords, since it compares
         // this read with the previous one.
         if ((Volatile.Read(ref _owners) & WalkKeys) != 0 && _moveDiks is { } walk
@@ -220,10 +220,10 @@ internal static partial class InputBlock
             // eight keys a word: 32 words × 8 = 256 keys.
             ulong now = keys[word] & KeyBits;
             // Only a bit that was not set last read counts as use. A key held down does not.
-            if ((now & ~_lastKeyWords[word]) != 0) something = true;
+            if ((now & ~_lastKeyWords[word]) != 0) used = true;
             _lastKeyWords[word] = now;
         }
-        if (something) Volatile.Write(ref _keysUsedAt, Environment.TickCount64);
+        if (used) Volatile.Write(ref _keysUsedAt, Environment.TickCount64);
         if (_blocking)
         {
             // Every pressed key is remembered as hidden, so it stays hidden after the clear lifts
