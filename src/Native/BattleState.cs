@@ -603,9 +603,9 @@ internal static class BattleState
         // Dat+32 instead. For example, id 20 and element 3 give 223, which is bit 31 of word 6.
         // The affinity is then bits 8 to 12 of the persona's 20-entry row, and it stays null until
         // that bit is set.
-        int meeting = (enemy.Id == 464 ? p : enemy.Id) * PhaseGuard + element, bitset = 0;
+        int bit = (enemy.Id == 464 ? p : enemy.Id) * PhaseGuard + element, bitset = 0;
         ushort affinities = 0;
-        return Utils.TryReadRaw(Discovered + (meeting >> 5) * 4, &bitset, 4) && (bitset >> (meeting & 31) & 1) != 0 &&
+        return Utils.TryReadRaw(Discovered + (bit >> 5) * 4, &bitset, 4) && (bitset >> (bit & 31) & 1) != 0 &&
             Utils.TryReadRaw(EnemyAffinities + (p * PhaseListToTarget + element) * 2, &affinities, 2)
             ? affinities >> 8 & 31 : null;
     }
