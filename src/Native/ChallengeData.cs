@@ -112,11 +112,11 @@ internal static unsafe class ChallengeData
     internal static (int Actions, uint Reward)? ActionGoal(int id)
     {
         nint record = Record(id);
-        uint undo = 0, got = 0;
+        uint actions = 0, got = 0;
         // Counts outside 1–999 mean there is no goal.
-        return record != 0 && Utils.TryReadRaw(record + 0xC, &undo, 4) && Utils.TryReadRaw(record + 0x10, &got, 4)
-               && undo is > 0 and < 1000
-            ? ((int)undo, got) : null;
+        return record != 0 && Utils.TryReadRaw(record + 0xC, &actions, 4) && Utils.TryReadRaw(record + 0x10, &got, 4)
+               && actions is > 0 and < 1000
+            ? ((int)actions, got) : null;
     }
 
     /// <summary>The bonus list: up to six conditions, each with its multiplier.</summary>
