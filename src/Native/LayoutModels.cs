@@ -38,10 +38,10 @@ internal static unsafe class LayoutModels
     /// <summary>Whether the frame built this model's own collision. Null when the field can't be read.</summary>
     internal static bool? CollisionBuilt(nint model)
     {
-        nint based = 0;
-        if (!Utils.TryReadRaw(model + OffCollision, &based, 8)) return null;
+        nint collision = 0;
+        if (!Utils.TryReadRaw(model + OffCollision, &collision, 8)) return null;
         // The unsigned cast makes any nonzero pointer, high bit set or not, count as built.
-        return (nuint)based > 0;
+        return (nuint)collision > 0;
     }
 
     /// <summary>Reads the place triple of the model's first nodes into the array; returns how many were read.</summary>
