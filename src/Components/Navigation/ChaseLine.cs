@@ -52,16 +52,16 @@ internal sealed class ChaseLine
             // move, the actor stays marked and is announced once he can.
             if (!_running.Contains(actorId) || actor.PathNode != actor.StopNode || !Field.JokerCanMove()) continue;
             _running.Remove(actorId);
-            if (!Field.TryGetDungeonPosition(out var joker, out var rise, out var joker2)) continue;
+            if (!Field.TryGetDungeonPosition(out var jokerX, out var rise, out var jokerZ)) continue;
             // This is horizontal distance only, in world units over 100: 426 is spoken as 4.3
             // meters and 1260 as 13.
-            float steps = MathF.Sqrt((at.Item1 - joker) * (at.Item1 - joker) + (at.Item3 - joker2) * (at.Item3 - joker2)) / 100;
+            float steps = MathF.Sqrt((at.Item1 - jokerX) * (at.Item1 - jokerX) + (at.Item3 - jokerZ) * (at.Item3 - jokerZ)) / 100;
             var heard = $"{(steps < 10 ? $"{steps:F1}" : $"{steps:F0}")} meters";
             float vertical = at.Item2 - rise;
             // More than 150 units up or down is spoken as above or below. Anything closer says
             // nothing about height.
             var level = vertical > HeightStep ? ", above" : vertical < -HeightStep ? ", below" : "";
-            var line = $"{name}, {Compass.Toward(at.Item1 - joker, at.Item3 - joker2)}, {heard}{level}.";
+            var line = $"{name}, {Compass.Toward(at.Item1 - jokerX, at.Item3 - jokerZ)}, {heard}{level}.";
             Speech.SayEventAsync(line);
             Utils.Log($"[Chase] {name} stopped at node {actor.StopNode} ({at.Item1:F0}, {at.Item2:F0}, {at.Item3:F0}): {line}");
         }
