@@ -12,10 +12,10 @@ internal partial class FieldNavigator
     private static void Rebuild(IFlowCaller f, Here h, bool force = false)
     {
         (int Major, int Minor, int Div) here = (h.Major, h.Minor, h.Div);
-        Field.TryGetFieldEvent(out var fec1, out var fec2);
+        Field.TryGetFieldEvent(out var eventMajor, out var eventMinor);
         // A field event starting or ending in the same place counts as a new area, because it
         // brings its own spots and NPCs.
-        bool areaChanged = here != _loaded || (fec1, fec2) != _loadedEvent;
+        bool areaChanged = here != _loaded || (eventMajor, eventMinor) != _loadedEvent;
         long now = Environment.TickCount64;
         if (!areaChanged && !Field.IsMetaverse(h.Major) && now - _livePromptsAt >= 500)
         {
@@ -35,17 +35,17 @@ internal partial class FieldNavigator
 
             // A running field event brings its own prompts as spots, and its NPC placements
             // replace the area's own for the same slot.
-            if (fec1 > 0)
+            if (eventMajor > 0)
             {
-                var (spots, npcs) = FieldTargets.LoadFieldEvent(fec1, fec2, h.Div, _targets);
+                var (spots, npcs) = FieldTargets.LoadFieldEvent(eventMajor, eventMinor, h.Div, _targets);
                 _targets.AddRange(spots);
                 // The event's placements come first, and an area placement is kept only if no
                 // event placement has the same Item1.
                 _npcSpots = npcs.Concat(_npcSpots.Where(n => npcs.All(e => e.Item1 != n.Item1))).ToList();
-                Utils.Log($"[Nav] field event {fec1}_{fec2}: {spots.Count} spots + {npcs.Count} NPC placements of its own");
+                Utils.Log($"[Nav] field event {eventMajor}_{eventMinor}: {spots.Count} spots + {npcs.Count} NPC placements of its own");
             }
             _loaded = here;
-            _loadedEvent = (fec1, fec2);
+            _loadedEvent = (eventMajor, eventMinor);
             ResolveGrapples(h);
             // Cached flag values belong to the old area and must not leak into the new one's
             // lists.

@@ -76,7 +76,7 @@ internal static class FieldTargets
     /// <summary>A field event's own spots and NPC placements: none. GameDataFiles extracts the
     /// event's files (FIELD/KF_EVENT/DATA/*.FBN, HIT/*.HTB), but src names none of their blocks or records.</summary>
     internal static (List<FieldTarget> Spots, List<(int Model, float X, float Y, float Z)> FieldEvent) LoadFieldEvent(
-        int generation, int worldId, int div, IReadOnlyList<FieldTarget> targets) => ([], []);
+        int eventMajor, int eventMinor, int div, IReadOnlyList<FieldTarget> targets) => ([], []);
 
     /// <summary>Whether a flag slot names a flag: zero and <see cref="HitRecords.NoFlag"/> do not.</summary>
     internal static bool IsUsed(uint flag) => flag != 0 && flag != HitRecords.NoFlag;
