@@ -449,12 +449,12 @@ internal sealed partial class SpotSounds
             var d = MathF.Sqrt((at.X - px) * (at.X - px) + (at.Y - pz) * (at.Y - pz));
             // Trap cameras play with the wall voice, and the other cameras play with the
             // way-through voice.
-            bool gun = cam.Kind == Cameras.Kind.Trap;
+            bool trap = cam.Kind == Cameras.Kind.Trap;
             if (d > HazardRange) continue;
             // Camera keys are the row plus 2000. They share the Follow voices and the shown cache
             // with the beam rows, so the two key ranges must not overlap.
-            if (!Shown(gun ? SpotKind.LaserWall : SpotKind.Laser, 2000 + cam.Row, at.X, cam.Y, at.Y, major, minor, div)) continue;
-            near.Add((gun, 2000 + cam.Row, at.X, cam.Y, at.Y, d));
+            if (!Shown(trap ? SpotKind.LaserWall : SpotKind.Laser, 2000 + cam.Row, at.X, cam.Y, at.Y, major, minor, div)) continue;
+            near.Add((trap, 2000 + cam.Row, at.X, cam.Y, at.Y, d));
         }
         foreach (var (row, b) in _lasers)
         {
@@ -556,17 +556,17 @@ internal sealed partial class SpotSounds
     /// PeopleEveryMs.</summary>
     private List<(int Key, float X, float Y, float Z)> People(int major, int minor, int div)
     {
-        Field.TryGetFieldEvent(out int generation, out int worldId);
-        if (_peopleField != (major, minor, div, generation, worldId))
+        Field.TryGetFieldEvent(out int eventMajor, out int eventMinor);
+        if (_peopleField != (major, minor, div, eventMajor, eventMinor))
         {
             _placements.Clear();
-            // Event placements are loaded only when there is a field event generation.
-            if (generation > 0)
-                foreach (var (key, x, y, z) in FieldTargets.LoadFieldEvent(generation, worldId, div, Array.Empty<FieldTarget>()).FieldEvent)
+            // Event placements are loaded only when there is a field event major.
+            if (eventMajor > 0)
+                foreach (var (key, x, y, z) in FieldTargets.LoadFieldEvent(eventMajor, eventMinor, div, Array.Empty<FieldTarget>()).FieldEvent)
                     _placements.TryAdd(key, (x, y, z));
             foreach (var (key, x, y, z) in FieldTargets.LoadNpcs(major, minor, div))
                 _placements.TryAdd(key, (x, y, z));   // the event's own words win
-            _peopleField = (major, minor, div, generation, worldId);
+            _peopleField = (major, minor, div, eventMajor, eventMinor);
             _nameListed.Clear();
             // Zero forces the live NPCs to be read at once on the new field.
             _peopleAt = 0;
@@ -739,20 +739,20 @@ internal sealed partial class SpotSounds
         // Everything in reach was just played: say nothing rather than
         // repeat one.
         if (pick < 0) return true;
-        var (kind2, key, x, y, z, _) = spots[pick];
-        var voices2 = _kinds[(int)kind2];
+        var (pickedKind, key, x, y, z, _) = spots[pick];
+        var pickedVoices = _kinds[(int)pickedKind];
         // An empty slot first, then the one that ends soonest.
-        int slot = Array.IndexOf(voices2.Keys, -1);
+        int slot = Array.IndexOf(pickedVoices.Keys, -1);
         // With no free slot, the voice ending soonest is taken over.
-        if (slot < 0) slot = Array.IndexOf(voices2.EndsAt, voices2.EndsAt.Min());
+        if (slot < 0) slot = Array.IndexOf(pickedVoices.EndsAt, pickedVoices.EndsAt.Min());
         // The slot is held for one play plus 50 ms.
-        voices2.Keys[slot] = key; voices2.EndsAt[slot] = now + voices2.Length + 50;
-        var voice = voices2.Eye[slot];
+        pickedVoices.Keys[slot] = key; pickedVoices.EndsAt[slot] = now + pickedVoices.Length + 50;
+        var voice = pickedVoices.Eye[slot];
         // A turn plays the sound once, with no repeat of its own.
         voice.GapFrames = NoRepeat;
-        Place(voice, x - px, y - py, z - pz, voices2);
+        Place(voice, x - px, y - py, z - pz, pickedVoices);
         voice.Playing = true; voice.Restart(0);
-        _lastTurn = (kind2, key);
+        _lastTurn = (pickedKind, key);
         _lastPlayed[_lastTurn] = now;
         // Trimmed only when it passes 64 entries, and then only the entries older than the repeat
         // time.
