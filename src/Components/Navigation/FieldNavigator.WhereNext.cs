@@ -273,15 +273,15 @@ internal partial class FieldNavigator
             // One door away is the plain case and is not said.
             if (way.Hops > 1) parts.Add($"{way.Hops} doors away");
             // Unexplored areas, then the treasures the map shows still there
-            var map2 = PalaceMap.For(way.Major, way.Minor, 0);
-            if (map2 != null)
+            var palaceMap = PalaceMap.For(way.Major, way.Minor, 0);
+            if (palaceMap != null)
             {
-                if (map2.Areas.Any(a => PalaceMap.Fogged(a.Flag))) parts.Add("unexplored");
+                if (palaceMap.Areas.Any(a => PalaceMap.Fogged(a.Flag))) parts.Add("unexplored");
                 // Only loot and chests the map shows are counted.
                 var treasures = LootSpots.For(way.Major, way.Minor, 0)
-                    .Where(LootSpots.Available).Count(l => map2.Shows(l.X, l.Y, l.Z))
+                    .Where(LootSpots.Available).Count(l => palaceMap.Shows(l.X, l.Y, l.Z))
                     + ChestSpots.For(way.Major, way.Minor, 0)
-                        .Where(ChestSpots.Closed).Count(c => map2.Shows(c.X, c.Y, c.Z));
+                        .Where(ChestSpots.Closed).Count(c => palaceMap.Shows(c.X, c.Y, c.Z));
                 if (treasures > 0) parts.Add(treasures == 1 ? "1 treasure" : $"{treasures} treasures");
             }
             entries.Add(new(string.Join(", ", parts), false, [new(way.First.X, way.First.Y, way.First.Z)], Goal: (way.Major, way.Minor), Hops: way.Hops));
