@@ -230,7 +230,7 @@ internal sealed class MovingCollision
             }
 
             if (WalkMap.SpinTable.TryGetValue((major, minor, m.ResId), out var source) &&
-                LayoutModels.TryReadFacing(at, 0, out var facing, out var at1))
+                LayoutModels.TryReadFacing(at, 0, out var facing, out var place))
             {
                 //
                 // While the model is turning, the spin already held for this field is kept; once it
@@ -249,7 +249,7 @@ internal sealed class MovingCollision
                     spins[m.ResId] = new WalkMap.Spin(
                         float.Round(WalkMap.Turn(facing, source.Item1)),
                         source.Item2,
-                        at1);
+                        place);
                 }
 
                 // A spinning model is marked -1; its pose travels in the spin, and the key carries
@@ -262,7 +262,7 @@ internal sealed class MovingCollision
             // A rest the layout cannot show is read off its flag; a model whose flag can't be read
             // yet is left out.
             //
-            var held_a_state = false;
+            var poseFromFlag = false;
             if (anim < 0 && Rests.TryGetValue((major, minor, m.ResId), out var rest))
             {
                 // An unreadable flag drops the model this tick rather than guessing a pose.
@@ -271,20 +271,20 @@ internal sealed class MovingCollision
                     continue;
                 }
 
-                held_a_state = true;
+                poseFromFlag = true;
                 // With the flag clear, the model rests in its laid-out pose, -1.
                 anim = seen ? rest.State : -1;
             }
 
-            var nodes = anim < 0 && !held_a_state ? LayoutModels.ReadNodes(at, _nodes) : 0;
-            if (anim < 0 && !held_a_state)
+            var nodes = anim < 0 && !poseFromFlag ? LayoutModels.ReadNodes(at, _nodes) : 0;
+            if (anim < 0 && !poseFromFlag)
             {
                 anim = MovingPose.FromNodes(m.Poses, _nodes.AsSpan(0, nodes));
             }
 
             // A -1 pose only reaches the walk map if collision is built and the nodes stand as
             // laid out, or if Joker was seen on the model. Otherwise the model is left out.
-            if (anim < 0 && !held_a_state)
+            if (anim < 0 && !poseFromFlag)
             {
                 if (!_stoodOn.Contains((major, minor, m.ResId)) &&
                     LayoutModels.CollisionBuilt(at) is true &&
@@ -476,12 +476,12 @@ internal sealed class MovingCollision
             if (!m.Poses.TryGetValue(-1, out var pose) || pose.Length == 0 ||
                 DoorMatch.OpenPose(m.ResId, (pose.Min(p => p.X) + pose.Max(p => p.X)) / 2.0f,
                     (pose.Min(p => p.Z) + pose.Max(p => p.Z)) / 2.0f,
-                    m.Poses.Keys.Where(k => k >= 0).ToList(), live) is not { } open1)
+                    m.Poses.Keys.Where(k => k >= 0).ToList(), live) is not { } openPose)
             {
                 continue;
             }
 
-            open[m.ResId] = open1;
+            open[m.ResId] = openPose;
         }
 
         return open;
