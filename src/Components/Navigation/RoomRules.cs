@@ -328,13 +328,13 @@ internal static class RoomRules
     internal static string ShapeWords(Outline o)
     {
         if (o.Corridor) return CorridorWords(o);
-        string s = Shape1(o);
-        // Shape1 always ends in a period, which is cut before the levels are added: "Round room, 8
+        string s = ShapeSentence(o);
+        // ShapeSentence always ends in a period, which is cut before the levels are added: "Round room, 8
         // meters across, on two levels."
         return o.Levels >= 2 ? s[..^1] + ", on " + (o.Levels == 2 ? "two" : o.Levels.ToString()) + " levels." : s;
     }
 
-    private static string Shape1(Outline o)
+    private static string ShapeSentence(Outline o)
     {
         string measure = $"about {M(o.LengthM)} by {M(o.WidthM)} meters";
         Notch[] n = o.Notches ?? System.Array.Empty<Notch>();
@@ -449,7 +449,7 @@ internal static class RoomRules
             line += " " + char.ToUpperInvariant(things[0]) + things[1..] + ".";
         }
 
-        var out_ = ways.Where(w => !w.Inside).OrderBy(Bearing)
+        var waysOut = ways.Where(w => !w.Inside).OrderBy(Bearing)
             .Select(w => Compass.Toward(w.Dx, w.Dz)
                 + (w.What is { } what ? ", " + what : "")
                 + (full && !w.Unexplored && w.Beyond is { } b ? ", to " + b : "")
@@ -457,28 +457,28 @@ internal static class RoomRules
         // Consecutive ways said the same are folded into "3 ways east",
         // unless they name a place, which each one then still says.
         var grouped = new List<string>();
-        for (int i = 0; i < out_.Count;)
+        for (int i = 0; i < waysOut.Count;)
         {
             int j = i;
-            while (j < out_.Count && out_[j] == out_[i]) j++;
-            int comma = out_[i].IndexOf(", ", System.StringComparison.Ordinal);
+            while (j < waysOut.Count && waysOut[j] == waysOut[i]) j++;
+            int comma = waysOut[i].IndexOf(", ", System.StringComparison.Ordinal);
             // A run of two or more counts as named only when the text after the first comma starts
             // with a capital. Lowercase extras like "unexplored" still fold.
-            bool named = j - i > 1 && comma > 0 && comma + 2 < out_[i].Length && char.IsUpper(out_[i][comma + 2]);
+            bool named = j - i > 1 && comma > 0 && comma + 2 < waysOut[i].Length && char.IsUpper(waysOut[i][comma + 2]);
             if (named)
             {
                 // The first way says the name; the rest say only the direction.
-                grouped.Add(out_[i]);
-                for (int k = i + 1; k < j; k++) grouped.Add(out_[i][..comma]);
+                grouped.Add(waysOut[i]);
+                for (int k = i + 1; k < j; k++) grouped.Add(waysOut[i][..comma]);
             }
             else
             {
-                grouped.Add(j - i == 1 ? out_[i] : $"{j - i} ways {out_[i]}");
+                grouped.Add(j - i == 1 ? waysOut[i] : $"{j - i} ways {waysOut[i]}");
             }
             i = j;
         }
         // The total counts every way, not the folded groups: "3 ways out: 2 ways east; north."
-        if (out_.Count > 0) line += $" {(out_.Count == 1 ? "One way out" : $"{out_.Count} ways out")}: {string.Join("; ", grouped)}.";
+        if (waysOut.Count > 0) line += $" {(waysOut.Count == 1 ? "One way out" : $"{waysOut.Count} ways out")}: {string.Join("; ", grouped)}.";
         return line;
     }
 }
