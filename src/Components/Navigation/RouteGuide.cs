@@ -480,17 +480,17 @@ internal sealed class RouteGuide
         }
         var map = _map;
         int pc = _pc;
-        var field0 = _field;
+        var routeField = _field;
 
         // While he cannot move, the route is kept and only silenced.
         if (!Native.Field.JokerCanMove()) { Quiet(); return; }
         // Off the field the route was made for, or no position: the route is over.
         if (!Native.Field.TryGetCurrent(out int fa, out int fb, out int fc) ||
-            fa != field0.a || fb != field0.b || fc != field0.c ||
+            fa != routeField.a || fb != routeField.b || fc != routeField.c ||
             !Native.Field.TryGetPlayerPosition(pc, out float x, out float y, out float z))
             { Stop("Route ended.", byMovement: true); return; }
 
-        var here3 = new Vector3(x, y, z);
+        var here = new Vector3(x, y, z);
 
         // An in-world action (a hook drop, a fall) is playing: keep quiet until the game
         // hands control back, so no re-plan runs while he is off the walkable floor.
@@ -514,20 +514,20 @@ internal sealed class RouteGuide
 
         // A Shadow being followed has moved on and is not where the route was made: make the
         // route again, to the place it is now at.
-        if (_shadowSlot >= 0 && !FollowShadow(map, here3)) return;
+        if (_shadowSlot >= 0 && !FollowShadow(map, here)) return;
 
         // No walking line: the beacon points straight at the goal.
         if (_direct)
         {
             // While pointing straight, only the 70 cm radius and the 200 cm height gap end the
             // route. The goal's area is not used.
-            if (Flat(here3, _goal) < Arrived && MathF.Abs(here3.Y - _goal.Y) < 200f)
+            if (Flat(here, _goal) < Arrived && MathF.Abs(here.Y - _goal.Y) < 200f)
                 { EndAt(pc); return; }
             // Try the walking line again now and then.
             if (Environment.TickCount64 >= _retryAt)
             {
                 _retryAt = Environment.TickCount64 + RetryMs;
-                if (SetLine(map, here3, _goal))
+                if (SetLine(map, here, _goal))
                 {
                     _direct = false;
                     Speech.SayEventAsync($"Walking route to {_name}, {Metres(_along[^1])}.");
@@ -535,13 +535,13 @@ internal sealed class RouteGuide
                 }
             }
             // Pointing straight at the goal from where he stands now.
-            Straight(here3);
+            Straight(here);
             Native.Camera.Request();
             bool heldD = Native.Field.ThirdEyeHeld();
             // Clearing the spoken leg makes the next hold say its first leg at once.
             if (heldD != _eyeWasHeld) { _eyeWasHeld = heldD; _eyeTurn = null; }
-            if (heldD) { _beacon.Playing = _beaconMetaverse.Playing = false; EyeSound(here3); }
-            else { _eye.Playing = false; Sound(here3, _goal, Flat(here3, _goal)); }
+            if (heldD) { _beacon.Playing = _beaconMetaverse.Playing = false; EyeSound(here); }
+            else { _eye.Playing = false; Sound(here, _goal, Flat(here, _goal)); }
             return;
         }
 
@@ -552,21 +552,21 @@ internal sealed class RouteGuide
             long tn = Environment.TickCount64;
             // Checked before the 400 ms wait, so an action that lands on the goal ends the route
             // at once.
-            if (AtGoal(here3)) { _landingUntil = 0; EndAt(pc); return; }
+            if (AtGoal(here)) { _landingUntil = 0; EndAt(pc); return; }
             // After the first 400 ms, SetLine is tried every tick until LandingMs runs out: about
             // 2600 ms of tries before NoLine.
             if (tn - _landingFrom < LandingFirstMs) return;
-            if (SetLine(map, here3, _goal))
+            if (SetLine(map, here, _goal))
             {
                 _landingUntil = 0;
                 return;
             }
-            if (tn >= _landingUntil) { _landingUntil = 0; NoLine(here3); }
+            if (tn >= _landingUntil) { _landingUntil = 0; NoLine(here); }
             return;
         }
         // The leg's action has taken him to another island of the floor: land there and
         // make the line again.
-        if (_legAction != null && _legIsland >= 0 && map.IslandOf(here3) is >= 0 and var istNow
+        if (_legAction != null && _legIsland >= 0 && map.IslandOf(here) is >= 0 and var istNow
             && istNow != _legIsland)
         {
             // Only a real island counts here. A negative island value for where he stands never
@@ -577,8 +577,8 @@ internal sealed class RouteGuide
         }
 
         // Near enough to the place the route is for: the goal, or the leg's action.
-        if (_legAction == null && _zone is { HasArea: true } rz ? InZone(rz, here3)
-                                                                : Flat(here3, _line[^1]) < Arrived)
+        if (_legAction == null && _zone is { HasArea: true } rz ? InZone(rz, here)
+                                                                : Flat(here, _line[^1]) < Arrived)
         {
             // The condition above groups as (no action and a goal area) ? InZone : within Arrived
             // of the line's end, since ?: binds looser than &&. A leg with an action, or a goal
@@ -599,7 +599,7 @@ internal sealed class RouteGuide
             return;
         }
         // He has walked away since and is not near again: speak the action the next time he gets back.
-        if (_actionSaid && Flat(here3, _line[^1]) > OffRoute) _actionSaid = false;
+        if (_actionSaid && Flat(here, _line[^1]) > OffRoute) _actionSaid = false;
 
         // The nearest point on the route.
         float best = float.MaxValue, atRoute = _progress;
@@ -614,8 +614,8 @@ internal sealed class RouteGuide
             // Legs far ahead are skipped too, so a stretch further along that passes nearby
             // does not count as walked.
             if (aL > _progress + 600) continue;
-            float fr = Project(here3, _line[i], _line[i + 1]);
-            float d = Flat(here3, Vector3.Lerp(_line[i], _line[i + 1], fr));
+            float fr = Project(here, _line[i], _line[i + 1]);
+            float d = Flat(here, Vector3.Lerp(_line[i], _line[i + 1], fr));
             if (d < best) { best = d; atRoute = aL + fr * (bL - aL); }
         }
         // Far off the route: make it again.
@@ -624,11 +624,11 @@ internal sealed class RouteGuide
             // The line is made again at most once every 2.5 s. FollowShadow writes the same
             // timestamp, so a Shadow re-plan also holds this one back.
             _lastReplan = Environment.TickCount64;
-            if (SetLine(map, here3, _goal)) return;
+            if (SetLine(map, here, _goal)) return;
             // Off the walkable floor: wait to land before saying there is no route.
-            if (map.OpenAt(here3.X, here3.Y, here3.Z) == 0)
+            if (map.OpenAt(here.X, here.Y, here.Z) == 0)
                 { _landingFrom = Environment.TickCount64; _landingUntil = _landingFrom + LandingMs; return; }
-            NoLine(here3);
+            NoLine(here);
             return;
         }
         // Progress only grows. Walking back along the route never lowers it, so turns already
@@ -639,12 +639,12 @@ internal sealed class RouteGuide
         Native.Camera.Request();
         bool held = Native.Field.ThirdEyeHeld();
         if (held != _eyeWasHeld) { Utils.LogDebug($"[Route] third eye {(held ? "held" : "released")}"); _eyeWasHeld = held; _eyeTurn = null; }
-        if (held) { _beacon.Playing = _beaconMetaverse.Playing = false; EyeSound(here3); return; }
+        if (held) { _beacon.Playing = _beaconMetaverse.Playing = false; EyeSound(here); return; }
         if (_eyeOnly) { Stop(); return; }
         _eye.Playing = false;
         // Aims at the next real turn, with loudness from what is left: a 2500 cm route with 900 cm
         // walked plays as 1600 cm to go.
-        Sound(here3, _line[NextTurn()], _along[^1] - _progress);
+        Sound(here, _line[NextTurn()], _along[^1] - _progress);
     }
 
     /// <summary>Checks on a Shadow being followed; says <c>false</c> when it is no longer there.</summary>
