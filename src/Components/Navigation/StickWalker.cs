@@ -309,10 +309,10 @@ internal sealed class StickWalker
             {
                 TurnFor(hereZone, pc, from);
             }
-            else if (face is { } here3)
+            else if (face is { } facing)
             {
                 // Atan2(x, z) gives a yaw with 0 along +Z; a facing of (1, 0) turns to 90 degrees.
-                TurnTo(pc, MathF.Atan2(here3.X, here3.Z) * 180f / MathF.PI);
+                TurnTo(pc, MathF.Atan2(facing.X, facing.Z) * 180f / MathF.PI);
             }
             return Started.Here;
         }
