@@ -50,9 +50,9 @@ namespace p5r.accessibility.Components.Navigation
                 if (goals.Contains(way)) { found = way; break; }
                 // Islands reached after 12 actions are not expanded, so longer routes return null.
                 if (acts[way] >= MaxActions) continue;
-                foreach (var (from2, into, e) in links)
+                foreach (var (fromIsland, into, e) in links)
                 {
-                    if (from2 != way) continue;
+                    if (fromIsland != way) continue;
                     // The flat walk from where you landed on this island to the edge, plus the
                     // action: 300 units of walking gives 300 + 800 = 1100.
                     var c = got + Flat(at[way], e.From) + ActionCost;
@@ -107,8 +107,8 @@ namespace p5r.accessibility.Components.Navigation
             // Unlike Plan, this has no action cap, so it can hold islands that Plan finds no route
             // to.
             while (stack.TryPop(out var way))
-                foreach (var (from2, into) in links)
-                    if (from2 == way && seen.Add(into)) stack.Push(into);
+                foreach (var (fromIsland, into) in links)
+                    if (fromIsland == way && seen.Add(into)) stack.Push(into);
             return seen;
         }
 
