@@ -94,7 +94,7 @@ internal sealed class ShadowLine
         // Any failed gate forgets who was in line. When play resumes, Shadows must enter through
         // the narrow corridor and ping immediately.
         if (SoundSettings.Gain(ModSound.ShadowLine) <= 0f || ModMenu.IsOpen || Hotkeys.MapMode
-            || !Field.JokerCanMove() || !Field.TryGetCurrent(out var block, out var floor, out var block2)
+            || !Field.JokerCanMove() || !Field.TryGetCurrent(out var block, out var floor, out var div)
             || !Field.IsMetaverse(block) || !Field.TryGetPlayerPosition(FieldNavigator.PlayerHandle, out var jx, out var jy, out var jz)
             || !Shadows.TryGet(_symbols)) { _inLine.Clear(); _nextTick = 0; return; }
 
@@ -140,8 +140,8 @@ internal sealed class ShadowLine
         var (side, front) = Camera.Relative(target.Symbol.X - jx, target.Symbol.Z - jz);
         var (azimuth, elevation) = Camera.Direction(target.Symbol.X - jx, target.Symbol.Y - jy, target.Symbol.Z - jz);
         // Loudest point-blank, quietest at the very edge of range.
-        var level2 = Gain * (1f - 0.4f * near) * (0.75f + 0.25f * BeaconVoice.Front(side)) * SoundSettings.Gain(ModSound.ShadowLine);
-        _voice.Place(level2, azimuth, elevation, 1f);
+        var gain = Gain * (1f - 0.4f * near) * (0.75f + 0.25f * BeaconVoice.Front(side)) * SoundSettings.Gain(ModSound.ShadowLine);
+        _voice.Place(gain, azimuth, elevation, 1f);
         _voice.Restart(0);
         _voice.Playing = true;
         // Buffer length in milliseconds plus 100 ms of margin. For example, 48000 frames at 48000

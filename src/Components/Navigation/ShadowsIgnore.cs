@@ -42,7 +42,7 @@ internal sealed class ShadowsIgnore
     {
         // Metaverse field only.
         var enabled = ModSettings.GetBool(Key, false);
-        if (!Field.TryGetCurrent(out var block, out var floor, out var block2) || !Field.IsMetaverse(block)) return;
+        if (!Field.TryGetCurrent(out var block, out var floor, out var div) || !Field.IsMetaverse(block)) return;
         // While Joker cannot move, nothing is set or resumed. The work waits for the next tick.
         if (!Field.JokerCanMove())
         {
