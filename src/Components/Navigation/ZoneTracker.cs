@@ -158,8 +158,8 @@ internal sealed class ZoneTracker
         if (meta && !MementosFloor.IsGenerated(major, minor))
         {
             // Hand-made maps: their rooms and corridors.
-            bool safe = _rooms.Tick(map, major, minor, px, py, pz, places);
-            _corridors.Tick(map, major, minor, px, py, pz, safe);
+            bool inRoom = _rooms.Tick(map, major, minor, px, py, pz, places);
+            _corridors.Tick(map, major, minor, px, py, pz, inRoom);
         }
         else if (meta)
         {
@@ -176,7 +176,7 @@ internal sealed class ZoneTracker
 
         if (meta && outdoorName == "") { CurrentLabel = areaName; if (outdoorNear > IndoorRoomsM2) _spoken = _candidate = ""; return; }
 
-        string? name2 = outdoorName;
+        string? label = outdoorName;
         if (outdoorName == "")
         {
             // Until the navigator has all the places of this field, say nothing.
@@ -188,24 +188,24 @@ internal sealed class ZoneTracker
 
             // Indoors, a street map smaller than a room is the place itself.
             if (sm != null && !outdoors && sm.AreaM2 < RoomM2)
-                name2 = FieldNames.Of(major, minor, div);
+                label = FieldNames.Of(major, minor, div);
             else
-                name2 = sm != null ? map.RegionAt(sm, here)?.Name : null;
+                label = sm != null ? map.RegionAt(sm, here)?.Name : null;
         }
-        CurrentLabel = name2 ?? "";
+        CurrentLabel = label ?? "";
         // Street names can be switched off, and keep quiet while guiding.
         if (!StreetNamesOn || FieldNavigator.Guiding) { _candidate = ""; return; }
 
         // An empty name, or the one last said, is never said.
-        if (name2 is null || name2 == "" || name2 == _spoken) { _candidate = ""; return; }
+        if (label is null || label == "" || label == _spoken) { _candidate = ""; return; }
 
         // A new name must be seen on two ticks in a row before it is said, so passing over a
         // boundary for a moment stays quiet.
-        if (name2 != _candidate) { _candidate = name2; return; }
+        if (label != _candidate) { _candidate = label; return; }
 
-        _spoken = name2;
+        _spoken = label;
         _candidate = "";
-        Speech.SayEventAsync(name2 + ".");
+        Speech.SayEventAsync(label + ".");
     }
 
     /// <summary>
@@ -330,19 +330,19 @@ internal sealed class ZoneTracker
         PalaceMap.Area? area = pm.AreaAt(x, y, z);
         // "No area" gets its own key, apart from the not-yet-known MaxValue, so walking out of
         // every area also settles.
-        ulong key2 = area == null ? ulong.MaxValue - 1 : Key(area);
-        if (key2 != _area)
+        ulong areaKey = area == null ? ulong.MaxValue - 1 : Key(area);
+        if (areaKey != _area)
         {
-            if (key2 != _areaCandidate) { _areaCandidate = key2; _areaSince = now; }
+            if (areaKey != _areaCandidate) { _areaCandidate = areaKey; _areaSince = now; }
             else if (now - _areaSince >= SettleMs)
             {
-                _area = key2;
+                _area = areaKey;
                 // An area still fogged on the map, or revealed only a moment
                 // ago, is said to be unexplored as you enter it.
                 if (area != null && StreetNamesOn)
                 {
                     bool off = PalaceMap.Fogged(area.Flag)
-                        || (_revealedAt.TryGetValue(key2, out long at) && now - at < 5000);
+                        || (_revealedAt.TryGetValue(areaKey, out long at) && now - at < 5000);
                     if (off) Speech.SayEventAsync("Unexplored area.");
                 }
                 // Entering an area marks the hidden areas at this point as walked.
