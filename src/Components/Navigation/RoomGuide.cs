@@ -382,10 +382,10 @@ internal sealed class RoomGuide
 
         Rearm(here);
         /// The space map follows the rooms and the space the player is in.
-        var kept_ = Map;
+        var keptMap = Map;
         // Map is kept even for a space that ends the record below, such as a doorway. It is
         // replaced only when the rooms or the space change.
-        if (kept_ is null || kept_.Rooms != r || kept_.Here != now)
+        if (keptMap is null || keptMap.Rooms != r || keptMap.Here != now)
         {
             Map = new(major, minor, map, r, now);
         }
@@ -403,7 +403,7 @@ internal sealed class RoomGuide
             return false;
         }
 
-        var wayfind = !now.Corridor;
+        var inRoom = !now.Corridor;
 
         var corridor = CorridorGuide.Stairs;
         var stairs = corridor!.Major == major && corridor.Minor == minor
@@ -423,7 +423,7 @@ internal sealed class RoomGuide
         }
         if (now.Id == _room)
         {
-            return wayfind;
+            return inRoom;
         }
 
         // A new room is taken only when the same space is found on two ticks in a row. The first
@@ -432,7 +432,7 @@ internal sealed class RoomGuide
         if (now.Id != _candidate)
         {
             _candidate = now.Id;
-            return wayfind;
+            return inRoom;
         }
 
         // The room becomes current before the checks below. A room entered while speech is off, or
@@ -442,7 +442,7 @@ internal sealed class RoomGuide
 
         if (!Enabled || FieldNavigator.Guiding || FieldNavigator.AutoWalking || _said.ContainsKey(now.Id))
         {
-            return wayfind;
+            return inRoom;
         }
 
         _said[now.Id] = now;
@@ -455,12 +455,12 @@ internal sealed class RoomGuide
         /// A bare corridor line is not spoken.
         if (line == "Corridor.")
         {
-            return wayfind;
+            return inRoom;
         }
 
         Speech.SayEventAsync(line);
         Utils.LogDebug($"[Rooms] {field} {(now.Passage ? "passage" : now.Corridor ? "corridor" : "room")} {now.Id} ({now.AreaM2:F0} m2, peak {now.PeakCm:F0}, levels {now.Levels}): {line}");
-        return wayfind;
+        return inRoom;
     }
 
     /// <summary>Forget a room once the player has walked <see cref="RearmCm"/> clear
