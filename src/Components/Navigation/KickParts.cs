@@ -18,7 +18,7 @@ internal static class KickParts
     /// </summary>
     internal static List<Part> Parse(IEnumerable<string> lines)
     {
-        var out_ = new List<Part>();
+        var parts = new List<Part>();
         foreach (var line in lines)
         {
             if (line.StartsWith('#')) continue;
@@ -28,9 +28,9 @@ internal static class KickParts
             if (f.Length >= 5
                 && int.TryParse(f[1], out var h) && int.TryParse(f[2], out var r)
                 && int.TryParse(f[3], out var a) && int.TryParse(f[4], out var b))
-                out_.Add(new Part(f[0], h, r, a, b));
+                parts.Add(new Part(f[0], h, r, a, b));
         }
-        return out_;
+        return parts;
     }
 
     /// <summary>The parts whose stem belongs to the given field.</summary>

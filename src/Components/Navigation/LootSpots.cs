@@ -76,17 +76,17 @@ internal static class LootSpots
         var fbn = Path.Combine(placed, "DATA", $"{stem}_{div:D2}.FBN");
         if (!File.Exists(htb) || !File.Exists(obl) || !File.Exists(fbn)) return [];
 
-        var obl_ = File.ReadAllBytes(obl);
+        var oblBytes = File.ReadAllBytes(obl);
         var taken = new Dictionary<uint, int>();
         // The count is big-endian at 0x48, and records of 12 bytes start at 0x50. The loop also
         // stops at the end of the file, whatever the count says.
-        var count = obl_.Length >= 0x4C ? BinaryPrimitives.ReadInt32BigEndian(obl_.AsSpan(0x48)) : 0;
-        for (var i = 0; i < count && 0x50 + (i + 1) * 12 <= obl_.Length; i++)
+        var count = oblBytes.Length >= 0x4C ? BinaryPrimitives.ReadInt32BigEndian(oblBytes.AsSpan(0x48)) : 0;
+        for (var i = 0; i < count && 0x50 + (i + 1) * 12 <= oblBytes.Length; i++)
         {
             var rec = 0x50 + i * 12;
             // Maps the word at rec+4 to the object id at rec. TryAdd keeps the first record for a
             // repeated word.
-            taken.TryAdd(BinaryPrimitives.ReadUInt32BigEndian(obl_.AsSpan(rec + 4)), (int)BinaryPrimitives.ReadUInt16BigEndian(obl_.AsSpan(rec)));
+            taken.TryAdd(BinaryPrimitives.ReadUInt32BigEndian(oblBytes.AsSpan(rec + 4)), (int)BinaryPrimitives.ReadUInt16BigEndian(oblBytes.AsSpan(rec)));
         }
         var objects = new Dictionary<int, (float, float, float)>();
         // Position is big-endian floats at 8, 12 and 16, and the id is at 40; the first entry for
