@@ -47,7 +47,7 @@ internal sealed partial class WalkMap
                 else linked.Remove(a.region.Id);
             }
         }
-        var espaces = streets.GroupBy(GroupOf)
+        var streetGroups = streets.GroupBy(GroupOf)
             .Select(g => new
             {
                 Id = g.Key, Members = g.ToList(), Area = g.Sum(r => r.AreaM2),
@@ -57,12 +57,12 @@ internal sealed partial class WalkMap
             }).ToList();
         // This is the biggest street of the whole area, not of a level, so at most one street gets
         // the place name.
-        var mainHere = espaces.Count > 0 ? espaces.MaxBy(g => g.Area)!.Id : -1;
+        var mainHere = streetGroups.Count > 0 ? streetGroups.MaxBy(g => g.Area)!.Id : -1;
         // Streets are split into levels by rounding centre height to a multiple of 250. A centre
         // at Y=130 falls in band 1, and one at Y=120 falls in band 0.
-        foreach (var levelBand in espaces.GroupBy(g => (int)MathF.Round(g.Centre.Y / 250f)))
+        foreach (var levelBand in streetGroups.GroupBy(g => (int)MathF.Round(g.Centre.Y / 250f)))
         {
-            var espace = levelBand.MaxBy(g => g.Area)!;
+            var biggest = levelBand.MaxBy(g => g.Area)!;
             var names = new Dictionary<int, string>();
             var taken = new HashSet<string>();
             foreach (var g in levelBand.OrderByDescending(g => g.Area))
@@ -76,7 +76,7 @@ internal sealed partial class WalkMap
                     // go to the nearest one horizontally.
                     var named = landmarks.Where(l => NearCells(l.Position, cells, 2.5f)).OrderBy(l => l.Rank).ThenBy(l => cells.Min(c => Flat(c, l.Position))).Select(l => l.Name).FirstOrDefault();
                     if (named != null) { taken.Add(named); names[g.Id] = ShortName(named) + " " + (outdoors ? (g.Width < 2.2f ? "lane" : "street") : kind); }
-                    else names[g.Id] = g == espace ? "main " + kind : Wind(g.Centre.X - map.Centre.X, g.Centre.Z - map.Centre.Z) + " " + kind;
+                    else names[g.Id] = g == biggest ? "main " + kind : Wind(g.Centre.X - map.Centre.X, g.Centre.Z - map.Centre.Z) + " " + kind;
                 }
             }
             foreach (var clash in levelBand.GroupBy(g => names[g.Id]).Where(c => c.Count() > 1))
