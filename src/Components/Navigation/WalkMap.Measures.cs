@@ -29,10 +29,10 @@ internal sealed partial class WalkMap
         foreach (var (r, c) in nb) has[(r - minRow) * cols + (c - minCol)] = true;
         // Containment: the room's cells on their own grid with a one-cell border; flooding the
         // outside from a corner leaves the room's floor together with whatever it encloses.
-        var bio = new bool[rows * cols];
+        var outside = new bool[rows * cols];
         var st = new Stack<int>();
         // Index 0 is a border corner, so the flood always starts outside the room.
-        bio[0] = true; st.Push(0);
+        outside[0] = true; st.Push(0);
         while (st.TryPop(out int i))
         {
             int x = i % cols, y = i / cols;
@@ -41,12 +41,12 @@ internal sealed partial class WalkMap
                 int nx = x + dx, ny = y + dy;
                 if (nx < 0 || ny < 0 || nx >= cols || ny >= rows) continue;
                 int n = ny * cols + nx;
-                if (!has[n] && !bio[n]) { bio[n] = true; st.Push(n); }
+                if (!has[n] && !outside[n]) { outside[n] = true; st.Push(n); }
             }
         }
         var filled = new List<(float X, float Z)>();
         for (int i = 0; i < has.Length; i++)
-            if (!bio[i]) filled.Add((_x0 + (i % cols + minCol + 0.5f) * _cell,
+            if (!outside[i]) filled.Add((_x0 + (i % cols + minCol + 0.5f) * _cell,
                 _z0 + (i / cols + minRow + 0.5f) * _cell));
         float cx = filled.Average(f => f.X), cz = filled.Average(f => f.Z);
         room.Centre = new Vector3(cx, room.FloorY, cz);
@@ -94,11 +94,11 @@ internal sealed partial class WalkMap
         var radii = new List<float>();
         for (int i = 0; i < has.Length; i++)
         {
-            if (bio[i]) continue;
+            if (outside[i]) continue;
             int x = i % cols, y = i / cols;
             // Every cell still unflooded lies inside the one-cell border, because the whole border
             // is outside and is always flooded, so these four neighbours never fall off the grid.
-            if (bio[y * cols + x - 1] || bio[y * cols + x + 1] || bio[(y - 1) * cols + x] || bio[(y + 1) * cols + x])
+            if (outside[y * cols + x - 1] || outside[y * cols + x + 1] || outside[(y - 1) * cols + x] || outside[(y + 1) * cols + x])
             {
                 float ex = _x0 + (x + minCol + 0.5f) * _cell - cx, ez = _z0 + (y + minRow + 0.5f) * _cell - cz;
                 radii.Add(MathF.Sqrt(ex * ex + ez * ez));
