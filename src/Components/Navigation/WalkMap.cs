@@ -244,14 +244,14 @@ internal sealed partial class WalkMap {
                             ? AllDoorsPose
                             : d.Poses.Keys.Where(k => k >= 0).Min());
 
-                var man = MovingTris(doorsHere, doors, null, minX, maxX, minZ, maxZ, out var dnotes);
-                if (man.Count > 0)
+                var doorTris = MovingTris(doorsHere, doors, null, minX, maxX, minZ, maxZ, out var doorNotes);
+                if (doorTris.Count > 0)
                 {
-                    tris = tris.Concat(man).ToArray();
+                    tris = tris.Concat(doorTris).ToArray();
                     count = tris.Length / 3;
                 }
 
-                if (dnotes != "") notes = notes + (notes != "" ? "; " : "") + "doors open: " + dnotes;
+                if (doorNotes != "") notes = notes + (notes != "" ? "; " : "") + "doors open: " + doorNotes;
             }
         }
 
