@@ -209,7 +209,7 @@ internal sealed class MapDrawing
         var first = y * Width + x;
         pixels.Add(first);
         queue.Enqueue(first);
-        long total = 0, totalY = 0;
+        long totalX = 0, totalY = 0;
         int minX = x, maxX = x, minY = y, maxY = y;
         bool capped = false;
 
@@ -218,7 +218,7 @@ internal sealed class MapDrawing
         {
             var p = queue.Dequeue();
             int px = p % Width, py = p / Width;
-            total += px; totalY += py; minX = Math.Min(minX, px); maxX = Math.Max(maxX, px);
+            totalX += px; totalY += py; minX = Math.Min(minX, px); maxX = Math.Max(maxX, px);
             minY = Math.Min(minY, py); maxY = Math.Max(maxY, py);
             for (int d = 0; d < 4; d++)
             {
@@ -278,9 +278,9 @@ internal sealed class MapDrawing
                 doors.Add(new((float)dx / n + 0.5f, (float)dy / n + 0.5f, ex / len, ey / len, n));
         }
         // At least the starting pixel is always in, so this is never zero.
-        var total_pixels = pixels.Count;
-        return new(total_pixels, minX, minY, maxX, maxY,
-            (float)total / total_pixels + 0.5f, (float)totalY / total_pixels + 0.5f, doors,
+        var count = pixels.Count;
+        return new(count, minX, minY, maxX, maxY,
+            (float)totalX / count + 0.5f, (float)totalY / count + 0.5f, doors,
             capped);
     }
 
