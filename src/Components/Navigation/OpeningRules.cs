@@ -126,10 +126,10 @@ internal sealed class OpeningRules
         // The narrowest of the four opposite-ray sums is the tightest span around him. On foot a
         // 400 cm corridor gives a block of 400 cm, 100 cm is raised to 250 and 2000 is cut to 700.
         // A car at 1000 cm gets 1200.
-        var accordion = float.PositiveInfinity;
+        var narrowest = float.PositiveInfinity;
         for (var i = 0; i < 4; i++)
-            accordion = MathF.Min(accordion, d[i] + d[i + 4]);
-        var block = Math.Clamp(accordion * t.BlockSpan, t.BlockMinCm, t.BlockMaxCm);
+            narrowest = MathF.Min(narrowest, d[i] + d[i + 4]);
+        var block = Math.Clamp(narrowest * t.BlockSpan, t.BlockMinCm, t.BlockMaxCm);
 
         var was = walk.Length();
         var g = was > 1 ? walk / was : Vector2.Zero;
@@ -214,7 +214,7 @@ internal sealed class OpeningRules
                 // The way is a span of the ground over the rim, it has to be at least as wide
                 // as the player's shoulders.
                 // Past the end of the wall he stood beside: real ground there marks a way.
-                var realway = false;
+                var realGround = false;
                 if (stepping && realWay != null && track.Along >= t.RealAlongCm)
                     foreach (var beyond in Beyonds)
                     {
@@ -224,11 +224,11 @@ internal sealed class OpeningRules
                         var ahead = MathF.Min(d[i] - 10, MathF.Max(track.Line, track.Far) + beyond);
                         if (realWay(here, new Vector3(here.X + dir.X * ahead, here.Y, here.Z + dir.Y * ahead)))
                         {
-                            realway = true;
+                            realGround = true;
                             break;
                         }
                     }
-                if (track.Armed || realway)
+                if (track.Armed || realGround)
                 {
                     // Stepping keeps his step within 30 degrees of the wall line, so lateral is at
                     // least about 0.87 of the step and parallel / lateral is a unit vector along
@@ -240,7 +240,7 @@ internal sealed class OpeningRules
                     {
                         // Dedupe always holds the telling back, while Quiet holds it back only
                         // when no real ground was found.
-                        var deduped = track.Dedupe > 0 || !realway && track.Quiet > 0;
+                        var deduped = track.Dedupe > 0 || !realGround && track.Quiet > 0;
                         if (deduped)
                             NotTold.Add((dir, track.Dedupe > 0 ? "told just now by its neighbour" : $"quiet for {track.Quiet / 100:F1} m more"));
                         if (!deduped && !told.Any(o => Vector2.Dot(o, dir) > 0.5f))
