@@ -282,7 +282,7 @@ internal partial class FieldNavigator
         if (maj < 0) { if (!quiet) Speech.SayAsync("Not in a field."); return false; }
         var min  = f.FLD_GET_MINOR();
         Flow.Settle();
-        var divR = f.FLD_GET_DIV_INDEX();
+        var div = f.FLD_GET_DIV_INDEX();
         Flow.Settle();
         var pc   = f.FLD_PC_GET_RESHND(0);
         Flow.Settle();
@@ -295,7 +295,7 @@ internal partial class FieldNavigator
         Flow.Settle();
         // Caches the handle so PlayerHandle can use the direct position read next time.
         _pcHandle = pc;
-        here = new Here(maj, min, divR, pc, x, y, z);
+        here = new Here(maj, min, div, pc, x, y, z);
         return true;
     }
 
@@ -309,10 +309,10 @@ internal partial class FieldNavigator
 
         var rot = f.FLD_MODEL_GET_Y_ROTATE(here.Pc);
         Flow.Settle();
-        var campYaw = f.FLD_CAMERA_GET_YAW();
+        var camYaw = f.FLD_CAMERA_GET_YAW();
         Flow.Settle();
         Utils.Log(
-            $"[Nav] where: field {here.Major}_{here.Minor} div {here.Div} | pc {here.Pc} at ({here.X:F1}, {here.Y:F1}, {here.Z:F1}) rot {rot:F1} camYaw {campYaw:F1}");
+            $"[Nav] where: field {here.Major}_{here.Minor} div {here.Div} | pc {here.Pc} at ({here.X:F1}, {here.Y:F1}, {here.Z:F1}) rot {rot:F1} camYaw {camYaw:F1}");
         Utils.Log("[Nav] walls: " + WallTones.LastReading);
         Rebuild(f, here);
         var reach = ByRoute(here, _present.ToList())?.Where(_walk.ContainsKey).ToList();
@@ -328,12 +328,12 @@ internal partial class FieldNavigator
         var card = RoomGuide.Current is { } g && g.Major == here.Major && g.Minor == here.Minor
             ? " " + RoomGuide.LineFor(g, here.X, here.Y, here.Z, false) : "";
         Speech.SayAsync($"{name}.{zonePart}{card} " +
-                        $"Facing {Compass.Facing(rot)}, camera {Native.CompassWords.Name16(Native.CompassWords.Wind16(campYaw))}.{ccx(false)}{ccx(true)}");
+                        $"Facing {Compass.Facing(rot)}, camera {Native.CompassWords.Name16(Native.CompassWords.Wind16(camYaw))}.{cubeNote(false)}{cubeNote(true)}");
 
-        string ccx(bool free)
+        string cubeNote(bool free)
         {
-            var ccl = Orbit.Cube(ShadowSites.ClampCut(here.Major, here.Minor), free);
-            return Orbit.Note(ccl) is { } cct ? $" {cct.Text}" : "";
+            var cube = Orbit.Cube(ShadowSites.ClampCut(here.Major, here.Minor), free);
+            return Orbit.Note(cube) is { } note ? $" {note.Text}" : "";
         }
     }
     /// <summary>
