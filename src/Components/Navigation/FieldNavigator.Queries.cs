@@ -60,12 +60,12 @@ partial class FieldNavigator
             if (t.IsAction)
             {
                 var pr = e.Pair;
-                bool bk;
+                bool samePair;
                 // Pairs count as the same within 200 cm on the ground plane (40000 = 200²). Height
                 // is ignored.
-                if (pr.HasValue) { var p = pr.GetValueOrDefault(); bk = !float.IsNaN(t.PairX) && ((p.X - t.PairX) * (p.X - t.PairX) + (p.Z - t.PairZ) * (p.Z - t.PairZ)) < 40000f; }
-                else bk = float.IsNaN(t.PairX);
-                return bk && ActionMerge.SameWay(e.Face, float.IsNaN(t.FaceX) ? null : (t.FaceX, t.FaceZ));
+                if (pr.HasValue) { var p = pr.GetValueOrDefault(); samePair = !float.IsNaN(t.PairX) && ((p.X - t.PairX) * (p.X - t.PairX) + (p.Z - t.PairZ) * (p.Z - t.PairZ)) < 40000f; }
+                else samePair = float.IsNaN(t.PairX);
+                return samePair && ActionMerge.SameWay(e.Face, float.IsNaN(t.FaceX) ? null : (t.FaceX, t.FaceZ));
             }
             return true;
         }
