@@ -119,9 +119,9 @@ internal static class PalaceMap
                 // The slot is checked only after the player's record is found, so an out-of-range
                 // slot still returns null.
                 if ((uint)index >= 24) return null;
-                int rrec = BinaryPrimitives.ReadInt16LittleEndian(titles.AsSpan(rec + index * 2));
-                int wanted = Elem(rrec, 0);
-                int word = Elem(rrec, 6);
+                int pageElem = BinaryPrimitives.ReadInt16LittleEndian(titles.AsSpan(rec + index * 2));
+                int wanted = Elem(pageElem, 0);
+                int word = Elem(pageElem, 6);
                 if (wanted < 0) return null;
                 for (int p = 0; p + 16 <= roadmap.Length; p += 16)
                 {
@@ -131,7 +131,7 @@ internal static class PalaceMap
                     // field.
                     if (BinaryPrimitives.ReadInt16LittleEndian(roadmap.AsSpan(p + 8)) == wanted
                         && (BinaryPrimitives.ReadUInt32LittleEndian(roadmap.AsSpan(p + 12)) & 1) != 0)
-                        return new Page(rrec, wanted, word >= 0 && word < _titles.Length ? _titles[word] : "",
+                        return new Page(pageElem, wanted, word >= 0 && word < _titles.Length ? _titles[word] : "",
                             BinaryPrimitives.ReadInt16LittleEndian(roadmap.AsSpan(p)), roadmap[p + 2], roadmap[p + 3]);
                 }
                 return null;
@@ -233,12 +233,12 @@ internal static class PalaceMap
             // [-100, 400) and [400, +inf).
             float lo = f == 0 ? float.NegativeInfinity : BinaryPrimitives.ReadSingleLittleEndian(pack.AsSpan(sheetRec + 16 + (f - 1) * 4)) - EdgeCm;
             float hi = f == floorCount - 1 ? float.PositiveInfinity : BinaryPrimitives.ReadSingleLittleEndian(pack.AsSpan(sheetRec + 16 + f * 4)) - EdgeCm;
-            int rr = BinaryPrimitives.ReadInt16LittleEndian(pack.AsSpan(sheetRec + 52 + f * 2));
+            int pageElem = BinaryPrimitives.ReadInt16LittleEndian(pack.AsSpan(sheetRec + 52 + f * 2));
             int w = -1;
-            if (rr > 0 && rr * 16 + 16 <= elems.Length)
-                w = BinaryPrimitives.ReadInt16LittleEndian(elems.AsSpan(rr * 16 + 6));
+            if (pageElem > 0 && pageElem * 16 + 16 <= elems.Length)
+                w = BinaryPrimitives.ReadInt16LittleEndian(elems.AsSpan(pageElem * 16 + 6));
             // A "NULL" title word is treated as no title.
-            floors[f] = new Floor(lo, hi, w >= 0 && w < _titles.Length && _titles[w] != "NULL" ? _titles[w] : "", rr);
+            floors[f] = new Floor(lo, hi, w >= 0 && w < _titles.Length && _titles[w] != "NULL" ? _titles[w] : "", pageElem);
         }
 
         string dir = Path.Combine([Utils.Config.ExtractedDataRoot, "BASE", "FIELD", "PANEL", "ROADMAP"]);
