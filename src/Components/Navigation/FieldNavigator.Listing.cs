@@ -178,8 +178,8 @@ internal partial class FieldNavigator
         }
         // The mark nearest by squared distance is the one checked. With no marks, the pattern
         // fails and the answer is false.
-        var me = map.Marks?.Where(i => i.Type == 4).MinBy(i => (i.X - at.X) * (i.X - at.X) + (i.Z - at.Z) * (i.Z - at.Z));
-        return me is { Shown: false };
+        var nearest = map.Marks?.Where(i => i.Type == 4).MinBy(i => (i.X - at.X) * (i.X - at.X) + (i.Z - at.Z) * (i.Z - at.Z));
+        return nearest is { Shown: false };
     }
 
     private static System.Collections.Generic.List<Entry> Numbered(System.Collections.Generic.List<Entry> all)
