@@ -202,12 +202,12 @@ internal sealed class WallTones
 
             // Example: range 300 and wall 150 give a falloff of 0.25. To the 0.75 power that is
             // about 0.354, and times the 0.28 ahead cap about 0.099.
-            var despair = MathF.Pow(Falloff(distances[i], _range), 0.75f) * Caps[i];
-            var fixture = float.IsFinite(dist);
+            var wallGain = MathF.Pow(Falloff(distances[i], _range), 0.75f) * Caps[i];
+            var hasDoor = float.IsFinite(dist);
             // A side with a door mutes its wall, so one side never sounds both at once.
-            _walls[i].Place(fixture ? 0f : despair * SoundSettings.Gain(ModSound.Walls), WallSectors.Centres[i], 0f, 1f);
-            _doors[i].Place(fixture ? Falloff(dist, doorRange) * DoorMax * SoundSettings.Gain(ModSound.Door) : 0f,
-                fixture ? bearing : WallSectors.Centres[i], 0f, rate);
+            _walls[i].Place(hasDoor ? 0f : wallGain * SoundSettings.Gain(ModSound.Walls), WallSectors.Centres[i], 0f, 1f);
+            _doors[i].Place(hasDoor ? Falloff(dist, doorRange) * DoorMax * SoundSettings.Gain(ModSound.Door) : 0f,
+                hasDoor ? bearing : WallSectors.Centres[i], 0f, rate);
             // Both voices keep playing on every side; the volumes alone decide what is heard.
             _walls[i].Playing = _doors[i].Playing = true;
         }
