@@ -46,7 +46,7 @@ internal partial class FieldNavigator
             + string.Join("; ", live.Select(l =>
                 $"{(l.light >= 1000 ? $"line {l.light - 1000}" : $"beam {l.light}")}"
                 + $" {(l.beam.State == 1 ? "slide" : l.beam.State == 2 ? "jump" : "wall")}"
-                + $" A{xv(l.beam.A)} B{xv(l.beam.B)} C{xv(l.beam.C)} D{xv(l.beam.D)}"
+                + $" A{Rounded(l.beam.A)} B{Rounded(l.beam.B)} C{Rounded(l.beam.C)} D{Rounded(l.beam.D)}"
                 + $" y {l.beam.Y:F0}")));
     }
 
@@ -380,19 +380,19 @@ internal partial class FieldNavigator
         var map = MapFor(h);
         if (map == null || map.DistancesFrom(new Vector3(h.X, h.Y, h.Z)) is not { } dist)
             return null;
-        bool governed = Field.IsMetaverse(h.Major);
+        bool metaverse = Field.IsMetaverse(h.Major);
         var order = new List<Entry>(items.Count);
         foreach (var e in items)
         {
             // A metaverse action whose landing lies nowhere on the map is left out.
-            if (governed && e.IsAction && !e.IsDoor && LandsNowhere(map, e.Pair))
+            if (metaverse && e.IsAction && !e.IsDoor && LandsNowhere(map, e.Pair))
                 continue;
             order.Add(e);
             float? shortest = null;
             foreach (var s in e.Spots)
             {
                 var d = WalkTo(map, dist, new Vector3(s.X, s.Y, s.Z),
-                    governed && e.IsAction && !e.IsDoor);
+                    metaverse && e.IsAction && !e.IsDoor);
                 if (d.HasValue && (shortest is not { } cur || d.Value < cur))
                 {
                     shortest = d.Value;

@@ -120,7 +120,7 @@ internal partial class FieldNavigator
     /// <summary>
     /// F0 rounds each part to a whole number. For example, (12.6, -3.4) becomes "(13, -3)".
     /// </summary>
-    internal static string xv(System.Numerics.Vector2 v) => $"({v.X:F0}, {v.Y:F0})";
+    internal static string Rounded(System.Numerics.Vector2 v) => $"({v.X:F0}, {v.Y:F0})";
 
     /// <summary>
     /// Whether a position is close enough to another to count as the same place.
