@@ -51,7 +51,7 @@ internal static class CorridorRules
     internal static float Dist2(Vector3 a, Vector3 b) =>
         (a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z);
 
-    internal static (int, int) Cell_(Vector3 c) =>
+    internal static (int, int) CellOf(Vector3 c) =>
         ((int)MathF.Floor(c.X / Cell), (int)MathF.Floor(c.Z / Cell));
 
     /// <summary>
@@ -81,7 +81,7 @@ internal static class CorridorRules
         var at = new Dictionary<(int, int), List<int>>();
         for (int i = 0; i < pos.Count; i++)
         {
-            if (!at.TryGetValue(Cell_(pos[i]), out var l)) at[Cell_(pos[i])] = l = [];
+            if (!at.TryGetValue(CellOf(pos[i]), out var l)) at[CellOf(pos[i])] = l = [];
             l.Add(i);
         }
 
@@ -90,7 +90,7 @@ internal static class CorridorRules
         for (int i = 0; i < pos.Count; i++)
         {
             buf.Clear();
-            var (cx, cz) = Cell_(pos[i]);
+            var (cx, cz) = CellOf(pos[i]);
             for (int dx = -1; dx <= 1; dx++) for (int dz = -1; dz <= 1; dz++)
                 if ((dx != 0 || dz != 0) && at.TryGetValue((cx + dx, cz + dz), out var l))
                     foreach (int j in l)
@@ -177,7 +177,7 @@ internal static class CorridorRules
         float HeightOf(int i) => pos[i].Y;
         int CellAt(Vector3 p)
         {
-            if (!at.TryGetValue(Cell_(p), out var l)) return -1;
+            if (!at.TryGetValue(CellOf(p), out var l)) return -1;
             // Returns the first cell in the bin within 30 cm of p's height, or -1 when there is
             // none.
             return l.Where(j => MathF.Abs(pos[j].Y - p.Y) < 30f).DefaultIfEmpty(-1).First();
