@@ -73,11 +73,11 @@ internal partial class FieldNavigator
             // within 30 units (900 is 30 squared).
             if (name == "" || _present.Any(e => e.IsNpc
                     && e.Outside == !t.FieldHit
-                    && e.Placements.Any(p => p.Field == (int)t.Field
+                    && e.Placements.Any(p => p.Field == t.Field
                         && (p.X - t.X) * (p.X - t.X) + (p.Z - t.Z) * (p.Z - t.Z) < 900f))) continue;
             // Otherwise a person of the same name on that field takes the row as one more spot.
             var close = _present.FirstOrDefault(e => e.IsNpc && e.Name == name
-                && e.Placements.Any(p => p.Field == (int)t.Field));
+                && e.Placements.Any(p => p.Field == t.Field));
             if (close is not null) close.Spots.Add((t.X, t.Y, t.Z));
             else _present.Add(new Entry(name, false, [(t.X, t.Y, t.Z)], false, true, false, false, false, null, null, default, null, -1, false, -1, -1, false, 0, false)
                 { Outside = !t.FieldHit, Placements = [(t.Field, t.X, t.Z)] });
