@@ -101,8 +101,8 @@ internal class BattleCommand
             // blocked are gathered but never spoken.
             if (BattleText.Mark(e, skill, gun, melee, true) is not {} tag)
                 continue;
-            names.TryGetValue(tag, out var names1);
-            (names[tag] = names1 ??= []).Add(BattleState.Name(e) ?? "Unknown");
+            names.TryGetValue(tag, out var tagNames);
+            (names[tag] = tagNames ??= []).Add(BattleState.Name(e) ?? "Unknown");
         }
 
         var line = "All enemies.";
@@ -463,10 +463,10 @@ internal class BattleCommand
                 swapPhase = -1;
 
                 var targets = guns ?? BattleState.Targets(gui);
-                var key2    = targets != null ? string.Join("|", targets.Select(t => t.Participate)) : null;
+                var targetKey = targets != null ? string.Join("|", targets.Select(t => t.Participate)) : null;
                 // The same targets two frames running: the pick has settled.
-                var settled = key2 != null && key2 == lastTargets;
-                lastTargets = key2;
+                var settled = targetKey != null && targetKey == lastTargets;
+                lastTargets = targetKey;
 
                 var aimPhase      = (guns != null || BattleState.IsCommandScreen(phaseNow)) ||
                                     phaseNow is SkillTarget or BatonPass or Showtime || reannounce;
@@ -510,7 +510,7 @@ internal class BattleCommand
                     Volatile.Write(ref BattleText.TurnSaidAt, Environment.TickCount64);
                     turnLine   = null;
                     // Marks the spoken target, so the aim branch below doesn't say it again.
-                    lastAim    = settled ? key2 : null;
+                    lastAim    = settled ? targetKey : null;
                     reannounce = false;
                     if (guns != null)
                         gunned = true;
@@ -530,9 +530,9 @@ internal class BattleCommand
 
                 // Speaks on a new target key, on the gun's first line, or when a step change asked
                 // for a reread.
-                if (settled && aimPhase && !anyEnemy && (key2 != lastAim || gunFresh || reannounce))
+                if (settled && aimPhase && !anyEnemy && (targetKey != lastAim || gunFresh || reannounce))
                 {
-                    lastAim    = key2;
+                    lastAim    = targetKey;
                     reannounce = false;
                     var said = memberLine + TargetLine(package, actor, targets!, guns != null, skill, true,
                                                        phaseNow == BatonPass, commandScreen);
