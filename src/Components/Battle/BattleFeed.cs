@@ -195,7 +195,7 @@ internal class BattleFeed
                     var exchange = _action.Hits.Count > 0 || _action.Messages.Count > 0
                         || _action.Misses > 0 || _action.Nulled.Count > 0 || _action.Nulls > 0;
                     var acting = _action.User != null
-                        && roster.TryGetValue(_action.User.Value.UnitPtr, out var u2) && u2.IsActing;
+                        && roster.TryGetValue(_action.User.Value.UnitPtr, out var user) && user.IsActing;
                     if (acting) _action.SawActing = true;
                     var doneActing = _action.SawActing && !acting;
                     // The banner element has been gone for a second.
@@ -371,42 +371,42 @@ internal class BattleFeed
     /// </summary>
     private unsafe void Scan(nint gui, Dictionary<nint, Unit> roster)
     {
-        nint node = 0, element = 0;
+        nint list = 0, node = 0;
         // Pointers below 0x10000 are treated as empty.
-        if (gui == 0 || !Utils.TryReadRaw(gui + 0x28, &node, 8) || node < 0x10000 || !Utils.TryReadRaw(node, &element, 8))
+        if (gui == 0 || !Utils.TryReadRaw(gui + 0x28, &list, 8) || list < 0x10000 || !Utils.TryReadRaw(list, &node, 8))
             return;
         var current = new HashSet<(nint Element, long Vtable, long Text)>();
         // At most 64 nodes are walked, which also ends the loop if the list links back on itself.
-        for (var i = 0; element >= 0x10000 && i < 64; i++)
+        for (var i = 0; node >= 0x10000 && i < 64; i++)
         {
-            nint element1 = 0, next = 0;
+            nint element = 0, next = 0;
             long vtable = 0;
-            if (!Utils.TryReadRaw(element + 0x10, &element1, 8) || !Utils.TryReadRaw(element + 0x30, &next, 8)) break;
+            if (!Utils.TryReadRaw(node + 0x10, &element, 8) || !Utils.TryReadRaw(node + 0x30, &next, 8)) break;
             // The walk moves to the next node before the checks below, so a node that is skipped
             // with continue still advances the loop.
-            element = next;
-            if (element1 < 0x10000 || !Utils.TryReadRaw(element1, &vtable, 8)) continue;
+            node = next;
+            if (element < 0x10000 || !Utils.TryReadRaw(element, &vtable, 8)) continue;
             if (vtable != SkillNameVtable && vtable != MessageUiVtable && vtable != DamageVtable) continue;
             long text = 0;
             // For a message, the key is the pointer to its text.
             if (vtable == MessageUiVtable)
-                Utils.TryReadRaw(element1 + 0x20, &text, 8);
+                Utils.TryReadRaw(element + 0x20, &text, 8);
             else
             {
                 long lo = 0, hi = 0;
-                Utils.TryReadRaw(element1 + (vtable == SkillNameVtable ? 0x28 : 0x20), &lo, 8);
+                Utils.TryReadRaw(element + (vtable == SkillNameVtable ? 0x28 : 0x20), &lo, 8);
                 // Damage also keys on its victim at +0x78.
-                if (vtable == DamageVtable) Utils.TryReadRaw(element1 + 0x78, &hi, 8);
+                if (vtable == DamageVtable) Utils.TryReadRaw(element + 0x78, &hi, 8);
                 // The victim is shifted before mixing so that two damage objects whose amount and
                 // victim words are swapped still get different keys.
                 text = lo ^ (hi << 1);  // the same pair in the other order is another line
             }
             // The key holds the content as well as the address, so an element reused at the same
             // address for a new line counts as new.
-            var el = (element1, vtable, text);
+            var el = (element, vtable, text);
             current.Add(el);
             if (!_elements.Contains(el))
-                OnNew(element1, vtable, roster);
+                OnNew(element, vtable, roster);
         }
         // The seen set is replaced, not grown: an element that leaves the list and comes back is
         // handled again.
