@@ -442,10 +442,10 @@ internal class BattlePanels
             parts.Add($"Accessory skill: {accessorySkill}");
         // Skills with unreadable names are dropped from this summary but kept as "Skill N" in
         // parts, so the two can differ in length.
-        var names2 = skills.Select(s => ItemText.Name(1, s) is { } n
+        var skillNames = skills.Select(s => ItemText.Name(1, s) is { } n
             ? PersonaStatusPage.ChangeMark(s, changes, skills) is { } gained ? $"{n} ({gained})" : n
             : null).Where(n => n is not null);
-        rows.Add(new PanelCursor.Row($"Skills. {string.Join(", ", names2)}.", parts));
+        rows.Add(new PanelCursor.Row($"Skills. {string.Join(", ", skillNames)}.", parts));
 
         if (!unregistered
             && PersonaData.NextSkill(persona, level, PersonaStatusPage.Member(status)) is var (atLevel, skillName, skillId))
