@@ -102,7 +102,7 @@ internal static class BattleText
     /// <summary>
     /// The system message that states who took a baton and the level.
     /// </summary>
-    internal const int BatonMessage1 = 313;
+    internal const int BatonMessage = 313;
 
     /// <summary>
     /// Describes a battle participant's name, health, ailments, whether she is
