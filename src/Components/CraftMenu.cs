@@ -169,7 +169,7 @@ internal class CraftMenu
         List<(int item, int n)> recipe, int row, int rows, int left)
     {
         var have = ItemData.Owned(tool);
-        var rows0 = ShopPanel.Items(new[] { Name(tool), have >= 0 ? $"have {have}" : null,
+        var toolRow = ShopPanel.Items(new[] { Name(tool), have >= 0 ? $"have {have}" : null,
             craftable ? null : "can't craft", $"{row + 1} of {rows}" });
         PanelCursor.Row? needs = null;
         if (recipe.Count > 0)
@@ -183,7 +183,7 @@ internal class CraftMenu
         }
         var short_ = recipe.Where(m => { int h = ItemData.Owned(m.item); return h >= 0 && h < m.n; })
             .Select(m => Name(m.item)).ToList();
-        return ShopPanel.Rows(rows0,
+        return ShopPanel.Rows(toolRow,
             needs,
             craftable || short_.Count == 0 ? null
                 : ShopPanel.Text("Not enough " + string.Join(" or ", short_)),
