@@ -157,12 +157,12 @@ internal sealed class DenAwards
                         // Rows stay under 1000, so this key is unique: category 2, row 7 gives
                         // 2007. It is stored before AwardAt, so an unreadable award is not retried
                         // every poll.
-                        var award0 = (cat * 1000) + row;
-                        if (award0 == spokenAward)
+                        var awardKey = (cat * 1000) + row;
+                        if (awardKey == spokenAward)
                         {
                             continue;
                         }
-                        spokenAward = award0;
+                        spokenAward = awardKey;
                         if (AwardAt(live, cat, row) is not { } award)
                         {
                             continue;
