@@ -252,9 +252,9 @@ internal sealed class DenPalaceMaker
         fixed (float* p = _pos)
             if (!Utils.TryReadRaw(points + (nint)stride * spot + 32, p, 12) || (_pos[0] == 0 && _pos[2] == 0)) return null;
         float x = _pos[0], z = _pos[2];
-        if (!Field.TryGetCurrent(out int map0, out int variation, out int room)) return null;
-        int field = map0 << 16 | variation << 4 | room;
-        if (field != _spotsField) { _spotsField = field; _places = FieldTargets.Load(map0, variation, room).Where(t => t.Name.Length > 0).ToList(); }
+        if (!Field.TryGetCurrent(out int major, out int variation, out int room)) return null;
+        int field = major << 16 | variation << 4 | room;
+        if (field != _spotsField) { _spotsField = field; _places = FieldTargets.Load(major, variation, room).Where(t => t.Name.Length > 0).ToList(); }
         FieldTarget? best = null;
         float bestDistance = float.MaxValue;
         foreach (var t in _places)
