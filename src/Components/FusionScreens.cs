@@ -714,20 +714,20 @@ internal class FusionScreens
         if (substate == TraitListState) return TraitSelect(node);
         if (substate < SkillListState) return null;
         IntPtr table = 0;
-        int cost = 0;
+        int count = 0;
         int current = 0;
         int popup = 0;
         ushort palette = 0, highlight = 0;
         if (!(Utils.TryReadRaw(node + 24, &table, 8) && table >= 0x10000
-              && Utils.TryReadRaw(node + 48, &cost, 4)
+              && Utils.TryReadRaw(node + 48, &count, 4)
               && Utils.TryReadRaw(node + 52, &current, 4)
               && Utils.TryReadRaw(node + 92, &popup, 4)
               && Utils.TryReadRaw(node + 106, &palette, 2)
               && Utils.TryReadRaw(node + 108, &highlight, 2))) return null;
         var record = palette + highlight;
-        // Cost is the list length and must be 1 to 64. The cursor record must fall inside it, and
+        // Count is the list length and must be 1 to 64. The cursor record must fall inside it, and
         // the chosen count must be 0 to 8.
-        if (cost <= 0 || cost > 64 || record >= cost || popup < 0 || popup > 8) return null;
+        if (count <= 0 || count > 64 || record >= count || popup < 0 || popup > 8) return null;
         var now = Environment.TickCount64;
         // The probe is sent once for each new page work, not on every pass.
         if (node != _inheritWork && node != _maxHpAskedFor)
@@ -773,10 +773,10 @@ internal class FusionScreens
         _inheritWork = node;
         _inheritChosen = chosen;
         var line = name;
-        if (PersonaSkillCursor.Cost(card, seen) is { } cost2)
-            line += ", " + cost2;
+        if (PersonaSkillCursor.Cost(card, seen) is { } cost)
+            line += ", " + cost;
         if (chosen.Contains(card)) line += ", chosen";
-        line += $". {record + 1} of {cost}.";
+        line += $". {record + 1} of {count}.";
         var note = MessagePanel.ReadMessage(8, card);
         if (note is not null) line += " " + note;
         return new Said($"inherit|{record}|{popup}", intro, line, null, "");
@@ -1085,7 +1085,7 @@ internal class FusionScreens
         Utils.TryReadRaw(work + 26050, &pattern, 1);
         var alarm = GameFlags.IsSet(FusionAlarm) is true;
         ushort arranged = pattern == 1 && !unregistered
-            ? ElectricResult((int)id, alarm) : (ushort)0;
+            ? ElectricResult(id, alarm) : (ushort)0;
         var item = arranged != 0 && ItemWielder.Known(arranged) is true
             ? ItemText.ItemName(arranged) : null;
         var yenWord = $"{yen:N0} yen";
