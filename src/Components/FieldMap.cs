@@ -308,7 +308,7 @@ internal partial class FieldMap
         // Search order: the code itself, then its flag alias and that alias's fixed partner, then
         // the code's fixed partner with the same two steps. If no candidate has a row, the raw
         // code is kept.
-        if (alt != code) { if (Has(alt)) return alt; ushort jk = AliasFixed(alt); if (jk != alt && Has(jk)) return jk; }
+        if (alt != code) { if (Has(alt)) return alt; ushort altFixed = AliasFixed(alt); if (altFixed != alt && Has(altFixed)) return altFixed; }
         ushort otherDeck = AliasFixed(code);
         if (otherDeck != code) { if (Has(otherDeck)) return otherDeck; ushort otherAlt = AliasByFlag(otherDeck); if (otherAlt != otherDeck) { if (Has(otherAlt)) return otherAlt; ushort otherFixed = AliasFixed(otherAlt); if (otherFixed != otherAlt && Has(otherFixed)) return otherFixed; } }
         return code;
