@@ -27,12 +27,12 @@ internal class ConfigMenu {
 	private const int DifficultyId = 22;
 	// Value labels for the Ex page: the three sensitivity rows, controller type and difficulty.
 	private static string[][] SystemOptions() {
-		var hpop = new[] { "1 of 5", "2 of 5", "3 of 5", "4 of 5", "5 of 5" };
+		var sensitivity = new[] { "1 of 5", "2 of 5", "3 of 5", "4 of 5", "5 of 5" };
 		// Sized to the 21 Ex rows; the first 16 stay null so those toggles speak on/off.
 		var options = new string[21][];
-		options[16] = hpop;
-		options[17] = hpop;
-		options[18] = hpop;
+		options[16] = sensitivity;
+		options[17] = sensitivity;
+		options[18] = sensitivity;
 		options[19] = ["Auto Find", "DualShock 4", "DualSense", "XInput", "Pro Controller"];
 		options[20] = ["Safe", "Easy", "Normal", "Hard", "Merciless"];
 		return options;
