@@ -193,8 +193,8 @@ internal sealed class Fishing
                         if (candidates.Count > 0)
                         {
                             // The key changes with each work block and with each aim phase.
-                            string sink = $"fishing:{work}:{looked}";
-                            MenuPanel.Set(this, sink, candidates, null, false);
+                            string key = $"fishing:{work}:{looked}";
+                            MenuPanel.Set(this, key, candidates, null, false);
                         }
                         else MenuPanel.Clear(this);
                         shown = state;
