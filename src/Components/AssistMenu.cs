@@ -175,7 +175,7 @@ internal class AssistMenu
         if (!Utils.TryReadRaw(ActivityTable, &image, 8) || image < 0x10000) return null;
         // A 4-byte offset read into a zeroed nint; more than 0x1000 means the image isn't loaded.
         if (!Utils.TryReadRaw(image + 0x10, &table, 4) || table > 0x1000) return null;
-        var list = image + (nint)table;
+        var list = image + table;
         if (!Utils.TryReadRaw(list + 0x08, &count, 4) || count > 1000) return null;
         var numbers = stackalloc short[3];
         for (var i = 0U; i < count; i++)

@@ -125,7 +125,7 @@ internal class CampRequest
                 // last is cleared so the two-poll hold starts over. spoken is kept, so returning
                 // to the same line stays quiet.
                 if (state != ListInput && state != InfoInput) { last = null; continue; }
-                if (!Utils.TryReadRaw((nint)block + TabAt, sel, 6)) continue; // +36 tab, +38 row, +40 count
+                if (!Utils.TryReadRaw(block + TabAt, sel, 6)) continue; // +36 tab, +38 row, +40 count
                 // Offset 5 and index 2 give row 7 of the tab's list.
                 int tab = *sel, row = sel[1] + sel[2]; // offset plus index
                 string? line = state == InfoInput ? InfoLine(block, tab, row) : RowLine(block, tab, row);
