@@ -53,12 +53,12 @@ internal class GenericSelect
                 }
 
                 var index = *(int*)(body + 24);
-                var context = *(int*)(body + 32);
+                var slot = *(int*)(body + 32);
                 var message = *(int*)(body + 36);
                 var call = task != lastTask;
                 // Only changes are spoken. A still cursor on the same prompt stays silent.
                 if (!call && index == last) continue;
-                var options = Options(context, message);
+                var options = Options(slot, message);
                 // last and lastTask are not updated on this path, so a prompt whose options cannot
                 // be read yet is retried on the next tick.
                 if (options == null || index < 0 || index >= options.Count) continue;
@@ -125,11 +125,11 @@ internal class GenericSelect
             if (((hidden >> i) & 1) != 0) continue;
             // The offset table starts at page+32 with 4 bytes per option, and each offset is
             // relative to its own slot. For example, option 2 sits at page+40 and its text at
-            // page+40+size.
+            // page+40+offset.
             var item = page + 32 + (nint)i * 4;
             // One bad offset drops the whole list rather than returning a partial one.
-            if (!Utils.TryReadRaw(item, out uint size) || size == 0 || size > 0x100000) return null;
-            var text = item + (nint)size;
+            if (!Utils.TryReadRaw(item, out uint offset) || offset == 0 || offset > 0x100000) return null;
+            var text = item + (nint)offset;
             var row = DialogueReader.ReadText(text, context)!;
             Scan(text, out int help, out bool greyed);
             uint helpKind = 0;
@@ -158,8 +158,8 @@ internal class GenericSelect
         if (kind != 1) return null;
         if (!Utils.TryReadRaw(page + 26, out ushort total) || entry >= total || total > 64) return null;
         var item = page + 32 + (nint)entry * 4;
-        if (!Utils.TryReadRaw(item, out uint size) || size == 0 || size > 0x100000) return null;
-        var text = DialogueReader.ReadText(item + (nint)size, context)!.Trim();
+        if (!Utils.TryReadRaw(item, out uint offset) || offset == 0 || offset > 0x100000) return null;
+        var text = DialogueReader.ReadText(item + (nint)offset, context)!.Trim();
         return text.Length > 0 ? text : null;
     }
 
