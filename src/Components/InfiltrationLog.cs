@@ -57,7 +57,7 @@ internal class InfiltrationLog
                 if (count is <= 0 or > 64 || list < 0x10000 || model < 0x10000) continue;
 
                 // The low word is the message index; a high word of zero marks the entry as new.
-                var entries = new List<(string Text, bool Seen)>();
+                var entries = new List<(string Text, bool IsNew)>();
                 for (int i = 0; i < count; i++)
                 {
                     // Reading stops at the first word that cannot be read, or whose low 32 bits
@@ -75,14 +75,14 @@ internal class InfiltrationLog
 
                 // An unknown palace id reads as plain "Palace".
                 string where = Palaces.TryGetValue(palace, out var name) ? name : $"Palace";
-                int unseen = entries.Count(e => e.Seen);
+                int unseen = entries.Count(e => e.IsNew);
                 string entry = entries.Count == 1 ? "1 entry" : $"{entries.Count} entries";
                 // For example, 5 entries with 2 new give "Infiltration Log, Madarame's Palace. 5
                 // entries, newest first, 2 new."; when every entry is new, it says ", all new".
                 string fresh = unseen == 0 ? "" : unseen == entries.Count ? ", all new" : $", {unseen} new";
                 var summary = $"Infiltration Log, {where}. {entry}, newest first{fresh}.";
                 var rows = new List<PanelCursor.Row> { new(summary, ["Infiltration Log", where, entry, "newest first", .. unseen > 0 ? new[] { fresh.TrimStart(',', ' ') } : Array.Empty<string>()]) };
-                foreach (var (text, seen) in entries) rows.Add(new(seen ? text + ", new." : text + ".", seen ? [text, "new"] : [text]));
+                foreach (var (text, isNew) in entries) rows.Add(new(isNew ? text + ", new." : text + ".", isNew ? [text, "new"] : [text]));
                 // The task address is part of the key, so a new log replaces the panel.
                 MenuPanel.Set(this, $"infiltration.{task:X}", rows);
                 Speech.SayAsync(summary);
