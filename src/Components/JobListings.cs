@@ -62,12 +62,12 @@ internal sealed class JobListings
                 // The cursor is the sum of two fields, e.g. 3 + 2 = 5, which is spoken as "6 of
                 // count".
                 int shown = *(int*)(w + 28) + *(int*)(w + 32);
-                int type = *(int*)(w + 48);
+                int slot = *(int*)(w + 48);
                 // The unsigned compare also rejects a negative cursor, so the id read below stays
                 // within the ten ids.
                 if (count < 1 || count > MaxJobs || (uint)shown >= (uint)count) continue;
                 if (work == lastWork && shown == lastShown) continue;
-                var text = Describe(*(short*)(w + 4 + shown * 2), type);
+                var text = Describe(*(short*)(w + 4 + shown * 2), slot);
                 if (text == null) continue;   // no message yet; re-read next tick, not marked spoken
                 string announce = $"{text.Value.desc}, {shown + 1} of {count}.";
                 string note = text.Value.help;
