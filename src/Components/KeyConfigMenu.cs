@@ -143,7 +143,7 @@ internal class KeyConfigMenu
                 // A position must read the same on two polls in a row, about 40 ms apart, before
                 // it is spoken.
                 if (cand != _candidate) { _candidate = cand; continue; }   // one poll of dwell before reporting
-                if (!Utils.TryReadRaw((nint)(rowList + rel * RowStride), row, RowStride)) continue;
+                if (!Utils.TryReadRaw(rowList + rel * RowStride, row, RowStride)) continue;
                 int action = *(int*)row;
                 uint code = *(uint*)(row + 8);          // the row's label code
                 // Device 0 to 2 picks lock byte 12 to 14.
