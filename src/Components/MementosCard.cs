@@ -25,7 +25,7 @@ internal sealed class MementosCard
     private unsafe void Poll()
     {
         string last = null;
-        string spoken = null;
+        string previousKey = null;
         // Twelve bytes: four shorts of from and to fields, then the flags int in bytes 8 to 11.
         short* w = stackalloc short[6];
         while (true)
@@ -36,7 +36,7 @@ internal sealed class MementosCard
                 if (!Utils.GameHasFocus()) continue;
                 nint work = TaskRegistry.WorkOf(TaskRegistry.FindNode(Task, TaskFunction));
                 // Clearing both lets a card reopened with the same fields be spoken again.
-                if (work == 0) { spoken = last = null; continue; }
+                if (work == 0) { previousKey = last = null; continue; }
                 if (!Utils.TryReadRaw(work, w, 12)) continue;
                 int flags = *(int*)(w + 4);
                 if ((flags & (OverviewList | OtherCard)) != 0) continue;   // a settings screen on the same task
@@ -44,8 +44,8 @@ internal sealed class MementosCard
                 // already seen.
                 string key = $"{work:X} {w[0]} {w[1]} {w[2]} {w[3]}";
                 // A card is settled when its fields match the previous poll.
-                bool settled = key == spoken;
-                spoken = key;
+                bool settled = key == previousKey;
+                previousKey = key;
                 if (settled)
                 {
                     string now = Line(w[0], w[1], w[2], w[3]);
