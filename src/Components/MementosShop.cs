@@ -131,11 +131,11 @@ internal sealed class MementosShop {
 
                 Offer(found, step);
 
-                bool fresh2 = found != work;
+                bool newShop = found != work;
 
                 // A new work block means a newly opened shop, so cursor history from the old one
                 // must not suppress speech.
-                if (fresh2) lastStep = lastChild = -1;
+                if (newShop) lastStep = lastChild = -1;
 
                 int flowers = FlowerCount();
                 string line     = null;
@@ -149,7 +149,7 @@ internal sealed class MementosShop {
 
                         line = $"{Top[ask]}, {ask + 1} of 2.";
 
-                        if (fresh2) line = Looks.After($"Jose. {line} You have {Count(flowers, "flower")} and {Count(StampPoints(), "stamp point")}.", "mementos_shop", Look);
+                        if (newShop) line = Looks.After($"Jose. {line} You have {Count(flowers, "flower")} and {Count(StampPoints(), "stamp point")}.", "mementos_shop", Look);
 
                         break;
                     }
@@ -192,7 +192,7 @@ internal sealed class MementosShop {
                         break;
                     }
 
-                    case StepCognition when Short(found + 24) is var level && level >= 0 && level < CognitionRows.Length: {
+                    case StepCognition when Short(found + 24) is var row && row >= 0 && row < CognitionRows.Length: {
                         int rewards = 0;
 
                         Utils.TryReadRaw(found + 0x068C, &rewards, 4);
@@ -201,17 +201,17 @@ internal sealed class MementosShop {
                         // change counts as a move. For example, row 2 with 35 points given is
                         // 2035. Row 1000s are recovered by dividing by 1000, which is why the
                         // points are clamped to 999.
-                        anchor = level * 1000 + Math.Clamp(rewards, 0, 999);
+                        anchor = row * 1000 + Math.Clamp(rewards, 0, 999);
 
-                        if (step != lastStep || level != lastChild / 1000) {
-                            line = CognitionLine(found, level, Math.Max(0, StampPoints() - rewards));
+                        if (step != lastStep || row != lastChild / 1000) {
+                            line = CognitionLine(found, row, Math.Max(0, StampPoints() - rewards));
 
                             // The screen's description is added only when coming from outside the
                             // Cognition steps, not when returning from the reset or change
                             // prompts.
                             if (lastStep is not (StepCognition or StepReset or StepChange)) line = Looks.After("Cognition. " + line, "mementos_shop.cognition", CognitionLook);
-                        } else if (anchor != lastChild && level < CognitionRows.Length - 1) {
-                            line = Effect(level, Level(found, level)) + ". " + Count(Math.Max(0, StampPoints() - rewards), "stamp point") + " left.";
+                        } else if (anchor != lastChild && row < CognitionRows.Length - 1) {
+                            line = Effect(row, Level(found, row)) + ". " + Count(Math.Max(0, StampPoints() - rewards), "stamp point") + " left.";
                         }
 
                         break;
@@ -279,26 +279,26 @@ internal sealed class MementosShop {
                 break;
             }
 
-            case StepCognition when Short(shop + 24) is short level && level >= 0 && level < CognitionRows.Length: {
+            case StepCognition when Short(shop + 24) is short row && row >= 0 && row < CognitionRows.Length: {
                 int rewards = 0;
 
                 Utils.TryReadRaw(shop + 0x068C, &rewards, 4);
 
                 int left = Math.Max(0, StampPoints() - rewards);
-                int grade = level < CognitionRows.Length - 1 ? Level(shop, level) : 0;
+                int grade = row < CognitionRows.Length - 1 ? Level(shop, row) : 0;
 
-                _panel.Show($"cognition|{level}|{grade}|{left}", () => {
+                _panel.Show($"cognition|{row}|{grade}|{left}", () => {
                     var points = ShopPanel.Items(Count(left, "stamp point"));
 
-                    if (level == CognitionRows.Length - 1)
-                        return ShopPanel.Rows(ShopPanel.Items(CognitionRows[level], "4 of 4"), points);
+                    if (row == CognitionRows.Length - 1)
+                        return ShopPanel.Rows(ShopPanel.Items(CognitionRows[row], "4 of 4"), points);
 
                     ushort[] next = grade < MaxLevel ? TableRow(grade + 1) : null;
-                    string cost = next != null ? Count(next[3 + level], "point") + " a level" : "full";
+                    string cost = next != null ? Count(next[3 + row], "point") + " a level" : "full";
 
                     return ShopPanel.Rows(
-                        ShopPanel.Items(CognitionRows[level], cost, $"{level + 1} of 4"),
-                        ShopPanel.Items(Effect(level, grade)),
+                        ShopPanel.Items(CognitionRows[row], cost, $"{row + 1} of 4"),
+                        ShopPanel.Items(Effect(row, grade)),
                         points);
                 });
 
