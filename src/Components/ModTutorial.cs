@@ -125,7 +125,7 @@ internal sealed class ModTutorial
     private void Tick()
     {
         // One lesson per place, and no second try within the visit.
-        if (!Field.TryGetCurrent(out var category, out var entry, out _) || LessonAt(category, entry) is not { } lesson)
+        if (!Field.TryGetCurrent(out var major, out var minor, out _) || LessonAt(major, minor) is not { } lesson)
         {
             // Leaving the lesson's place clears the visit, so coming back gives the lesson a fresh
             // try.
