@@ -30,12 +30,12 @@ internal class PasscodePad
     /// <summary>The entry row: "5, 0, 3", where 10 stands for 0. Null while it is empty.</summary>
     internal static string Entered(ReadOnlySpan<sbyte> digits)
     {
-        var digits0 = new List<string>();
+        var entered = new List<string>();
         foreach (var digit in digits)
             if (digit is >= 1 and <= 10)
-                digits0.Add(digit == 10 ? "0" : digit.ToString());
+                entered.Add(digit == 10 ? "0" : digit.ToString());
         // Null rather than an empty string lets callers say "Cleared." or leave out "Entered".
-        return digits0.Count == 0 ? null : string.Join(", ", digits0);
+        return entered.Count == 0 ? null : string.Join(", ", entered);
     }
 
     private unsafe void Poll()
