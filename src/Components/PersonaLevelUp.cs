@@ -92,23 +92,23 @@ internal sealed class PersonaLevelUp
         if (now > _watchUntil) { _stock.Clear(); _pageSaid.Clear(); _rises.Clear(); return; }
         for (var index = 0; index < JokerStock; index++)
         {
-            if (PersonaData.Get(index) is not { } now0) { _stock.Remove(index); _rises.Remove(index); continue; }
+            if (PersonaData.Get(index) is not { } current) { _stock.Remove(index); _rises.Remove(index); continue; }
             // Only the same Persona at a higher level is a rise; a different Persona in the cell
             // just becomes the new baseline.
-            if (_stock.TryGetValue(index, out var was) && was.Id == now0.Id && now0.Level > was.Level)
-                _rises[index] = _rises.TryGetValue(index, out var r) && r.now.Id == now0.Id
-                    ? (r.was, now0, now) : (was, now0, now);
-            _stock[index] = now0;
+            if (_stock.TryGetValue(index, out var was) && was.Id == current.Id && current.Level > was.Level)
+                _rises[index] = _rises.TryGetValue(index, out var r) && r.now.Id == current.Id
+                    ? (r.was, current, now) : (was, current, now);
+            _stock[index] = current;
         }
         // During a sequence rises are still tracked and settled, but not spoken.
         if (sequence) return; // the cutscene reports its own cells; the rises keep their level watch
         // Copied to a list because matching rises are removed from the dictionary inside the loop.
-        foreach (var (index, (was, now0, _)) in _rises.Where(kv => now - kv.Value.since >= SettleMs).ToList())
+        foreach (var (index, (was, current, _)) in _rises.Where(kv => now - kv.Value.since >= SettleMs).ToList())
         {
             _rises.Remove(index);
             // Every new level is checked: 20 to 23 looks for "id|21", "id|22" and "id|23".
-            if (!Enumerable.Range(was.Level + 1, now0.Level - was.Level).Any(level => _pageSaid.Contains($"{now0.Id}|{level}")))
-            { var line = SilentLine(was, now0); Speech.SayEventAsync(line); Utils.Log($"[PersonaLevelUp] no new skill: {line}"); }
+            if (!Enumerable.Range(was.Level + 1, current.Level - was.Level).Any(level => _pageSaid.Contains($"{current.Id}|{level}")))
+            { var line = SilentLine(was, current); Speech.SayEventAsync(line); Utils.Log($"[PersonaLevelUp] no new skill: {line}"); }
         }
     }
 
