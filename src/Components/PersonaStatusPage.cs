@@ -65,16 +65,16 @@ internal static class PersonaStatusPage
         var level = buffer[7];
         if (persona <= 0 || level is < 1 or > 99)
             return null;
-        var affinities = new[]
+        var stats = new[]
         {
             (int)buffer[10], (int)buffer[11], (int)buffer[12],
             (int)buffer[13], (int)buffer[14]
         };
-        uint target = 0;
-        Utils.TryReadRaw(status + 172, &target, 4);
+        uint nextExp = 0;
+        Utils.TryReadRaw(status + 172, &nextExp, 4);
         // Uses the same bound as the experience line in Read, so any figure of ten million or more
         // counts as none.
-        if (target >= 10_000_000) target = 0;
+        if (nextExp >= 10_000_000) nextExp = 0;
 
         var learning = new List<int>();
         ushort active = 0;
@@ -91,7 +91,7 @@ internal static class PersonaStatusPage
         ushort focus = 0;
         // If this read fails, focus stays 0.
         Utils.TryReadRaw(status + 862, &focus, 2);
-        return (persona, level, affinities, target, learning, focus);
+        return (persona, level, stats, nextExp, learning, focus);
     }
 
     /// <summary>The affinity grades of the ten elements, five bits each.</summary>
@@ -283,8 +283,8 @@ internal static class PersonaStatusPage
         if (!unregistered)
         {
             ushort trait = 0;
-            if (Utils.TryReadRaw(status + 68, &trait, 2) && PersonaData.TraitLine(trait) is { } trait2)
-                parts.Add(trait2.TrimEnd('.'));
+            if (Utils.TryReadRaw(status + 68, &trait, 2) && PersonaData.TraitLine(trait) is { } traitLine)
+                parts.Add(traitLine.TrimEnd('.'));
         }
 
         uint exp = 0;
@@ -313,9 +313,9 @@ internal static class PersonaStatusPage
                 ushort skill = 0;
                 // A skill whose name cannot be found is left out of both lists, so each name stays
                 // at the same index as its id.
-                if (Utils.TryReadRaw(status + 306 + got * 12, &skill, 2) && ItemText.Name(1, skill) is { } name2)
+                if (Utils.TryReadRaw(status + 306 + got * 12, &skill, 2) && ItemText.Name(1, skill) is { } learnedName)
                 {
-                    learned.Add(name2);
+                    learned.Add(learnedName);
                     learnedIds.Add(skill);
                 }
             }
