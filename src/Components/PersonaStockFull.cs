@@ -37,7 +37,7 @@ internal class PersonaStockFull
         var last = "";
         // The introduction plays once per opening of the scene and is reset when the scene's work
         // disappears.
-        var unlocked = false;
+        var introduced = false;
         while (true)
         {
             Thread.Sleep(40);
@@ -51,7 +51,7 @@ internal class PersonaStockFull
                 if (work == 0)
                 {
                     last = "";
-                    unlocked = false;
+                    introduced = false;
                     continue;
                 }
 
@@ -68,9 +68,9 @@ internal class PersonaStockFull
                 last = spoken.Key;
                 var text = spoken.Text;
                 // The first list after the scene opens also says what it is.
-                if (!unlocked && state == ListState)
+                if (!introduced && state == ListState)
                 {
-                    unlocked = true;
+                    introduced = true;
                     text = Looks.After("Persona stock is full. " + text, "persona.stock.full", Look);
                 }
 
@@ -98,11 +98,11 @@ internal class PersonaStockFull
         // instead of the stock.
         var fusion = sourceLine == ushort.MaxValue;
         var entry = fusion ? PersonaData.At(work + NewRecord) : PersonaData.Get(sourceLine);
-        if (entry is not { } seen) return null;
-        var text = VelvetData.Persona(seen);
+        if (entry is not { } persona) return null;
+        var text = VelvetData.Persona(persona);
         text += fusion ? ", new" : sourceLine == PersonaData.SlotInUse() ? ", equipped" : "";
         // The key holds the cursor and id. Cursor 2 in a list of 5 is spoken as "3 of 5".
-        return ($"row|{cursor}|{seen.Id}", $"{text}, {cursor + 1} of {size}.");
+        return ($"row|{cursor}|{persona.Id}", $"{text}, {cursor + 1} of {size}.");
     }
 
     private static (string Key, string Text)? Page()
