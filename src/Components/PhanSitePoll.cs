@@ -65,8 +65,8 @@ internal sealed class PhanSitePoll
                 settled = work;
                 // Event gauges, unchanged figures, and works first seen after Moving are settled
                 // without a word.
-                if (step == Moving && Values(work) is (var from, var to, var unknown)
-                    && !unknown && from != to)
+                if (step == Moving && Values(work) is (var from, var to, var eventGauge)
+                    && !eventGauge && from != to)
                 {
                     Speech.SayEventAsync(
                         $"Phan-Site poll {(to > from ? "up" : "down")}, from "
@@ -97,11 +97,11 @@ internal sealed class PhanSitePoll
         }
 
         var line = new StringBuilder("Phan-Site poll");
-        if (Values(work) is (var from, var to, var unknown))
+        if (Values(work) is (var from, var to, var eventGauge))
         {
             // The figure spoken as current is the "to" value.
             line.Append($": Yes, {Percent(to)} percent");
-            if (!unknown && from != to)
+            if (!eventGauge && from != to)
                 line.Append($", {(to > from ? "up" : "down")} from {Percent(from)}");
         }
 
@@ -158,20 +158,20 @@ internal sealed class PhanSitePoll
             }
         }
 
-        IntPtr fld = 0;
+        IntPtr table = 0;
         ushort count = 0;
         uint text = 0;
         // The message table keeps a 2-byte count at +14 and 4-byte text offsets from +16. An
         // offset of 0 or above 1 << 20 is rejected.
-        if (pick < 0 || !Utils.TryReadRaw(work + Comments, &fld, 8) || fld < 65536
-            || !Utils.TryReadRaw(fld + 14, &count, 2) || pick >= count
-            || !Utils.TryReadRaw(fld + 16 + pick * 4, &text, 4) || text is > (1u << 20) or 0)
+        if (pick < 0 || !Utils.TryReadRaw(work + Comments, &table, 8) || table < 65536
+            || !Utils.TryReadRaw(table + 14, &count, 2) || pick >= count
+            || !Utils.TryReadRaw(table + 16 + pick * 4, &text, 4) || text is > (1u << 20) or 0)
             return null;
         var bytes = stackalloc byte[128];
         var span = 128;
         // Tries 128, 64 and then 32 bytes, so a short readable tail still yields text. Below 32 it
         // gives up.
-        while (span >= 32 && !Utils.TryReadRaw(fld + (IntPtr)text + 4, bytes, span))
+        while (span >= 32 && !Utils.TryReadRaw(table + (IntPtr)text + 4, bytes, span))
             span /= 2;
         if (span < 32) return null;
         var end = 0;
