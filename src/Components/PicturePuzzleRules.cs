@@ -157,12 +157,12 @@ internal static class PicturePuzzleRules
     {
         // The slot must be within PieceAt, as it is indexed unchecked.
         int p = b.PieceAt[slot];
-        string made = SlotName(mural, slot, b.PieceAt.Length);
+        string slotName = SlotName(mural, slot, b.PieceAt.Length);
         // Without a mural the line is just the slot name, e.g. "Slot 3."
         var parts = new List<string>
         {
             withTitle && mural is not null
-                ? $"{made}: {Title(mural, p)}." : $"{made}."
+                ? $"{slotName}: {Title(mural, p)}." : $"{slotName}."
         };
         // Turns are kept per strip, not per slot, so the turn is looked up by the strip in the
         // slot and follows it when it moves.
