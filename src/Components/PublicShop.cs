@@ -170,13 +170,13 @@ internal class PublicShop
                             // The quantity is repeated only when the cursor or the row changes.
                             if ((uint)row >= 120 || left == (Quantity, cursor, row)) continue;
 
-                            var step = ReadShort(w + 6152 + row * 2);
+                            var limit = ReadShort(w + 6152 + row * 2);
                             var total = Entry(w, EntryAt(w, row)) is { } qe
                                 ? Price(w, shop, qe, cursor) ?? -ReadInt(w + 5276)
                                 : -ReadInt(w + 5276);
                             line = $"{cursor}, total {Amount(total, yen)}";
                             if (left.Item1 != Quantity)
-                                line = $"How many? {line}. Up to {step}.";
+                                line = $"How many? {line}. Up to {limit}.";
                             left = (Quantity, cursor, row);
                             break;
 
@@ -190,9 +190,9 @@ internal class PublicShop
                             {
                                 var q = *(Int16*)(b + 28);
                                 var pi = EntryAt(w, row);
-                                var name2 = Entry(w, pi) is { } pe ? Name(w, pe) ?? "item" : "item";
+                                var itemName = Entry(w, pi) is { } pe ? Name(w, pe) ?? "item" : "item";
                                 var cost = Entry(w, pi) is { } pe2 ? Price(w, shop, pe2, q) ?? -ReadInt(w + 5276) : -ReadInt(w + 5276);
-                                line = $"{(q > 1 ? $"{q} {name2}" : name2)}, total {Amount(cost, yen)}. {label}";
+                                line = $"{(q > 1 ? $"{q} {itemName}" : itemName)}, total {Amount(cost, yen)}. {label}";
 
                                 lastMoney = money;
                                 boughtAt = pi;
@@ -389,14 +389,14 @@ internal class PublicShop
     private static unsafe int PointsPrice(int item)
     {
         nint table = 0;
-        uint helpOffset = 0;
+        uint setOffset = 0;
         int recordCount = 0;
 
         // A pointer below 0x10000 is treated as not set.
         if (!Utils.TryReadRaw(PointsTable, &table, 8) || table < 0x10000
-            || !Utils.TryReadRaw(table + SetHelpSlot, &helpOffset, 4)) return 0;
+            || !Utils.TryReadRaw(table + SetHelpSlot, &setOffset, 4)) return 0;
 
-        var set = table + (nint)helpOffset;
+        var set = table + (nint)setOffset;
 
         // A count outside 1 to 1024 is taken as an unreadable table.
         if (!Utils.TryReadRaw(set + 8, &recordCount, 4) || recordCount is < 1 or > 1024) return 0;
@@ -446,10 +446,10 @@ internal class PublicShop
     // 2 is medals.
     private static unsafe int Currency(int shop)
     {
-        byte mode = 0;
+        byte currency = 0;
         var entry = FtdTable.EntryAddress(ShopData, (uint)Math.Max(shop, 0), 4);
         // An unreadable record gives 0, which counts as yen.
-        return entry != 0 && Utils.TryReadRaw(entry + 3, &mode, 1) ? mode : 0;
+        return entry != 0 && Utils.TryReadRaw(entry + 3, &currency, 1) ? currency : 0;
     }
 
     private static string ShopName(int shop)
