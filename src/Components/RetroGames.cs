@@ -158,7 +158,7 @@ internal sealed class RetroGames
   //--Command: a sequence of directions to enter before time runs out.
   private void Command()
   {
-    int state = I(0x00), target = I(0x10), len = I(0x20), step = I(0x24);
+    int state = I(0x00), time = I(0x10), len = I(0x20), step = I(0x24);
     //An implausible length is not a list to read.
     if(len is < 1 or > 8) return;
     // Every code must already be a known step, so a list the game is still filling is not read
@@ -169,7 +169,7 @@ internal sealed class RetroGames
       for(int i = 0; i < len; i++) ds.Add(Step(I(0x2C + i * 4)));
       //A final confirm key is read as the last step.
       string cap = Cap(ds.Count > 1 && I(0x2C + (len - 1) * 4) == 10 ? string.Join(", ", ds.Take(len - 1)) + ", then " + ds[^1] : string.Join(", ", ds));
-      Speech.SayAsync($"{cap}. {Seconds(target)}.");
+      Speech.SayAsync($"{cap}. {Seconds(time)}.");
       OfferPanel("Command", ds);
       _said = true;
       _lastStep = 0;
@@ -252,10 +252,10 @@ internal sealed class RetroGames
       _tone.Set(Math.Clamp(MathF.Abs(x - okMid) / 32f, 0f, 1f), 0f, inOk);
       _toneOn = true;
       //The speed since the swing started, or the game's own speed before the bar has moved on.
-      float cur = (Environment.TickCount64 - _startTicks) / 1000f;
+      float elapsed = (Environment.TickCount64 - _startTicks) / 1000f;
       // The measured rate needs over 0.1 s of swing and an angle past the start; before that,
       // speed*60 stands in.
-      float rate = cur > 0.1f && angle > _startAngle ? (angle - _startAngle) / cur : speed*60;
+      float rate = elapsed > 0.1f && angle > _startAngle ? (angle - _startAngle) / elapsed : speed*60;
       //The angle at which the bar reaches the middle of the window.
       float high = MathF.Acos(Math.Clamp(1 - okMid / 64f, -1, 1)) * 180 / MathF.PI;
       if(!_cued && rate > 0 && float.IsFinite(rate))
