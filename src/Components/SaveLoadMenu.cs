@@ -14,7 +14,7 @@ namespace p5r.accessibility.Components;
 internal class SaveLoadMenu
 {
   //Each screen's task name, and the offset of its header node under the layout root.
-  private static readonly (string Var, int Ident)[] Screens =
+  private static readonly (string Task, int HeaderNode)[] Screens =
   {
     ("load", 0x2C8),
     ("save", 0xAD8),
@@ -63,7 +63,7 @@ internal class SaveLoadMenu
   {
     // One entry's worth; Str never reads past InfoStride.
     byte* buf = stackalloc byte[InfoStride];
-    int* work = stackalloc int[2];
+    int* pair = stackalloc int[2];
     while(true)
     {
       Thread.Sleep(40);
@@ -74,7 +74,7 @@ internal class SaveLoadMenu
         nint node = 0;
         int headerNode = 0;
         // Load is checked before save; the first registered task wins.
-        foreach((string var, int ident) in Screens) if((node = TaskRegistry.FindNode(var)) != 0) { headerNode = ident; break; }
+        foreach((string task, int nodeOffset) in Screens) if((node = TaskRegistry.FindNode(task)) != 0) { headerNode = nodeOffset; break; }
         if(node == 0) { _node = 0; Reset(); _rows.Withdraw(); continue; }
         //A new node is a new visit.
         if(node != _node)
@@ -82,18 +82,18 @@ internal class SaveLoadMenu
           _node = node;
           Reset();
           // Counts each new load-screen node, not each poll.
-          if(headerNode == Screens[0].Ident) LoadOpenings++;
+          if(headerNode == Screens[0].HeaderNode) LoadOpenings++;
         }
         nint w = TaskRegistry.WorkOf(node);
         if(w == 0) continue;
         // One 8-byte read takes both the state (0x14) and the ready flags (0x18).
-        if(!Utils.TryReadRaw(w + StateOffset, work, 8)) continue;
+        if(!Utils.TryReadRaw(w + StateOffset, pair, 8)) continue;
         //The cursor is settled only while the input step runs and its ready flag is set.
-        if(work[0] != InputState || (work[1] & 1) == 0) { _candidate = -1; continue; }
-        if(!Utils.TryReadRaw(w + WindowCursorOffset, work, 8)) continue;
+        if(pair[0] != InputState || (pair[1] & 1) == 0) { _candidate = -1; continue; }
+        if(!Utils.TryReadRaw(w + WindowCursorOffset, pair, 8)) continue;
         //The slot is the window's top plus the cursor within it.
-        int slot = work[0] + work[1];
-        if(work[0] < 0 || work[1] < 0 || slot >= SlotCount) continue;
+        int slot = pair[0] + pair[1];
+        if(pair[0] < 0 || pair[1] < 0 || slot >= SlotCount) continue;
         //A slot counts once it reads the same on two polls.
         if(slot != _candidate) { _candidate = slot; continue; }
         if(!Utils.TryReadRaw(w + InfoArrayOffset + slot * InfoStride, buf, InfoStride)) continue;
@@ -114,7 +114,7 @@ internal class SaveLoadMenu
         string text = $"Slot {slot + 1}, {string.Join(", ", groups.SelectMany(g => g))}";
         if(header != null) text = header + " " + text;
         //The load screen's first announcement may carry its look.
-        if(header != null && headerNode == Screens[0].Ident) text = Looks.After(text, "load.screen", LoadLook());
+        if(header != null && headerNode == Screens[0].HeaderNode) text = Looks.After(text, "load.screen", LoadLook());
         Speech.SayAsync(text);
       }
       catch(Exception ex)
@@ -164,26 +164,26 @@ internal class SaveLoadMenu
     //State 0 is an empty slot and 1 a save; anything else cannot be read.
     if(state == 0) return [["empty"]];
     if(state != 1) return [["unreadable data"]];
-    List<string> group0 = new(2);
+    List<string> dateGroup = new(2);
     string date = FormatDate(Str(info, OffMonth, 4), Str(info, OffDay, 4));
     string weekday = Str(info, OffWeekday, 8);
     if(Weekdays.TryGetValue(weekday, out string? full)) weekday = full;
-    if(date.Length > 0 && weekday.Length > 0) group0.Add(weekday + ", " + date);
-    else if(date.Length > 0) group0.Add(date);
-    Add(group0, Str(info, OffTimeOfDay, 0x18));
-    List<string> group1 = new(1);
-    Add(group1, Str(info, OffLocation, 0x30));
+    if(date.Length > 0 && weekday.Length > 0) dateGroup.Add(weekday + ", " + date);
+    else if(date.Length > 0) dateGroup.Add(date);
+    Add(dateGroup, Str(info, OffTimeOfDay, 0x18));
+    List<string> locationGroup = new(1);
+    Add(locationGroup, Str(info, OffLocation, 0x30));
     // The level is a single byte.
-    List<string> group2 = [$"level {info[OffLevel]}"];
-    Add(group2, Fullwidth(Str(info, OffGivenName, 0x20)));
-    List<string> group3 = new(2);
+    List<string> levelGroup = [$"level {info[OffLevel]}"];
+    Add(levelGroup, Fullwidth(Str(info, OffGivenName, 0x20)));
+    List<string> playGroup = new(2);
     string hours = Str(info, OffHours, 4), minutes = Str(info, OffMinutes, 4);
     // For example, hours "12" with no minutes gives "play time 12 hours 0 minutes".
-    if(hours.Length > 0 || minutes.Length > 0) group3.Add($"play time {(hours.Length > 0 ? hours : "0")} hours {(minutes.Length > 0 ? minutes : "0")} minutes");
-    Add(group3, Str(info, OffDifficulty, 0x14));
+    if(hours.Length > 0 || minutes.Length > 0) playGroup.Add($"play time {(hours.Length > 0 ? hours : "0")} hours {(minutes.Length > 0 ? minutes : "0")} minutes");
+    Add(playGroup, Str(info, OffDifficulty, 0x14));
     // Empty groups are dropped, so Rows treats whichever group remains first as the first. The
     // level group never empties, so a save always has a row.
-    return new List<List<string>> { group0, group1, group2, group3 }.Where(g => g.Count > 0).ToList();
+    return new List<List<string>> { dateGroup, locationGroup, levelGroup, playGroup }.Where(g => g.Count > 0).ToList();
   }
 
   //--One row per group; the first also gives the slot's place.
