@@ -132,7 +132,7 @@ internal sealed class SetupWizard {
         }
 
         ushort pad = Input.InputBlock.PadButtons;
-        bool[] out_ = {
+        bool[] held = {
             KeyDown(VkUp) || KeyDown(VkLeft) || (pad & (PadUp | PadLeft)) != 0,
             KeyDown(VkDown) || KeyDown(VkRight) || (pad & (PadDown | PadRight)) != 0,
             KeyDown(VkReturn) || (pad & PadA) != 0,
@@ -140,8 +140,8 @@ internal sealed class SetupWizard {
         };
         // An input fires only on the tick it goes from released to held. Holding a key gives one
         // step, not repeats.
-        var (up, down, choose, back) = (!_was[0] && out_[0], !_was[1] && out_[1], !_was[2] && out_[2], !_was[3] && out_[3]);
-        Array.Copy(out_, _was, out_.Length);
+        var (up, down, choose, back) = (!_was[0] && held[0], !_was[1] && held[1], !_was[2] && held[2], !_was[3] && held[3]);
+        Array.Copy(held, _was, held.Length);
 
         // At most one action per tick, in the order up, down, choose, back.
         if (up) { Pick(-1); return; }
