@@ -158,7 +158,7 @@ internal class ShopMenu
 				}
 				// Only the first spoken line of a visit carries the shop name and the money.
 				// browse is set again only when the shop closes.
-				if (browse) { browse = false; string closing = shop == Clinic && ClinicHalfOff() ? " Half off." : ""; line = $"{shop.Name}.{closing} {Sentence(line)} {Yen(money)}."; if (shop.Look.Length > 0) line = Looks.After(line, "shop." + shop.Name, shop.Look); }
+				if (browse) { browse = false; string halfOff = shop == Clinic && ClinicHalfOff() ? " Half off." : ""; line = $"{shop.Name}.{halfOff} {Sentence(line)} {Yen(money)}."; if (shop.Look.Length > 0) line = Looks.After(line, "shop." + shop.Name, shop.Look); }
 				Speech.SayAsync(line, true);
 			}
 			catch (Exception ex) { Utils.LogError($"[Shop] poll failed: {ex.GetType().Name}: {ex.Message}"); Thread.Sleep(1000); }
@@ -173,7 +173,7 @@ internal class ShopMenu
 		int member = MemberId(w), category = *(short*)(w + 0x1FA);
 		int was = spoken.Item1;
 		// This is true only on the first poll of a new screen, which is when its prompt is added.
-		bool folder = was != state;
+		bool newScreen = was != state;
 		string line = null;
 
 		switch (state)
@@ -188,7 +188,7 @@ internal class ShopMenu
 				string talk = CommandNames.TryGetValue(button, out string said) ? said : $"Option {button}";
 				if (!CommandNames.ContainsKey(button)) Utils.LogDebug($"[Shop] unknown command {button}");
 				line = $"{talk}, {command + 1} of {commands}";
-				if (folder) line = shop.Menu + " " + line;
+				if (newScreen) line = shop.Menu + " " + line;
 				spoken = (state, command, 0, 0);
 				// Back at the commands, the member and tab are forgotten so the next list names
 				// them again.
@@ -208,7 +208,7 @@ internal class ShopMenu
 					if (worn > 0) { string piece = ItemText.ItemName(worn); if (piece != null) wearing.Add(Party.SlotNames[slot] + ": " + piece); }
 				}
 				line = $"{who}, {picked + 1} of {members}. {string.Join(". ", wearing)}.";
-				if (folder) line = shop.Who + " " + line;
+				if (newScreen) line = shop.Who + " " + line;
 				spoken = (state, picked, 0, 0);
 				lastMember = member;
 				break;
@@ -227,7 +227,7 @@ internal class ShopMenu
 				if (sale && sellTab != lastTab) { items.Add(SellTabs.TryGetValue(sellTab, out string said) ? said : $"Tab {sellTab}"); lastTab = sellTab; }
 				// The member is named only for equipment categories below 4, and only when the
 				// member has changed.
-				if (!sale && category < 4 && member > 0 && member != lastMember) { string lady = Party.Name(member); if (lady != null) { items.Add(lady); lastMember = member; } }
+				if (!sale && category < 4 && member > 0 && member != lastMember) { string memberName = Party.Name(member); if (memberName != null) { items.Add(memberName); lastMember = member; } }
 				if (count == 0)
 				{
 					// An empty list uses -1 as the cursor in its key, so "Nothing here." is said
@@ -262,8 +262,8 @@ internal class ShopMenu
 					spoken = key;
 				}
 				line = string.Join(". ", items);
-				if (folder && state == Compare) line = "Compare. " + EquippedLine(member, category) + " " + line;
-				else if (folder && was != Compare) line = (sale ? shop.Selling : shop.Browse) + " " + line;
+				if (newScreen && state == Compare) line = "Compare. " + EquippedLine(member, category) + " " + line;
+				else if (newScreen && was != Compare) line = (sale ? shop.Selling : shop.Browse) + " " + line;
 				break;
 			}
 			case CustomGuns: // A gun to customize
@@ -272,7 +272,7 @@ internal class ShopMenu
 				var gun = Row(rows, cursor);
 				if (gun == null) return null;
 				var gunTalk = new List<string>();
-				if (member > 0 && member != lastMember) { string lady = Party.Name(member); if (lady != null) { gunTalk.Add(lady); lastMember = member; } }
+				if (member > 0 && member != lastMember) { string memberName = Party.Name(member); if (memberName != null) { gunTalk.Add(memberName); lastMember = member; } }
 				// The gun id is in the key, so a different gun landing on the same cursor is
 				// spoken.
 				var gunKey = (state, cursor, member, gun.Value.Id);
@@ -282,7 +282,7 @@ internal class ShopMenu
 				gunTalk.Add(gunLine);
 				spoken = gunKey;
 				line = string.Join(". ", gunTalk);
-				if (folder && was != CustomParts)
+				if (newScreen && was != CustomParts)
 				{
 					// Active can return null; only a definite true adds the free price.
 					line = "Which one?" + (ConfidantAbility.Active(OnTheHouse) == true ? " Custom price: free." : "") + " " + line;
@@ -296,7 +296,7 @@ internal class ShopMenu
 				if (PartRow(rows, cursor) is not { } part || PartLine(part, cursor, count) is not string partLine) return null;
 				// On entry, but not when coming back from the confirmation, the gun's current
 				// numbers are read first.
-				line = folder && was != CustomConfirm ? $"{GunNow(part.Gun)} What job it'll be? {partLine}" : partLine;
+				line = newScreen && was != CustomConfirm ? $"{GunNow(part.Gun)} What job it'll be? {partLine}" : partLine;
 				spoken = (state, cursor, 0, 0);
 				break;
 			}
@@ -306,7 +306,7 @@ internal class ShopMenu
 				if (spoken == (state, answer, cursor, 0)) return null;
 				string ask = answer == 1 ? "Do it" : "Cancel";
 				line = ask;
-				if (folder && PartRow(rows, cursor) is { } confirmed && ItemText.ItemName(confirmed.Gun) is string gunName)
+				if (newScreen && PartRow(rows, cursor) is { } confirmed && ItemText.ItemName(confirmed.Gun) is string gunName)
 				{
 					string job = confirmed.Remove ? "Remove Custom Part" : ItemData.PartName(confirmed.Part) ?? "";
 					line = $"This how you want it? {gunName}, {job}. {ask}";
@@ -328,7 +328,7 @@ internal class ShopMenu
 				if (one == null) return null;
 				// The multiply is done in long before the cast; 3 at 1,200 gives 3,600 yen.
 				line = $"{quantity}, {(selling ? "you get" : "total")} {Yen((uint)((long)quantity * one.Value.Price))}";
-				if (folder)
+				if (newScreen)
 				{
 					line = (selling ? shop.SellHowMany : shop.HowMany) + " " + line + (selling ? $". You have {one.Value.Max}." : $". Up to {one.Value.Max}.");
 				}
@@ -345,7 +345,7 @@ internal class ShopMenu
 				var chosen = Row(rows, cursor);
 				if (chosen == null) return null;
 				var ask = sell ? pick == 1 ? "Sell" : "Don't Sell" : pick == 1 ? "Buy" : "Cancel";
-				if (folder)
+				if (newScreen)
 				{
 					// A sale uses the sell quantity. A buy uses the quantity screen's count when
 					// it is above 0. Accessories always count as 1.
@@ -370,10 +370,10 @@ internal class ShopMenu
 				var all = Row(rows, cursor);
 				if (all == null) return null;
 				string sellAll = pickAll == 1 ? "Sell" : "Don't Sell";
-				if (folder)
+				if (newScreen)
 				{
-					int tab0 = *(short*)(w + 0x222);
-					string scope = "all " + (SellTabs.TryGetValue(tab0, out string said) ? said : "of it");
+					int tab = *(short*)(w + 0x222);
+					string scope = "all " + (SellTabs.TryGetValue(tab, out string said) ? said : "of it");
 					// The "Sell all" row's price is already the total, so it is not multiplied.
 					line = $"{shop.SellSure} Sell {scope}, {Yen(all.Value.Price)}. {sellAll}";
 					moneyBefore = money;
@@ -388,7 +388,7 @@ internal class ShopMenu
 				int equipping = *(short*)(w + 0x200);
 				if (spoken == (state, equipping, 0, 0)) return null;
 				string wear = equipping == 1 ? "Equip" : "Don't Equip";
-				line = folder ? shop.PutOn + " " + wear : wear;
+				line = newScreen ? shop.PutOn + " " + wear : wear;
 				spoken = (state, equipping, 0, 0);
 				break;
 			}
@@ -397,7 +397,7 @@ internal class ShopMenu
 				int discarding = *(short*)(w + 0x202);
 				if (spoken == (state, discarding, 0, 0)) return null;
 				string discard = discarding == 1 ? "Sell" : "Don't Sell"; // The old piece
-				if (folder)
+				if (newScreen)
 				{
 					int oldId = *(ushort*)(w + 0x208), returned = *(int*)(w + 0x20C);
 					string gear = ItemText.ItemName(oldId) ?? "the old one";
@@ -449,24 +449,24 @@ internal class ShopMenu
 				int count = *(int*)(w + 0x90), index = *(short*)(w + 0x4A) + *(short*)(w + 0x4C), member = MemberId(w);
 				nint rows = *(nint*)(w + 0x88);
 				if (count <= 0 || count > 64 || rows < 0x10000 || (uint)index >= (uint)count
-					|| Row(rows, index) is not { } gun0) { _panel.Withdraw(); break; }
-				string name = ItemText.ItemName(gun0.Id);
+					|| Row(rows, index) is not { } gun) { _panel.Withdraw(); break; }
+				string name = ItemText.ItemName(gun.Id);
 				if (name == null) { _panel.Withdraw(); break; }
 				// The fitted part is in the key, so a finished job gives a different key.
-				_panel.Show($"customgun|{index}|{gun0.Id}|{member}|{money}|{ItemData.FittedPart(gun0.Id)}", () =>
+				_panel.Show($"customgun|{index}|{gun.Id}|{member}|{money}|{ItemData.FittedPart(gun.Id)}", () =>
 				{
 					// Slot 1 is the ranged slot; the gun is compared against the one the member
 					// holds now.
 					int worn = member > 0 ? Party.Equipped(member, 1) : 0;
-					var mods = StatItems(gun0.Id, worn);
-					int fitted = ItemData.FittedPart(gun0.Id);
+					var mods = StatItems(gun.Id, worn);
+					int fitted = ItemData.FittedPart(gun.Id);
 					return ShopPanel.Rows(new PanelCursor.Row?[]
 					{
-						ShopPanel.Items(new[] { name, gun0.Id == worn && worn > 0 ? "equipped" : null, Yen(gun0.Price), $"{index + 1} of {count}" }),
+						ShopPanel.Items(new[] { name, gun.Id == worn && worn > 0 ? "equipped" : null, Yen(gun.Price), $"{index + 1} of {count}" }),
 						mods.Count > 0 ? ShopPanel.Items(mods.ToArray()) : null,
 						ShopPanel.Text(fitted >= 0 && ItemData.PartName(fitted) is string part ? "Fitted: " + part : null),
-						ShopPanel.Text(ItemData.Effect(gun0.Id) is { } effect ? "Effect: " + effect : null),
-						ShopPanel.Text(ItemText.ItemDescription(gun0.Id)),
+						ShopPanel.Text(ItemData.Effect(gun.Id) is { } effect ? "Effect: " + effect : null),
+						ShopPanel.Text(ItemText.ItemDescription(gun.Id)),
 						ShopPanel.Items(new[] { Yen(money) })
 					});
 				});
@@ -518,9 +518,9 @@ internal class ShopMenu
 	private static List<PanelCursor.Row> ItemRows(ShopRow row, int index, int count, int have, bool sell, int tab, bool compare, int member, int slot, uint money)
 	{
 		string progress = $"{index + 1} of {count}";
-		var exit = ShopPanel.Items(new[] { Yen(money) });
+		var purse = ShopPanel.Items(new[] { Yen(money) });
 		// The "Sell all" entry of a tab
-		if (sell && (row.Id & 0xFFF) == 0) return ShopPanel.Rows(new PanelCursor.Row?[] { ShopPanel.Items(new[] { ("Sell all " + (SellTabs.TryGetValue(tab, out var names) ? names : "")).TrimEnd(), Yen(row.Price), progress }), exit });
+		if (sell && (row.Id & 0xFFF) == 0) return ShopPanel.Rows(new PanelCursor.Row?[] { ShopPanel.Items(new[] { ("Sell all " + (SellTabs.TryGetValue(tab, out var names) ? names : "")).TrimEnd(), Yen(row.Price), progress }), purse });
 		string name = ItemText.ItemName(row.Id);
 		// An item without a name gives an empty panel.
 		if (name == null) return new List<PanelCursor.Row>();
@@ -539,7 +539,7 @@ internal class ShopMenu
 		return ShopPanel.Rows(new PanelCursor.Row?[]
 		{
 			info, mods.Count > 0 ? ShopPanel.Items(mods.ToArray()) : null, against, ShopPanel.Text(effect != null ? "Effect: " + effect : null),
-			ShopPanel.Text(ItemText.ItemDescription(row.Id)), exit
+			ShopPanel.Text(ItemText.ItemDescription(row.Id)), purse
 		});
 	}
 
@@ -650,10 +650,10 @@ internal class ShopMenu
 
 	private static unsafe int MemberId(byte* w)
 	{
-		int counter = *(short*)(w + 0x1FC), n = *(short*)(w + 0x1F8);
+		int picked = *(short*)(w + 0x1FC), n = *(short*)(w + 0x1F8);
 		// -1 when the picked slot is outside the member table or the table is over 12.
-		if ((uint)counter >= (uint)n || n > 12) return -1;
-		return *(short*)(w + 482 + counter * 2);
+		if ((uint)picked >= (uint)n || n > 12) return -1;
+		return *(short*)(w + 482 + picked * 2);
 	}
 
 	private static unsafe ShopRow? Row(nint rows, int index)
