@@ -37,7 +37,7 @@ internal class ThiefAssist
                 // SEL_HERO_PROC's work block: mode at +4 (4 while the pick is open), window start
                 // at +24, cursor at +28, rows at +56, count at +64.
                 nint work = TaskRegistry.WorkOf(TaskRegistry.FindNode("SEL_HERO_PROC"));
-                int mode = 0, slot = 0, offset = 0, size = 0;
+                int mode = 0, windowStart = 0, cursor = 0, size = 0;
                 nint rows = 0;
                 if (work == 0 || !Utils.TryReadRaw(work + 4, &mode, 4) || mode != 4)
                 {
@@ -51,16 +51,16 @@ internal class ThiefAssist
                     continue;
                 }
 
-                if (!Utils.TryReadRaw(work + 24, &slot, 4) || !Utils.TryReadRaw(work + 28, &offset, 4)
+                if (!Utils.TryReadRaw(work + 24, &windowStart, 4) || !Utils.TryReadRaw(work + 28, &cursor, 4)
                     || !Utils.TryReadRaw(work + 64, &size, 4) || !Utils.TryReadRaw(work + 56, &rows, 8)
                     || rows < 65536)
                     continue;
 
                 // The window start plus the cursor gives the row in the full list. Start 4 and
                 // cursor 2 is row 6, read "7 of" the count.
-                int position = slot + offset;
+                int position = windowStart + cursor;
                 // A count of 1 to 16 rows is accepted.
-                if (size <= 0 || size > 16 || offset < 0 || (uint)position >= (uint)size || position == announced)
+                if (size <= 0 || size > 16 || cursor < 0 || (uint)position >= (uint)size || position == announced)
                     continue;
 
                 // Each row: the item id, then how many are held.
