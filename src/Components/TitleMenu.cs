@@ -176,8 +176,8 @@ internal class TitleMenu
 
                     if (state == StatePressAnyButton)
                     {
-                        string file = Looks.Take("title.press.any") ? $" {PressAnyButtonLook}" : "";
-                        Speech.SayEventAsync($"Persona 5 Royal. Press any button.{file}");
+                        string look = Looks.Take("title.press.any") ? $" {PressAnyButtonLook}" : "";
+                        Speech.SayEventAsync($"Persona 5 Royal. Press any button.{look}");
                         continue;
                     }
                 }
