@@ -48,11 +48,11 @@ internal static class TutorialText
         // Categories run 0 through 6. A negative entry has no title.
         if ((uint)category > 6 || entry < 0) return null;
 
-        uint size = 0;
+        uint tableIndex = 0;
         // The category's table index must be below 64. Its table pointer sits at TableBlock +
         // (index + 2) × 8, so index 3 is +40.
-        if (!Utils.TryReadRaw(Utils.BaseAddress + CategoryToTable + category * 4, &size, 4) || size >= 64) return null;
-        return FtdTable.Text(Utils.BaseAddress + TableBlock + (nint)(size + 2) * 8, (uint)entry, TitleStride);
+        if (!Utils.TryReadRaw(Utils.BaseAddress + CategoryToTable + category * 4, &tableIndex, 4) || tableIndex >= 64) return null;
+        return FtdTable.Text(Utils.BaseAddress + TableBlock + (nint)(tableIndex + 2) * 8, (uint)entry, TitleStride);
     }
 
     /// <summary>
