@@ -131,8 +131,9 @@ internal class DayChange
             ? said : said + ".");
     }
 
-    // Speaks once per time change effect, and only when its drawn day is today's and the
-    // calendar itself is not up.
+    // Speaks once per time change effect, and only when its drawn day is today's, the calendar
+    // itself is not up, and the day is 8 or later: before it the date is hidden, and
+    // GameCalendar.Line gives no time of day either.
     private static unsafe void WatchTimeChange()
     {
         var node = TaskRegistry.FindNode(TimeChangeTask, TimeChangeFunction);

@@ -266,6 +266,12 @@ public unsafe class BattleTests : IDisposable
         Said("New goal", "New goal: Defeat the boss.");
         Keyboard.Press(".");
         Said("Goals:", "Goals: Defeat the boss. 1 minute 30 seconds left.");
+        // After more than a second on screen, one read that misses the goal does not make it new.
+        Thread.Sleep(1200);
+        Game.Write(banner + 0x1C8, 0);
+        Thread.Sleep(150);
+        Game.Write(banner + 0x1C8, 1);
+        Assert.Null(Game.Said("New goal", 600));
     }
 
     [Fact]

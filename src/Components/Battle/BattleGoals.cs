@@ -78,17 +78,18 @@ internal class BattleGoals
                 if (battle == 0 || Native.MissionBanner.BattleGoals() is not { } rows)
                     continue;
                 string key = string.Join("|", rows.Select(r => r.AbilityId));
-                // Goals are compared by ability id in order, so an unchanged list costs nothing.
-                if (key == lastKey)
-                    continue;
-                lastKey = key;
                 long now = Environment.TickCount64;
                 // New goals must be picked before the timestamps below are refreshed, or every
                 // goal would already be known.
                 List<(int AbilityId, string Goal)> fresh = rows.Where(g => !known.ContainsKey(g.AbilityId)).ToList();
-                // Current goals are stamped before the purge, so none of them can be forgotten.
+                // Current goals are stamped on every read and before the purge, so none of them can
+                // be forgotten while it is on screen.
                 foreach ((int id, _) in rows)
                     known[id] = now;
+                // Goals are compared by ability id in order, so an unchanged list goes no further.
+                if (key == lastKey)
+                    continue;
+                lastKey = key;
                 // Forget a goal once it has been absent longer than any read can be unstable.
                 foreach (int id in known.Where(k => now - k.Value > 1000).Select(k => k.Key).ToList())
                     known.Remove(id);
